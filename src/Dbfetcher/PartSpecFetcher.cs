@@ -1,0 +1,44 @@
+using AlertViewerApi.Utilities;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Web;
+
+namespace Dbfetcher
+{
+    class PartSpecFetcher : AbstractPartSpecFetcher
+    {
+
+        public PartSpecFetcher(Newtonsoft.Json.Linq.JToken token, FullSpecFetcher root, String name, GlobalLoggerNs.GlobalLogger logobj) : base(token, root, name, logobj)
+		{
+			
+		}
+
+        public void rootFetch(DbConnection conn, QueryParams qp, List<object> answer, bool csv, externalConfigData ecdata = null)
+        {
+            var dbdict = new DbQueryDictFetcher(conn, omit_error);
+            DataTable data;
+            var transformed_sql = qp.Format(sql, ecdata); 
+            data = dbdict.fetchDataFromQuery(transformed_sql);
+            foreach (var mfield in multiple_fields)
+			{
+				mfield.Value.multipleFetch(data, answer, csv);
+			}
+		}
+
+		public long rootCountFetch(DbConnection conn, QueryParams qp, externalConfigData ecdata = null)
+		{
+            if (sql_count == null)
+            {
+                GlobalLoggerNs.GlobalLogger.log("Omitting count due to null configuration", 1, this);
+                return 0;
+            }
+			var dbdict = new DbQueryDictFetcher(conn, omit_error);
+			DataTable ddc;
+			ddc = dbdict.fetchDataFromQuery(qp.Format(sql_count, ecdata));
+            GlobalLoggerNs.GlobalLogger.log(ddc.Rows[0][0].ToString(), 1, this);
+            return long.Parse(ddc.Rows[0][0].ToString());
+		}
+    }
+}

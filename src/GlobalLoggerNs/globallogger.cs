@@ -8,6 +8,22 @@ using System.Threading;
 
 namespace GlobalLoggerNs
 {
+    static class LogLevel
+    {
+        public static class Level
+        {
+            public const int Warning = GlobalLogger.CRITICAL;
+            public const int Info = GlobalLogger.LOG_INFO;
+            public const int Debug = GlobalLogger.VERBOSE;
+        }
+    }
+
+    static class LogLevels
+    {
+        public const int FATAL = GlobalLogger.CRITICAL;
+        public const int INFO = GlobalLogger.LOG_INFO;
+    }
+
     class StringTimestampAdder  // Adds a timestamp followed by a space to the front of an input string
     {
         public static string Add(string input, object obj)
@@ -39,6 +55,10 @@ namespace GlobalLoggerNs
         static bool initiated = false;
 
         static List<string> cache = new List<string>();
+
+        public const int CRITICAL = 0;
+        public const int LOG_INFO = 1;
+        public const int VERBOSE = 2;
 
 
         private static string getLogFileName(HttpContext context)
@@ -154,6 +174,11 @@ namespace GlobalLoggerNs
                     GlobalLogger.innerLog(context);
                 });
             }
+        }
+
+        public static void log(string text, int verb)
+        {
+            log(text, verb, null);
         }
 
         // Destructor, attempt to flush to the file

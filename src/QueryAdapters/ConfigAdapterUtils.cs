@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
-namespace QueryAdapters
+namespace AlertViewerApi.Utilities.QueryAdapters
 {
   /// <summary>
   /// Post sorter that provides sorting after fetching the data

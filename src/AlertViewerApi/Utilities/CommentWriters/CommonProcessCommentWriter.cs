@@ -193,5 +193,10 @@ namespace AlertViewerApi.Utilities.CommentWriters {
             }
             executeQuery(query);
         }
+
+        override public JToken updateComment(UserReturnModel user, string id, JToken comment)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

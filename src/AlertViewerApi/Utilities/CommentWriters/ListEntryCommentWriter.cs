@@ -100,5 +100,15 @@ namespace AlertViewerApi.Utilities.CommentWriters {
             comment["attachments"] = new JArray(comment["attachments"].Union(JArray.FromObject(savedFiles)));
             return comment;
         }
+
+        override public JToken updateComment(UserReturnModel user, string id, JToken comment)
+        {
+            throw new NotSupportedException();
+        }
+
+        override public JToken changeInquiry(UserReturnModel user, string id, JToken inquiry)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

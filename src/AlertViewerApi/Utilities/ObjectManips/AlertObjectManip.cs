@@ -40,5 +40,10 @@ namespace AlertViewerApi.Utilities.ObjectManips
                 newObject["id"] = result.Rows[0].ItemArray[0].ToString();
             }
         }
+
+        override public void deleteItems(UserReturnModel user, String[] ids)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

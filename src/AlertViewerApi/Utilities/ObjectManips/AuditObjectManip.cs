@@ -65,5 +65,10 @@ namespace AlertViewerApi.Utilities.ObjectManips
 
             return;
         }
+
+        override public void deleteItems(UserReturnModel user, String[] ids)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

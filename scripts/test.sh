@@ -1,0 +1,21 @@
+#!/bin/bash
+# Builds everything, starts the program with its stand-ins in a fresh run folder, runs the tests against it over HTTP,
+# and stops it again. PORT_BASE (default 8080) and RUN_DIR (default run/test) as for scripts/start.sh.
+set -e
+cd "$(dirname "$0")/.."
+export PORT_BASE=${PORT_BASE:-8080}
+export RUN_DIR=${RUN_DIR:-$PWD/run/test}
+rm -rf "$RUN_DIR"
+mkdir -p "$RUN_DIR"
+for p in stubs/SqlServer stubs/Services tests/AlertViewerApi.Tests; do
+  dotnet build "$p" -nologo -v q -clp:ErrorsOnly
+done
+NO_BUILD=1 scripts/start.sh > "$RUN_DIR/start.log" 2>&1 &
+START=$!
+trap 'kill $START 2>/dev/null; wait $START 2>/dev/null' EXIT
+for i in $(seq 1 240); do
+  grep -q "^AlertViewerApi: " "$RUN_DIR/start.log" && break
+  kill -0 $START 2>/dev/null || { cat "$RUN_DIR/start.log"; exit 1; }
+  sleep 1
+done
+AV_URL=http://127.0.0.1:$PORT_BASE dotnet test tests/AlertViewerApi.Tests --no-build -nologo

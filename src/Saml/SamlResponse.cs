@@ -3,6 +3,9 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using ICSharpCode.SharpZipLib.Zip.Compression;
 using System;
+using System.Globalization;
+using System.Text;
+using System.Xml;
 
 namespace Saml
 {
@@ -79,6 +82,153 @@ namespace Saml
                 bytes[i] = (byte)st[i];
             }
             return bytes;
+        }
+    }
+    /// <summary>
+    /// The identity provider's SAML 2.0 response (HTTP-POST binding, or deflated as in the redirect binding): valid
+    /// when it carries exactly one signature, made with the configured certificate's key over the whole Response or
+    /// its Assertion, and the assertion has not expired. Name id and attributes are read from the signed part only.
+    /// </summary>
+    public class Response
+    {
+        private const string ProtocolNs = "urn:oasis:names:tc:SAML:2.0:protocol";
+        private const string AssertionNs = "urn:oasis:names:tc:SAML:2.0:assertion";
+
+        private readonly Certificate certificate;
+        private XmlDocument xmlDoc;
+        private XmlNamespaceManager nsManager;
+        private XmlElement assertion;
+
+        public Response(byte[] certificate)
+        {
+            RSAPKCS1SHA256SignatureDescription.Init();
+            this.certificate = new Certificate();
+            this.certificate.LoadCertificate(certificate);
+        }
+
+        public void LoadXmlFromBase64(string response)
+        {
+            byte[] data = Convert.FromBase64String(response);
+            string xml = Encoding.UTF8.GetString(data).TrimStart();
+            if (!xml.StartsWith("<"))
+            {
+                Inflater inflater = new Inflater(true);
+                inflater.SetInput(data);
+                byte[] buffer = new byte[4096];
+                StringBuilder inflated = new StringBuilder();
+                var decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[8192];
+                int count;
+                while ((count = inflater.Inflate(buffer)) > 0)
+                {
+                    int charCount = decoder.GetChars(buffer, 0, count, chars, 0);
+                    inflated.Append(chars, 0, charCount);
+                }
+                xml = inflated.ToString();
+            }
+            LoadXml(xml);
+        }
+
+        public void LoadXml(string xml)
+        {
+            xmlDoc = new XmlDocument();
+            xmlDoc.PreserveWhitespace = true;
+            xmlDoc.XmlResolver = null;
+            xmlDoc.LoadXml(xml);
+            nsManager = new XmlNamespaceManager(xmlDoc.NameTable);
+            nsManager.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
+            nsManager.AddNamespace("samlp", ProtocolNs);
+            nsManager.AddNamespace("saml", AssertionNs);
+            assertion = null;
+        }
+
+        public bool IsValid()
+        {
+            XmlNodeList signatures = xmlDoc.SelectNodes("//ds:Signature", nsManager);
+            if (signatures.Count != 1)
+            {
+                return false;
+            }
+            XmlElement signature = (XmlElement)signatures[0];
+            SignedXml signedXml = new SignedXml(xmlDoc);
+            signedXml.LoadXml(signature);
+            if (signedXml.SignedInfo.References.Count != 1)
+            {
+                return false;
+            }
+            string uri = ((Reference)signedXml.SignedInfo.References[0]).Uri;
+            if (uri == null || !uri.StartsWith("#"))
+            {
+                return false;
+            }
+            // The signed element must be the signature's parent, and the only element with that ID.
+            XmlNodeList targets = xmlDoc.SelectNodes("//*[@ID='" + uri.Substring(1).Replace("'", "") + "']");
+            if (targets.Count != 1 || targets[0] != signature.ParentNode)
+            {
+                return false;
+            }
+            XmlElement signed = (XmlElement)targets[0];
+            if (signed == xmlDoc.DocumentElement && signed.LocalName == "Response" && signed.NamespaceURI == ProtocolNs)
+            {
+                XmlNodeList assertions = signed.SelectNodes("saml:Assertion", nsManager);
+                if (assertions.Count != 1)
+                {
+                    return false;
+                }
+                signed = (XmlElement)assertions[0];
+            }
+            else if (signed.LocalName != "Assertion" || signed.NamespaceURI != AssertionNs || xmlDoc.SelectNodes("//saml:Assertion", nsManager).Count != 1)
+            {
+                return false;
+            }
+            if (!signedXml.CheckSignature(certificate.cert, true))
+            {
+                return false;
+            }
+            XmlElement conditions = (XmlElement)signed.SelectSingleNode("saml:Conditions", nsManager);
+            if (conditions != null && conditions.HasAttribute("NotOnOrAfter") &&
+                DateTime.Parse(conditions.GetAttribute("NotOnOrAfter"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal) <= DateTime.UtcNow)
+            {
+                return false;
+            }
+            assertion = signed;
+            return true;
+        }
+
+        /// <summary>The subject's name id of the assertion IsValid checked.</summary>
+        public string GetNameID()
+        {
+            XmlNode node = validAssertion().SelectSingleNode("saml:Subject/saml:NameID", nsManager);
+            return node != null ? node.InnerText.Trim() : null;
+        }
+
+        /// <summary>The values of the named attribute, or null when the assertion has no such attribute.</summary>
+        public string[] GetAttributeValues(string name)
+        {
+            XmlNodeList attributes = validAssertion().SelectNodes("saml:AttributeStatement/saml:Attribute", nsManager);
+            foreach (XmlElement attribute in attributes)
+            {
+                if (attribute.GetAttribute("Name") == name)
+                {
+                    XmlNodeList values = attribute.SelectNodes("saml:AttributeValue", nsManager);
+                    string[] result = new string[values.Count];
+                    for (int i = 0; i < values.Count; i++)
+                    {
+                        result[i] = values[i].InnerText.Trim();
+                    }
+                    return result;
+                }
+            }
+            return null;
+        }
+
+        private XmlElement validAssertion()
+        {
+            if (assertion == null)
+            {
+                throw new InvalidOperationException("The SAML response was not validated");
+            }
+            return assertion;
         }
     }
 }

@@ -23,6 +23,7 @@ namespace AlertViewerApi.Controllers
     using System.Web;
     using System.Collections.Generic;
     using GlobalLoggerNs;
+    using DbAccessGrantors = AlertViewerApi.Utilities.DbAccessGrantors;
 
     public class ObjectsController : BaseApiController
     {

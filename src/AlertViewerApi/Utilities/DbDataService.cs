@@ -1,3 +1,4 @@
+using AlertViewerApi.Helpers;
 using AlertViewerApi.Models;
 using AlertViewerApi.Utilities;
 using AlertViewerApi.Utilities.CommentWriters;
@@ -32,7 +33,7 @@ namespace AlertViewerApi.Utilities
         private static readonly object cacheKeyLock = new object();
         private static Dictionary<string, object> cacheLocks = new Dictionary<string, object>();
 
-        private Dictionary<string, List<JToken>> data;
+        private FileTypeStore fileStore;
 
         private JToken config;
         private JToken dbfetch_config, objectupdater_config, objectmanip_config, commentwriter_config;
@@ -74,7 +75,6 @@ namespace AlertViewerApi.Utilities
         public override void Reset()
         {
             dt = WebConfigurationManager.AppSettings["base-path"];
-            data = new Dictionary<string, List<JToken>>();
 
             string configPath = HttpContext.Current.Server.MapPath("~/" + dt + "/config.json");
             config = JObject.Parse(System.IO.File.ReadAllText(configPath));
@@ -144,6 +144,7 @@ namespace AlertViewerApi.Utilities
             {
                 accessGrantor = new DbDefaultAccessGrantor(dbfetch_config.SelectToken("access_config"));
             }
+            fileStore = new FileTypeStore(dt, config, accessGrantor);
 
         }
 
@@ -190,7 +191,7 @@ namespace AlertViewerApi.Utilities
                 if (isFileType)
                 {
                     lock (instanceLock)
-                        return getListFile(user, type, sort, filter, from, to);
+                        return fileStore.getListFile(user, type, sort, filter, from, to);
                 }
                 else
                 {
@@ -214,19 +215,6 @@ namespace AlertViewerApi.Utilities
                 GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
                 throw;
             }
-        }
-
-        private JToken[] getListFile(UserReturnModel user, string type, string sort, string filter, int from, int to)
-        {
-            GlobalLoggerNs.GlobalLogger.log($"get list (file) (from-to) {type} {sort} {filter} {from} {to}", 0, this);
-            JToken[] v = getListFile(user, type, filter).ToArray();
-            if (!String.IsNullOrEmpty(sort))
-            {
-                string[] opts = sort.Split(new string[] { ":" }, StringSplitOptions.None);
-                v = (opts[1] == "1") ? v.OrderBy(obj => obj.SelectToken(opts[0])).ToArray() : v.OrderByDescending(obj => obj.SelectToken(opts[0])).ToArray();
-            }
-
-            return v.Skip(from).Take(to - from + 1).ToArray();
         }
 
         private void createCacheLock(string key)
@@ -389,7 +377,7 @@ namespace AlertViewerApi.Utilities
                 if (isFileType)
                 {
                     lock (instanceLock)
-                        return getListLengthFile(user, type, filter);
+                        return fileStore.getListLengthFile(user, type, filter);
                 }
                 else
                 {
@@ -411,12 +399,6 @@ namespace AlertViewerApi.Utilities
                 GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
                 throw;
             }
-        }
-
-        private int getListLengthFile(UserReturnModel user, string type, string filter)
-        {
-            GlobalLoggerNs.GlobalLogger.log($"get list length (file) {type} {filter}", 0, this);
-            return getListFile(user, type, filter).Count;
         }
 
         private int getListLengthCache(UserReturnModel user, string type, string filter)
@@ -521,18 +503,6 @@ namespace AlertViewerApi.Utilities
             return (int)fetchAdapter.getListLength(f, hasSuperuserOrOrgadminAccess(user), d2);
         }
 
-        private string getIdField(string type)
-        {
-            string what_to_get = "types." + type + ".id";
-            string idPath = (string)config.SelectToken(what_to_get);
-
-            if (idPath == null)
-            {
-                return "id";
-            }
-            return idPath;
-        }
-
         public override JToken getItem(UserReturnModel user, string type, string id, string filter = null)
         {
             try
@@ -540,7 +510,7 @@ namespace AlertViewerApi.Utilities
                 if (fileTypes.Contains(type))
                 {
                     lock (instanceLock)
-                        return getItemFile(user, type, id);
+                        return fileStore.getItemFile(user, type, id);
                 }
                 else
                 {
@@ -582,19 +552,6 @@ namespace AlertViewerApi.Utilities
             return result;
         }
 
-        private JToken getItemFile(UserReturnModel user, string type, string id)
-        {
-            GlobalLoggerNs.GlobalLogger.log($"get item (file) {type} {id}", 0, this);
-
-            string idField = getIdField(type);
-            JToken result = getListFile(user, type, null).Find(i => i.SelectToken("id").ToString() == id);
-            if (result == null)
-            {
-                throw new Exception("object not found");
-            }
-            return result;
-        }
-
         public override JToken updateItem(UserReturnModel user, string type, string id, JToken changes)
         {
             try
@@ -602,7 +559,7 @@ namespace AlertViewerApi.Utilities
                 if (fileTypes.Contains(type))
                 {
                     lock (instanceLock)
-                        return updateItemFile(user, type, id, changes);
+                        return fileStore.updateItemFile(user, type, id, changes);
                 }
                 else
                 {
@@ -657,13 +614,6 @@ namespace AlertViewerApi.Utilities
             }
         }
 
-        private JToken updateItemFile(UserReturnModel user, string type, string id, JToken changes)
-        {
-            JToken result = merge(getItem(user, type, id, null), changes, MergeArrayHandling.Replace);
-            saveIfNeeded(type);
-            return result;
-        }
-
         public override JToken updateItems(UserReturnModel user, string type, string filter, JToken changes)
         {
             try
@@ -672,7 +622,7 @@ namespace AlertViewerApi.Utilities
                 if (fileTypes.Contains(type))
                 {
                     lock (instanceLock)
-                        return updateItemsFile(user, type, filter, changes);
+                        return fileStore.updateItemsFile(user, type, filter, changes);
                 }
                 else
                 {
@@ -703,32 +653,6 @@ namespace AlertViewerApi.Utilities
             {
                 throw new Exception($"unsupported operation: {type}, {"updateItems"}");
             }
-        }
-
-        private JToken updateItemsFile(UserReturnModel user, string type, string filter, JToken changes)
-        {
-            List<JToken> objs = getListFile(user, type, filter);
-            if (changes.Type != JTokenType.Array)
-            {
-                objs.ForEach(delegate (JToken item)
-                {
-                    merge(item, changes, MergeArrayHandling.Replace);
-                });
-
-                return changes;
-            }
-
-            JArray changesArray = (JArray)changes;
-            int step = (int)Math.Ceiling((double)objs.Count / (double)changesArray.Count());
-            for (int i = 0; i < changesArray.Count(); i++)
-            {
-                objs.Skip(i * step).Take(step).ToList().ForEach(delegate (JToken item)
-                {
-                    merge(item, changesArray[i], MergeArrayHandling.Replace);
-                });
-            }
-
-            return changes;
         }
 
         public override void addBlock(UserReturnModel user, string type, string[] ids, bool fakeBlock)
@@ -789,7 +713,7 @@ namespace AlertViewerApi.Utilities
                 else
                 {
                     lock (instanceLock)
-                        deleteItemsFile(user, type, ids);
+                        fileStore.deleteItemsFile(user, type, ids);
                 }
             }
             catch (Exception e)
@@ -813,23 +737,6 @@ namespace AlertViewerApi.Utilities
             }
         }
 
-        private void deleteItemsFile(UserReturnModel user, string type, string[] ids)
-        {
-            List<JToken> d = getListFile(user, type, null);
-
-            for (int i = 0; i < ids.Length; i++)
-            {
-                JToken result = getItem(user, type, ids[i]);
-                if (result != null)
-                {
-                    d.Remove(result);
-                }
-            }
-
-            data[type] = d;
-            saveIfNeeded(type);
-        }
-
         public override JToken addComment(UserReturnModel user, string type, string id, JToken comment, List<HttpPostedFile> files, string downloadEndpointUrl)
         {
             try
@@ -837,7 +744,7 @@ namespace AlertViewerApi.Utilities
                 if (fileTypes.Contains(type))
                 {
                     lock (instanceLock)
-                        return addComment_File(user, type, id, comment, files, downloadEndpointUrl);
+                        return fileStore.addComment_File(user, type, id, comment, files, downloadEndpointUrl, saveFiles);
                 }
                 else
                 {
@@ -918,7 +825,7 @@ namespace AlertViewerApi.Utilities
                 if (fileTypes.Contains(type))
                 {
                     lock (instanceLock)
-                        return addInquiry_File(user, type, id, inquiry);
+                        return fileStore.addInquiry_File(user, type, id, inquiry);
                 }
                 else
                 {
@@ -930,20 +837,6 @@ namespace AlertViewerApi.Utilities
                 GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
                 throw;
             }
-        }
-
-        private JToken addInquiry_File(UserReturnModel user, string type, string id, JToken inquiry)
-        {
-            GlobalLoggerNs.GlobalLogger.log(inquiry.ToString(), 1, this);
-            JToken result = getItem(user, type, id);
-            if (result["inquires"] == null)
-            {
-                result["inquires"] = new JArray();
-            }
-            JArray d = (JArray)result["inquires"];
-            inquiry["id"] = (d.Count + 1).ToString() ?? "";
-            d.Add(inquiry);
-            return result;
         }
 
         private JToken addInquiry_Db(UserReturnModel user, string type, string id, JToken inquiry)
@@ -973,24 +866,6 @@ namespace AlertViewerApi.Utilities
             }
         }
 
-        private JToken addComment_File(UserReturnModel user, string type, string id, JToken comment, List<HttpPostedFile> files, string downloadEndpointUrl)
-        {
-            JToken result = getItem(user, type, id, null);
-            if (files.Count() > 0)
-            {
-                comment["attachments"] = JToken.FromObject(saveFiles(files, downloadEndpointUrl));
-            }
-
-            if (result["comments"] == null)
-            {
-                result["comments"] = new JArray();
-            }
-            JArray d = (JArray)result["comments"];
-            comment["id"] = (d.Count + 1).ToString() ?? "";
-            d.Add(comment);
-            return comment;
-        }
-
         public override JToken addCommentFiles(UserReturnModel user, string type, string id, string cid, List<HttpPostedFile> files, string downloadEndpointUrl, string key = null)
         {
             string filter = null;
@@ -999,20 +874,7 @@ namespace AlertViewerApi.Utilities
                 filter = new JObject(new JProperty("anonymous_key", key ?? "")).ToString();
             }
             JToken obj = getItem(user, type, id, filter);
-
-            if (obj["comments"] == null)
-            {
-                obj["comments"] = new JArray();
-            }
-            JToken d = obj.SelectToken("$.comments[?(@.id == '" + cid + "')]");
-            if (d == null)
-            {
-                d = obj.SelectToken("$.comments[?(@.id == " + cid + ")]");
-            }
-            if (d == null)
-            {
-                throw new Exception("no comment found");
-            }
+            JToken d = fileStore.getComment(obj, cid);
 
             if (!fileTypes.Contains(type))
             {
@@ -1030,14 +892,7 @@ namespace AlertViewerApi.Utilities
             }
             else
             {
-                JArray d2 = JArray.FromObject(saveFiles(files, downloadEndpointUrl));
-                if (((JObject)d)["attachments"] == null)
-                {
-                    ((JObject)d)["attachments"] = new JArray();
-                }
-
-                ((JObject)d)["attachments"] = new JArray(((JArray)((JObject)d)["attachments"]).Union(d2));
-                return d;
+                return fileStore.addCommentFiles_File(d, files, downloadEndpointUrl, saveFiles);
             }
         }
 
@@ -1052,7 +907,7 @@ namespace AlertViewerApi.Utilities
                 else
                 {
                     lock (instanceLock)
-                        create_File(user, type, newObject);
+                        fileStore.create_File(user, type, newObject);
                 }
             }
             catch (Exception e)
@@ -1060,23 +915,6 @@ namespace AlertViewerApi.Utilities
                 GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
                 throw;
             }
-        }
-
-        private void create_File(UserReturnModel user, string type, JToken newObject)
-        {
-            string idField = getIdField(type);
-            if (newObject[idField] == null)
-            {
-                newObject[idField] = type + DateTime.Now.ToString("yyyyMMddHHmmssffff");
-            }
-
-            if (!data.ContainsKey(type))
-            {
-                load(type);
-            }
-            data[type].Add(newObject);
-
-            saveIfNeeded(type);
         }
 
         private void create_Db(UserReturnModel user, string type, JToken newObject)
@@ -1092,108 +930,6 @@ namespace AlertViewerApi.Utilities
             {
                 throw new Exception($"unsupported operation: {type}, {"create"}");
             }
-        }
-
-        private void saveIfNeeded(string type)
-        {
-            if (type.Equals("pivot-report") || type.Equals("graph") || type.Equals("process"))
-            {
-                System.IO.File.WriteAllText(getPathByType(type), Newtonsoft.Json.JsonConvert.SerializeObject(data[type], Newtonsoft.Json.Formatting.Indented));
-            }
-        }
-
-        private List<JToken> getListFile(UserReturnModel user, string type, string filter)
-        {
-            load(type);
-
-            List<JToken> results;
-            if (!type.EndsWith("_"))
-            {
-                results = user.inRole("superuser") ? data[type] : new List<JToken>(data[type].Where((obj => accessGrantor.isObjVisible(type, obj, user))));
-
-                if (!String.IsNullOrEmpty(filter))
-                {
-                    JObject opts = JObject.Parse(filter);
-                    results = new List<JToken>(results.Where((obj => compare(obj, opts, user))));
-                }
-            }
-            else
-            {
-                results = data[type];
-            }
-            return results;
-        }
-
-        private void load(string type)
-        {
-            if (data.ContainsKey(type))
-            {
-                return;
-            }
-
-            string jsonPath = getPathByType(type);
-            string fileInfo = File.Exists(jsonPath) ? File.ReadAllText(jsonPath) : "[]";
-            data.Add(type, new List<JToken>(JArray.Parse(fileInfo).ToArray()));
-        }
-
-        private bool compare(JToken obj, JObject filter, UserReturnModel user)
-        {
-            IList<string> propNames = filter.Properties().Select(p => p.Name).ToList();
-            long c = 0;
-            foreach (string prop in propNames)
-            {
-                JToken value = filter[prop];
-                if ((value.Type == JTokenType.String) || (value.Type == JTokenType.Array))
-                {
-                    IList<JToken> results = obj.SelectTokens(prop).ToList();
-                    if (results.Count() > 0 && (!(results.Count() > 1 && value.Type == JTokenType.String && !results.Contains(value))))
-                    {
-                        JToken result = results[0];
-
-                        if (!((value.Type == JTokenType.Array) && (result.Type == JTokenType.String) && (!((JArray)value).ToObject<string[]>().Contains((string)result))))
-                        {
-                            if (value.Type == JTokenType.String)
-                            {
-
-                                string filterVal = value.ToString().ToLower();
-                                string objVal = ((string)result).ToLower();
-
-                                if (filterVal.Contains(':'))
-                                {
-                                    string[] filterSplitted = filterVal.Split(':');
-                                    if ((!string.IsNullOrEmpty(filterSplitted[0])) && (string.Compare(filterSplitted[0], objVal) > 0))
-                                    {
-                                        continue;
-                                    }
-                                    if ((string.IsNullOrEmpty(filterSplitted[1])) || (string.Compare(objVal, filterSplitted[1]) <= 0))
-                                    {
-                                        c += 1;
-                                    }
-                                    continue;
-                                }
-
-                                if ((result.Type == JTokenType.String) && (objVal.IndexOf(filterVal) == -1))
-                                {
-                                    continue;
-                                }
-                            }
-
-                            c += 1;
-                        }
-                    }
-                }
-            }
-            return (c == propNames.Count);
-        }
-
-        private string getPathByType(string type)
-        {
-            if (type.EndsWith("_"))
-            {
-                return HttpContext.Current.Server.MapPath("~/" + dt + "/" + type.Substring(0, type.Length - 1) + ".json");
-            }
-
-            return HttpContext.Current.Server.MapPath("~/" + dt + "/objects/" + type + ".json");
         }
 
         private DbDataService()

@@ -17,11 +17,6 @@ namespace Microsoft.AspNet.Identity.EntityFramework
             Roles = new List<IdentityUserRole>();
         }
 
-        public IdentityUser(string userName) : this()
-        {
-            UserName = userName;
-        }
-
         public virtual string Id { get; set; }
         public virtual string UserName { get; set; }
         public virtual string Email { get; set; }

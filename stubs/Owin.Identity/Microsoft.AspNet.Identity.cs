@@ -169,11 +169,6 @@ namespace Microsoft.AspNet.Identity
             return userName == null ? null : Store.FindByName(userName);
         }
 
-        public virtual Task<TUser> FindByNameAsync(string userName)
-        {
-            return Task.FromResult(FindByName(userName));
-        }
-
         /// <summary>The user of that name if the password matches its stored hash, else null.</summary>
         public virtual Task<TUser> FindAsync(string userName, string password)
         {
@@ -207,11 +202,6 @@ namespace Microsoft.AspNet.Identity
             }
             Store.SetPasswordHash(user, PasswordHasher.HashPassword(password));
             return Create(user);
-        }
-
-        public virtual Task<IdentityResult> CreateAsync(TUser user)
-        {
-            return Task.FromResult(Create(user));
         }
 
         public virtual IdentityResult Update(TUser user)

@@ -5,9 +5,11 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
@@ -156,9 +158,6 @@ namespace Microsoft.Owin.Host.SystemWeb
     internal sealed class AppBuilder : IAppBuilder
     {
         private readonly List<Func<IOwinContext, Func<Task>, Task>> middlewares = new List<Func<IOwinContext, Func<Task>, Task>>();
-        private readonly IDictionary<string, object> properties = new Dictionary<string, object>();
-
-        public IDictionary<string, object> Properties { get { return properties; } }
 
         public IAppBuilder Use(object middleware, params object[] args)
         {
@@ -194,10 +193,9 @@ namespace Microsoft.Owin.Host.SystemWeb
         public SystemWebOwinContext(HttpContextBase httpContext)
         {
             Request = new SystemWebOwinRequest(this, httpContext);
-            Response = new SystemWebOwinResponse(this, httpContext.Response);
+            Response = new SystemWebOwinResponse(httpContext.Response);
         }
 
-        public IDictionary<string, object> Environment { get { return environment; } }
         public IOwinRequest Request { get; private set; }
         public IOwinResponse Response { get; private set; }
 
@@ -216,6 +214,7 @@ namespace Microsoft.Owin.Host.SystemWeb
 
     internal sealed class SystemWebOwinRequest : IOwinRequest
     {
+        private const string FormKey = "Microsoft.Owin.Form#collection";
         private readonly HttpContextBase httpContext;
 
         public SystemWebOwinRequest(IOwinContext context, HttpContextBase httpContext)
@@ -250,9 +249,27 @@ namespace Microsoft.Owin.Host.SystemWeb
             }
         }
 
+        /// <summary>
+        /// The url-encoded form of the body, read once and kept in the context. Read from the body itself, as OWIN
+        /// does, not through HttpRequest.Form, whose request validation refuses values such as "&lt;S...".
+        /// </summary>
         public Task<IFormCollection> ReadFormAsync()
         {
-            return Task.FromResult<IFormCollection>(new NameValueForm(httpContext.Request.Form));
+            var form = Context.Get<IFormCollection>(FormKey);
+            if (form == null)
+            {
+                Stream body = httpContext.Request.InputStream;
+                if (body.CanSeek)
+                {
+                    body.Position = 0;
+                }
+                using (var reader = new StreamReader(body, Encoding.UTF8, true, 4096, true))
+                {
+                    form = new NameValueForm(HttpUtility.ParseQueryString(reader.ReadToEnd(), Encoding.UTF8));
+                }
+                Context.Set(FormKey, form);
+            }
+            return Task.FromResult(form);
         }
     }
 
@@ -260,14 +277,12 @@ namespace Microsoft.Owin.Host.SystemWeb
     {
         private readonly HttpResponseBase response;
 
-        public SystemWebOwinResponse(IOwinContext context, HttpResponseBase response)
+        public SystemWebOwinResponse(HttpResponseBase response)
         {
-            Context = context;
             this.response = response;
             Headers = new ResponseHeaders(response);
         }
 
-        public IOwinContext Context { get; private set; }
         public int StatusCode { get { return response.StatusCode; } set { response.StatusCode = value; } }
         public string ContentType { get { return response.ContentType; } set { response.ContentType = value; } }
         public IHeaderDictionary Headers { get; private set; }

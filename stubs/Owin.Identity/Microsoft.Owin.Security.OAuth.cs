@@ -65,60 +65,39 @@ namespace Microsoft.Owin.Security.OAuth
         public IOwinContext OwinContext { get; private set; }
         public IOwinRequest Request { get { return OwinContext.Request; } }
         public bool IsValidated { get; private set; }
-        public bool HasError { get; private set; }
         public string Error { get; private set; }
         public string ErrorDescription { get; private set; }
 
         public virtual bool Validated()
         {
             IsValidated = true;
-            HasError = false;
             return true;
-        }
-
-        public void Rejected()
-        {
-            IsValidated = false;
-            HasError = false;
-        }
-
-        public void SetError(string error)
-        {
-            SetError(error, null);
         }
 
         public void SetError(string error, string errorDescription)
         {
             Error = error;
             ErrorDescription = errorDescription;
-            Rejected();
-            HasError = true;
+            IsValidated = false;
         }
     }
 
     public class OAuthValidateClientAuthenticationContext : BaseValidatingContext
     {
-        public OAuthValidateClientAuthenticationContext(IOwinContext context, IFormCollection parameters) : base(context)
+        public OAuthValidateClientAuthenticationContext(IOwinContext context) : base(context)
         {
-            Parameters = parameters;
-            ClientId = parameters.Get("client_id");
         }
-
-        public IFormCollection Parameters { get; private set; }
-        public string ClientId { get; private set; }
     }
 
     public class OAuthGrantResourceOwnerCredentialsContext : BaseValidatingContext
     {
-        public OAuthGrantResourceOwnerCredentialsContext(IOwinContext context, string clientId, string userName, string password)
+        public OAuthGrantResourceOwnerCredentialsContext(IOwinContext context, string userName, string password)
             : base(context)
         {
-            ClientId = clientId;
             UserName = userName;
             Password = password;
         }
 
-        public string ClientId { get; private set; }
         public string UserName { get; private set; }
         public string Password { get; private set; }
         public AuthenticationTicket Ticket { get; private set; }
@@ -149,7 +128,7 @@ namespace Microsoft.Owin.Security.OAuth
             IFormCollection form = await request.ReadFormAsync();
             OAuthAuthorizationServerProvider provider = options.Provider ?? new OAuthAuthorizationServerProvider();
 
-            var clientContext = new OAuthValidateClientAuthenticationContext(context, form);
+            var clientContext = new OAuthValidateClientAuthenticationContext(context);
             await provider.ValidateClientAuthentication(clientContext);
             if (!clientContext.IsValidated)
             {
@@ -163,7 +142,7 @@ namespace Microsoft.Owin.Security.OAuth
                 await WriteError(context, "unsupported_grant_type", null);
                 return;
             }
-            var grantContext = new OAuthGrantResourceOwnerCredentialsContext(context, clientContext.ClientId, form.Get("username"), form.Get("password"));
+            var grantContext = new OAuthGrantResourceOwnerCredentialsContext(context, form.Get("username"), form.Get("password"));
             await provider.GrantResourceOwnerCredentials(grantContext);
             if (!grantContext.IsValidated)
             {

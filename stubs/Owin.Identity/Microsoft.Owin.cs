@@ -1,7 +1,6 @@
 // Stand-in for the Microsoft.Owin package: the request context (IOwinContext, IOwinRequest, IOwinResponse),
 // PathString and OwinStartupAttribute, as far as the controllers, the Startup and the OAuth provider use them.
 using System;
-using System.Collections.Generic;
 using System.Security.Principal;
 using System.Threading.Tasks;
 
@@ -9,7 +8,6 @@ namespace Microsoft.Owin
 {
     public interface IOwinContext
     {
-        IDictionary<string, object> Environment { get; }
         IOwinRequest Request { get; }
         IOwinResponse Response { get; }
         T Get<T>(string key);
@@ -30,7 +28,6 @@ namespace Microsoft.Owin
 
     public interface IOwinResponse
     {
-        IOwinContext Context { get; }
         int StatusCode { get; set; }
         string ContentType { get; set; }
         IHeaderDictionary Headers { get; }
@@ -65,8 +62,6 @@ namespace Microsoft.Owin
         }
 
         public string Value { get { return _value; } }
-
-        public bool HasValue { get { return !String.IsNullOrEmpty(_value); } }
 
         public bool Equals(PathString other)
         {

@@ -62,11 +62,11 @@ namespace AlertViewerApi.Tests
             var id = (string)user["id"];
             if (roles != null)
             {
-                sup.PutAsync("api/v1/users/" + id + "/roles", Json(roles)).Result.EnsureSuccessStatusCode();
+                sup.PutAsync("api/v1/users/" + id + "/roles", Json(new { roles = roles })).Result.EnsureSuccessStatusCode();
             }
             if (orgClients != null)
             {
-                sup.PutAsync("api/v1/users/" + id + "/org-clients", Json(orgClients)).Result.EnsureSuccessStatusCode();
+                sup.PutAsync("api/v1/users/" + id + "/org-clients", Json(new { orgClients = orgClients })).Result.EnsureSuccessStatusCode();
             }
             return id;
         }

@@ -1,6 +1,9 @@
+using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Threading;
 using AlertViewerApi.Utilities;
 using Newtonsoft.Json.Linq;
@@ -10,6 +13,49 @@ namespace AlertViewerApi.Tests
 {
     public class PivotTests
     {
+        // GET /api/v1/pivots/alerts/data over the seeded alerts (App_Data/sql/common_storage.alerts.sql):
+        // BankA has five (two of them unassigned in subtype online), BankB one; priorities BankA 9, BankB 2.
+        static string[][] Data(HttpClient client, string query)
+        {
+            var response = client.GetAsync("api/v1/pivots/alerts/data?" + query).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return response.Body().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(',')).ToArray();
+        }
+
+        static double Total(string[][] csv, string column)
+        {
+            int i = Array.IndexOf(csv[0], column);
+            return csv.Skip(1).Sum(l => l[i] == "" ? 0 : double.Parse(l[i], CultureInfo.InvariantCulture));
+        }
+
+        [Fact]
+        public void CountsPerStatusAndOrgClientAsTheGrantorAllows()
+        {
+            var sup = Api.Client(Api.SignIn());
+            Assert.Equal("alerts", (string)JArray.Parse(sup.GetAsync("api/v1/pivots").Result.Body())[0]["name"]);
+            var all = Data(sup, "func=count&rows=status&cols=orgClient");
+            Assert.Equal(new[] { "status", "BankA", "BankB" }, all[0]);
+            Assert.Equal(5, Total(all, "BankA"));
+            Assert.Equal(1, Total(all, "BankB"));
+
+            string name = "pv" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string id = Api.CreateUser(name, "Passw0rd!pv", new[] { "user" }, new[] { "BankA" });
+            sup.PutAsync("api/v1/users/" + id + "/subtypes", Api.Json(new { subtypes = new[] { "online" } })).Result.EnsureSuccessStatusCode();
+            var mine = Data(Api.Client(Api.SignIn(name, "Passw0rd!pv")), "func=count&rows=status&cols=orgClient");
+            Assert.Equal(new[] { "status", "BankA" }, mine[0]);
+            Assert.Equal(2, Total(mine, "BankA"));
+
+            Assert.Equal(HttpStatusCode.BadRequest, sup.GetAsync("api/v1/pivots/alerts/data?func=count").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, sup.GetAsync("api/v1/pivots/nothing/data?func=count&rows=status").Result.StatusCode);
+        }
+
+        [Fact]
+        public void ScaledSumsPerOrgClient()
+        {
+            var csv = Data(Api.Client(Api.SignIn()), "func=sum&rows=orgClient&measure=priority&scale=0.5");
+            Assert.Equal("orgClient,sum|BankA,4.5|BankB,1", string.Join("|", csv.Select(l => string.Join(",", l))));
+        }
+
         static readonly JArray Five = JArray.Parse(@"[
             { status: 'open', orgClient: 'A', amount: 10 }, { status: 'open', orgClient: 'B', amount: 20 },
             { status: 'open', orgClient: 'A', amount: 30 }, { status: 'closed', orgClient: 'A', amount: 5 },

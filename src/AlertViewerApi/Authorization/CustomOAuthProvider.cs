@@ -24,8 +24,8 @@ namespace AlertViewerApi.Authorization
 {
     /// <summary>
     /// Token endpoint (/api/v1/auth), grant_type=password. The user is the one of a SAML response in the saml field
-    /// (ExternalAuthController), else of an FSSO token in the Authorization header, else the one whose user name and
-    /// password ApplicationUserManager accepts. The token carries the user's id, name and roles.
+    /// (ExternalAuthController), else, without a user name, of an FSSO token in the Authorization header, else the one
+    /// whose user name and password ApplicationUserManager accepts. The token carries the user's id, name and roles.
     /// </summary>
     public class CustomOAuthProvider : OAuthAuthorizationServerProvider
     {
@@ -48,7 +48,7 @@ namespace AlertViewerApi.Authorization
             {
                 user = samlUser(saml, userManager);
             }
-            else if (!String.IsNullOrEmpty(fssoToken))
+            else if (String.IsNullOrEmpty(context.UserName) && !String.IsNullOrEmpty(fssoToken))
             {
                 user = await fssoUser(fssoToken, userManager);
             }

@@ -4,9 +4,7 @@
 // INFORMATION_SCHEMA.TABLES, serverproperty). Procedural T-SQL is refused with an error naming the statement.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using System.Text;
 
 namespace SqlServerStandIn
 {

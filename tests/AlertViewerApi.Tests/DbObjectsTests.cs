@@ -19,7 +19,7 @@ namespace AlertViewerApi.Tests
             string name = "plain" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string id = Api.CreateUser(name, "Plain-pass1", new[] { "user" }, new[] { "BankA" });
             var sup = Api.Client(Api.SignIn());
-            sup.PutAsync("api/v1/users/" + id + "/subtypes", Api.Json(new[] { "online" })).Result.EnsureSuccessStatusCode();
+            sup.PutAsync("api/v1/users/" + id + "/subtypes", Api.Json(new { subtypes = new[] { "online" } })).Result.EnsureSuccessStatusCode();
             sup.PutAsync("api/v1/objects/alert/ONLINE-0006", Api.Json(new { user = new { username = name } })).Result.EnsureSuccessStatusCode();
             return name;
         });
@@ -32,8 +32,8 @@ namespace AlertViewerApi.Tests
         static HttpResponseMessage Page(HttpClient client, string query, string range)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, "api/v1/objects/alert" + query);
-            request.Headers.Add("Range-Unit", "items");
-            request.Headers.Add("Range", range);
+            request.Headers.TryAddWithoutValidation("Range-Unit", "items");
+            request.Headers.TryAddWithoutValidation("Range", range);
             return client.SendAsync(request).Result;
         }
 

@@ -50,8 +50,8 @@ namespace AlertViewerApi.Tests
                     foreach (var name in plainUsers[url])
                     {
                         var id = (string)JObject.Parse(sup.PostAsync("api/v1/users", Api.Json(new { username = name, password = "Plain-pass1", confirmPassword = "Plain-pass1" })).Result.Body())["id"];
-                        sup.PutAsync("api/v1/users/" + id + "/roles", Api.Json(new[] { "user" })).Result.EnsureSuccessStatusCode();
-                        sup.PutAsync("api/v1/users/" + id + "/org-clients", Api.Json(new[] { "BankA" })).Result.EnsureSuccessStatusCode();
+                        sup.PutAsync("api/v1/users/" + id + "/roles", Api.Json(new { roles = new[] { "user" } })).Result.EnsureSuccessStatusCode();
+                        sup.PutAsync("api/v1/users/" + id + "/org-clients", Api.Json(new { orgClients = new[] { "BankA" } })).Result.EnsureSuccessStatusCode();
                     }
                 }
                 return plainUsers[url].Select(n => SignIn(url, n, "Plain-pass1")).ToArray();
@@ -66,8 +66,8 @@ namespace AlertViewerApi.Tests
         static HttpResponseMessage Page(HttpClient client, string query, string range)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, "api/v1/objects/dashboard" + query);
-            request.Headers.Add("Range-Unit", "items");
-            request.Headers.Add("Range", range);
+            request.Headers.TryAddWithoutValidation("Range-Unit", "items");
+            request.Headers.TryAddWithoutValidation("Range", range);
             return client.SendAsync(request).Result;
         }
 
@@ -125,8 +125,8 @@ namespace AlertViewerApi.Tests
             Assert.Equal("items 1-2/3", Range(page));
 
             var request = new HttpRequestMessage(HttpMethod.Post, "api/v1/objects/dashboard/filter") { Content = Api.Json(new { filter = "{\"title\": \"alerts\"}", sorting = "created:-1" }) };
-            request.Headers.Add("Range-Unit", "items");
-            request.Headers.Add("Range", "0-0");
+            request.Headers.TryAddWithoutValidation("Range-Unit", "items");
+            request.Headers.TryAddWithoutValidation("Range", "0-0");
             page = sup.SendAsync(request).Result;
             Assert.Equal(new[] { "alerts-weekly" }, Names(page));
             Assert.Equal("items 0-0/2", Range(page));

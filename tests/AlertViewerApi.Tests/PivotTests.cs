@@ -14,7 +14,8 @@ namespace AlertViewerApi.Tests
     public class PivotTests
     {
         // GET /api/v1/pivots/alerts/data over the seeded alerts (App_Data/sql/common_storage.alerts.sql):
-        // BankA has five (two of them unassigned in subtype online), BankB one; priorities BankA 9, BankB 2.
+        // BankA has five, BankB one; priorities BankA 9, BankB 2. A plain user of BankA sees fewer: subtype online only,
+        // their own or unassigned (other tests assign alerts, so the count is compared with their objects list).
         static string[][] Data(HttpClient client, string query)
         {
             var response = client.GetAsync("api/v1/pivots/alerts/data?" + query).Result;
@@ -41,9 +42,11 @@ namespace AlertViewerApi.Tests
             string name = "pv" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string id = Api.CreateUser(name, "Passw0rd!pv", new[] { "user" }, new[] { "BankA" });
             sup.PutAsync("api/v1/users/" + id + "/subtypes", Api.Json(new { subtypes = new[] { "online" } })).Result.EnsureSuccessStatusCode();
-            var mine = Data(Api.Client(Api.SignIn(name, "Passw0rd!pv")), "func=count&rows=status&cols=orgClient");
+            var plain = Api.Client(Api.SignIn(name, "Passw0rd!pv"));
+            var mine = Data(plain, "func=count&rows=status&cols=orgClient");
             Assert.Equal(new[] { "status", "BankA" }, mine[0]);
-            Assert.Equal(2, Total(mine, "BankA"));
+            Assert.InRange(Total(mine, "BankA"), 1, 4);
+            Assert.Equal(JArray.Parse(plain.GetAsync("api/v1/objects/alert").Result.Body()).Count, Total(mine, "BankA"));
 
             Assert.Equal(HttpStatusCode.BadRequest, sup.GetAsync("api/v1/pivots/alerts/data?func=count").Result.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, sup.GetAsync("api/v1/pivots/nothing/data?func=count&rows=status").Result.StatusCode);

@@ -214,13 +214,14 @@ namespace AlertViewerApi.Tests
 
             var seen = JArray.Parse(plain[1].GetAsync("api/v1/objects/pivot-report").Result.Body()).Select(o => (string)o["id"]).ToArray();
             Assert.Contains("R1", seen);          // shared in BankA
+            Assert.DoesNotContain("R2", seen);
             Assert.DoesNotContain(id, seen);
             Assert.False(Send(plain[1], HttpMethod.Delete, "api/v1/objects/pivot-report", Api.Json(new { ids = new[] { id } })).IsSuccessStatusCode);
             Assert.Equal(HttpStatusCode.OK, plain[0].GetAsync("api/v1/objects/pivot-report/" + id).Result.StatusCode);
 
             Assert.Equal(HttpStatusCode.OK, Send(plain[0], HttpMethod.Delete, "api/v1/objects/pivot-report", Api.Json(new { ids = new[] { id } })).StatusCode);
             Assert.False(plain[0].GetAsync("api/v1/objects/pivot-report/" + id).Result.IsSuccessStatusCode);
-            Assert.Equal(HttpStatusCode.OK, SignIn(url).GetAsync("api/v1/objects/pivot-report/R1").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, SignIn(url).GetAsync("api/v1/objects/pivot-report/R2").Result.StatusCode);  // not theirs to see
         }
 
         [Theory]

@@ -23,12 +23,7 @@ namespace AlertViewerApi.Tests
 
         static string NewUser(string name, string[] roles, string[] orgClients)
         {
-            var created = Sup.PostAsync("api/v1/users", Api.Json(new { userName = name + Tag, password = Pw, confirmPassword = Pw })).Result;
-            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
-            string id = (string)JObject.Parse(created.Body())["id"];
-            if (roles != null) Sup.PutAsync("api/v1/users/" + id + "/roles", Api.Json(new { roles = roles })).Result.EnsureSuccessStatusCode();
-            if (orgClients != null) Sup.PutAsync("api/v1/users/" + id + "/org-clients", Api.Json(new { orgClients = orgClients })).Result.EnsureSuccessStatusCode();
-            return id;
+            return Api.CreateUser(name + Tag, Pw, roles, orgClients);
         }
 
         static JObject Read(HttpClient client, string path, HttpStatusCode status = HttpStatusCode.OK)

@@ -65,6 +65,7 @@ namespace AlertViewerApi.Controllers
             // Check if this user can see the user being mutated
             if (user_1_org_clients.Count() != 0 && user_1_org_clients.Intersect(user_2_org_clients).Count() == 0)
             {
+                ModelState.AddModelError("", "No access to this user");
                 return false;
             }
 

@@ -4,6 +4,7 @@
 #   fastcgi-mono-server4 running the web root, nginx in front of it (the stand-in for IIS).
 # PORT_BASE (default 8080) is nginx's port; the others follow it. RUN_DIR (default run/) holds the web root's
 # copy with its data, the databases, the mail and the logs; a second start on the same RUN_DIR keeps them.
+# DATA_SERVICE overrides the data-service setting.
 # Stops everything on Ctrl-C or TERM.
 set -e
 cd "$(dirname "$0")/.."
@@ -25,6 +26,8 @@ cp -r src/AlertViewerApi/bin src/AlertViewerApi/Web.config src/AlertViewerApi/Gl
 # Settings name the ports of PORT_BASE 8080 (808x); another base moves them all.
 PRE=${PB%?}
 sed -i "s/808\([0-9]\)/$PRE\1/g" "$WEB/Web.config"
+# DATA_SERVICE (for example "file") replaces the data-service setting: anything but "db" selects FileDataService.
+[ -z "$DATA_SERVICE" ] || sed -i "s|key=\"data-service\" value=\"db\"|key=\"data-service\" value=\"$DATA_SERVICE\"|" "$WEB/Web.config"
 find "$WEB/App_Data" -maxdepth 1 -name '*.json' -exec sed -i "s/127\.0\.0\.1:808\([0-9]\)/127.0.0.1:$PRE\1/g" {} +
 sed -e "s|@RUN@|$RUN|g" -e "s|@WEB@|$WEB|g" -e "s|@PORT@|$PB|g" -e "s|@FCGI@|$((PB+1))|g" scripts/nginx.conf > "$RUN/nginx/nginx.conf"
 

@@ -10,12 +10,18 @@ mkdir -p "$RUN_DIR"
 for p in stubs/SqlServer stubs/Services tests/AlertViewerApi.Tests; do
   dotnet build "$p" -nologo -v q -clp:ErrorsOnly
 done
+# Two instances: data-service "db" as Web.config has it, and FileDataService (data-service "file") on PORT_BASE+10.
 NO_BUILD=1 scripts/start.sh > "$RUN_DIR/start.log" 2>&1 &
 START=$!
-trap 'kill $START 2>/dev/null; wait $START 2>/dev/null' EXIT
-for i in $(seq 1 240); do
-  grep -q "^AlertViewerApi: " "$RUN_DIR/start.log" && break
-  kill -0 $START 2>/dev/null || { cat "$RUN_DIR/start.log"; exit 1; }
-  sleep 1
+mkdir -p "$RUN_DIR/files"
+PORT_BASE=$((PORT_BASE+10)) RUN_DIR=$RUN_DIR/files DATA_SERVICE=file NO_BUILD=1 scripts/start.sh > "$RUN_DIR/files/start.log" 2>&1 &
+START_FILES=$!
+trap 'kill $START $START_FILES 2>/dev/null; wait $START $START_FILES 2>/dev/null || true' EXIT
+for log in "$RUN_DIR/start.log" "$RUN_DIR/files/start.log"; do
+  for i in $(seq 1 240); do
+    grep -q "^AlertViewerApi: " "$log" && break
+    kill -0 $START 2>/dev/null && kill -0 $START_FILES 2>/dev/null || { cat "$log"; exit 1; }
+    sleep 1
+  done
 done
-AV_URL=http://127.0.0.1:$PORT_BASE dotnet test tests/AlertViewerApi.Tests --no-build -nologo
+AV_URL=http://127.0.0.1:$PORT_BASE AV_FILES_URL=http://127.0.0.1:$((PORT_BASE+10)) dotnet test tests/AlertViewerApi.Tests --no-build -nologo

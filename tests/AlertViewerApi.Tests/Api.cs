@@ -4,6 +4,10 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using Xunit;
+
+// GET /api/v1/reset rebuilds the data service's caches: the test classes take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AlertViewerApi.Tests
 {

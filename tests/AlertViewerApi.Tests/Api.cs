@@ -17,9 +17,9 @@ namespace AlertViewerApi.Tests
         public static readonly string Url = (Environment.GetEnvironmentVariable("AV_URL") ?? "http://127.0.0.1:8080").TrimEnd('/');
         public const string SupPassword = "<SEED_USER_PASSWORD>";
 
-        public static HttpClient Client(string token = null)
+        public static HttpClient Client(string token = null, string url = null)
         {
-            var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(Url + "/") };
+            var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri((url ?? Url) + "/") };
             client.Timeout = TimeSpan.FromMinutes(3);
             if (token != null)
             {
@@ -28,16 +28,16 @@ namespace AlertViewerApi.Tests
             return client;
         }
 
-        public static HttpResponseMessage SignInResponse(string username, string password)
+        public static HttpResponseMessage SignInResponse(string username, string password, string url = null)
         {
             var form = new FormUrlEncodedContent(new Dictionary<string, string> {
                 { "grant_type", "password" }, { "username", username }, { "password", password } });
-            return Client().PostAsync("api/v1/auth", form).Result;
+            return Client(null, url).PostAsync("api/v1/auth", form).Result;
         }
 
-        public static string SignIn(string username = "sup", string password = SupPassword)
+        public static string SignIn(string username = "sup", string password = SupPassword, string url = null)
         {
-            var response = SignInResponse(username, password);
+            var response = SignInResponse(username, password, url);
             var body = response.Content.ReadAsStringAsync().Result;
             if (!response.IsSuccessStatusCode)
             {
@@ -58,9 +58,9 @@ namespace AlertViewerApi.Tests
         }
 
         // Creates a user through POST /api/v1/users as sup and gives it the roles and org clients; returns its id.
-        public static string CreateUser(string username, string password, string[] roles, string[] orgClients)
+        public static string CreateUser(string username, string password, string[] roles, string[] orgClients, string url = null)
         {
-            var sup = Client(SignIn());
+            var sup = Client(SignIn("sup", SupPassword, url), url);
             var created = sup.PostAsync("api/v1/users", Json(new { username = username, password = password, confirmPassword = password })).Result;
             var user = JObject.Parse(created.Body());
             var id = (string)user["id"];

@@ -28,14 +28,7 @@ namespace AlertViewerApi.Tests
 
         static HttpClient SignIn(string url, string username = "sup", string password = Api.SupPassword)
         {
-            var client = Api.Client();
-            client.BaseAddress = new Uri(url + "/");
-            var form = new FormUrlEncodedContent(new Dictionary<string, string> {
-                { "grant_type", "password" }, { "username", username }, { "password", password } });
-            var token = (string)JObject.Parse(client.PostAsync("api/v1/auth", form).Result.Body())["access_token"];
-            client = Api.Client(token);
-            client.BaseAddress = new Uri(url + "/");
-            return client;
+            return Api.Client(Api.SignIn(username, password, url), url);
         }
 
         // Two plain users of BankA on the instance at url.
@@ -45,13 +38,10 @@ namespace AlertViewerApi.Tests
             {
                 if (!plainUsers.ContainsKey(url))
                 {
-                    var sup = SignIn(url);
                     plainUsers[url] = new[] { "filea", "fileb" }.Select(n => n + Guid.NewGuid().ToString("N").Substring(0, 8)).ToArray();
                     foreach (var name in plainUsers[url])
                     {
-                        var id = (string)JObject.Parse(sup.PostAsync("api/v1/users", Api.Json(new { username = name, password = "Plain-pass1", confirmPassword = "Plain-pass1" })).Result.Body())["id"];
-                        sup.PutAsync("api/v1/users/" + id + "/roles", Api.Json(new { roles = new[] { "user" } })).Result.EnsureSuccessStatusCode();
-                        sup.PutAsync("api/v1/users/" + id + "/org-clients", Api.Json(new { orgClients = new[] { "BankA" } })).Result.EnsureSuccessStatusCode();
+                        Api.CreateUser(name, "Plain-pass1", new[] { "user" }, new[] { "BankA" }, url);
                     }
                 }
                 return plainUsers[url].Select(n => SignIn(url, n, "Plain-pass1")).ToArray();

@@ -115,16 +115,13 @@ namespace Saml
                 Inflater inflater = new Inflater(true);
                 inflater.SetInput(data);
                 byte[] buffer = new byte[4096];
-                StringBuilder inflated = new StringBuilder();
-                var decoder = Encoding.UTF8.GetDecoder();
-                char[] chars = new char[8192];
+                System.IO.MemoryStream inflated = new System.IO.MemoryStream();
                 int count;
                 while ((count = inflater.Inflate(buffer)) > 0)
                 {
-                    int charCount = decoder.GetChars(buffer, 0, count, chars, 0);
-                    inflated.Append(chars, 0, charCount);
+                    inflated.Write(buffer, 0, count);
                 }
-                xml = inflated.ToString();
+                xml = Encoding.UTF8.GetString(inflated.ToArray());
             }
             LoadXml(xml);
         }

@@ -176,11 +176,10 @@ namespace AlertViewerApi.Authorization
                 ValidateAudience = false,
                 IssuerSigningKeys = new JsonWebKeySet(keys).GetSigningKeys()
             };
-            string jwt = token.Trim().StartsWith("Bearer ") ? token.Trim().Substring(7).Trim() : token.Trim();
             try
             {
                 SecurityToken validated;
-                new JwtSecurityTokenHandler().ValidateToken(jwt, parameters, out validated);
+                new JwtSecurityTokenHandler().ValidateToken(FSSOTokenUtility.StringToToken(token).RawData, parameters, out validated);
                 return true;
             }
             catch (Exception e) when (e is SecurityTokenException || e is ArgumentException)

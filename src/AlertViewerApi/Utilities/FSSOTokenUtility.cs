@@ -21,7 +21,7 @@ namespace AlertViewerApi.Utilities
 
     public class FSSOTokenUtility
     {
-        private static JwtSecurityToken StringToToken(string token)
+        internal static JwtSecurityToken StringToToken(string token)
         {
             if (token.Trim().StartsWith("Bearer "))
             {

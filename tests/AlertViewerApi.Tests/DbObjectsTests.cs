@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -144,6 +145,29 @@ namespace AlertViewerApi.Tests
             {
                 Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
                 Assert.Contains("does not run procedural T-SQL or stored procedures", response.Body());
+            }
+        }
+
+        [Fact]
+        public void InquiryUpdateReachesTheRows()
+        {
+            // AlertCommentWriter.updateInquiry: plain SQL on staging_namecheck's avapi_inquiry and avapi_inquiry_questions
+            var sql = "Data Source=127.0.0.1," + (new Uri(Api.Url).Port + 2) + ";Initial Catalog=staging_namecheck;User ID=sa;Password=stand-in;Encrypt=False";
+            using (var conn = new SqlConnection(sql))
+            {
+                conn.Open();
+                long id = Convert.ToInt64(new SqlCommand("INSERT INTO avapi_inquiry (status) VALUES (N'open'); SELECT scope_identity()", conn).ExecuteScalar());
+                string text = "question " + Guid.NewGuid().ToString("N");
+                var response = Api.Client(Api.SignIn()).PostAsync("api/v1/objects/alert/ONLINE-0001/inquiries",
+                    Api.Json(new { id = id, status = "answered", questions = new[] { new { text = text } } })).Result;
+                Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+
+                var status = new SqlCommand("SELECT status FROM avapi_inquiry WHERE id = @id", conn);
+                status.Parameters.AddWithValue("@id", id);
+                Assert.Equal("answered", status.ExecuteScalar());
+                var question = new SqlCommand("SELECT inquiry_id FROM avapi_inquiry_questions WHERE text = @text", conn);
+                question.Parameters.AddWithValue("@text", text);
+                Assert.Equal(id, Convert.ToInt64(question.ExecuteScalar()));
             }
         }
 

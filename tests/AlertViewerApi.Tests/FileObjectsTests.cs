@@ -227,7 +227,10 @@ namespace AlertViewerApi.Tests
             var body = JObject.Parse(comment.Body());
             var paths = body["attachments"].Select(a => (string)a["path"]).ToArray();
             Assert.Equal(2, paths.Length);
-            Assert.Equal(new[] { "alpha", "beta" }, paths.Select(p => sup.GetAsync(p).Result.Body()).OrderBy(t => t));
+            var downloads = paths.Select(p => sup.GetAsync(p).Result).ToArray();
+            Assert.Equal(new[] { "alpha", "beta" }, downloads.Select(d => d.Body()).OrderBy(t => t));
+            // offered under the uploaded name, without the saved file's numeric prefix (negative under Mono)
+            Assert.Equal(new[] { "note0.txt", "note1.txt" }, downloads.Select(d => d.Content.Headers.ContentDisposition.FileName.Trim('"')).OrderBy(t => t));
 
             var added = Send(sup, HttpMethod.Put, "api/v1/objects/process/P1/comments/" + body["id"], Files(null, "gamma"));
             Assert.Equal(HttpStatusCode.Created, added.StatusCode);

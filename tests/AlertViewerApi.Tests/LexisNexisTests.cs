@@ -44,6 +44,8 @@ namespace AlertViewerApi.Tests
             // The first org client with its own entry wins; a superuser always uses "default".
             Assert.Equal("av-org-a", (string)Search(User(new[] { "user" }, new[] { "ORG_B", "ORG_A" }), "Smith")["account"]);
             Assert.Equal("av-default", (string)Search(User(new[] { "superuser" }, new[] { "ORG_A" }), "Smith")["account"]);
+            // An org client without an entry of its own searches with the "default" entry.
+            Assert.Equal("av-default", (string)Search(User(new[] { "user" }, new[] { "ORG_B" }), "Smith")["account"]);
 
             // No org client and no superuser role: refused.
             var refused = User(new[] { "user" }, new string[0]).GetAsync("api/v1/lexisnexis/request/Smith").Result;

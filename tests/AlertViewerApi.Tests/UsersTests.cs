@@ -107,6 +107,9 @@ namespace AlertViewerApi.Tests
             Assert.Equal(HttpStatusCode.OK, Admin.DeleteAsync("api/v1/users/" + id).Result.StatusCode);
             Assert.DoesNotContain(id, JArray.Parse(Sup.GetAsync("api/v1/users").Result.Body()).Select(x => (string)x["id"]));
             Assert.Equal(HttpStatusCode.BadRequest, Api.SignInResponse("del" + Tag, Pw).StatusCode);
+            // the deleted id is unknown now: GET and DELETE answer 404
+            Read(Sup, "api/v1/users/" + id, HttpStatusCode.NotFound);
+            Assert.Equal(HttpStatusCode.NotFound, Sup.DeleteAsync("api/v1/users/" + id).Result.StatusCode);
             string supId = (string)Read(Sup, "api/v1/user")["id"];
             Assert.Equal(HttpStatusCode.BadRequest, Admin.DeleteAsync("api/v1/users/" + supId).Result.StatusCode);
         }

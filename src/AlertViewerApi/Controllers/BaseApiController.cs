@@ -96,6 +96,10 @@ namespace AlertViewerApi.Controllers
         {
             GlobalLogger.log("Finding user: " + id, 1, this);
             var user = AppUserManager.FindById(id);
+            if (user == null)
+            {
+                return null;
+            }
 
             // Roles use the found user's Id, while org clients and subtypes use the given id.
             var roles = AppUserManager.GetRolesAsync(user.Id).Result;

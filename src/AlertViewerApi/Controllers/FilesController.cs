@@ -73,7 +73,7 @@ namespace AlertViewerApi.Controllers
             string fName;
             try
             {
-                fName = new Regex(@"^\d+_").Replace(pathDecoded, "");
+                fName = new Regex(@"^-?\d+_").Replace(pathDecoded, "");
             }
             catch (Exception e)
             {

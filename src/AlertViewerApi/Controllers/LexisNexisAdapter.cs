@@ -13,7 +13,7 @@ namespace AlertViewerApi.Controllers
 {
     // Sends search texts to the LexisNexis screening service with the credentials of one key
     // ("default" or an org client) from config_lexisnexis.json: { "<key>": { "url", "username", "password" } }
-    // (without "url" the setting lexis-nexis-url is the address).
+    // (without "url" the setting lexis-nexis-url is the address); a key without an entry of its own takes "default".
     // For "default" the legacy settings lexis-nexis-url, -username and -password win when lexis-nexis-username is set.
     public class LexisNexisAdapter
     {
@@ -33,7 +33,8 @@ namespace AlertViewerApi.Controllers
             {
                 string basePath = WebConfigurationManager.AppSettings["base-path"];
                 string path = HttpContext.Current.Server.MapPath("~/" + basePath + "/config_lexisnexis.json");
-                JToken entry = JObject.Parse(File.ReadAllText(path))[key];
+                JObject config = JObject.Parse(File.ReadAllText(path));
+                JToken entry = config[key] ?? config["default"];
                 if (entry == null)
                 {
                     throw new InvalidOperationException("No LexisNexis configuration for " + key);

@@ -309,7 +309,10 @@ namespace AlertViewerApi.Controllers
                     }
                 }
 
-                return Ok(user);
+                if (user != null)
+                {
+                    return Ok(user);
+                }
             }
             return NotFound();
         }
@@ -334,10 +337,10 @@ namespace AlertViewerApi.Controllers
             {
                 return BadRequest(ModelState);
             }
-            AppUserManager.RemoveFromRoles(id);
             var user = AppUserManager.FindById(id);
             if (user != null)
             {
+                AppUserManager.RemoveFromRoles(id);
                 AppUserManager.Delete(user);
                 return Ok();
             }

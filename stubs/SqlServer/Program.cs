@@ -19,7 +19,6 @@ namespace SqlServerStandIn
 {
     static class Server
     {
-        public const string Version = "11.0.2100.60";
         public static string DataDir;
         public static bool Verbose;
         static int spid = 50;
@@ -304,11 +303,6 @@ namespace SqlServerStandIn
                 {
                     Result(w, doneToken, new[] { "" }, new[] { "int" }, new List<object[]> { new object[] { File.Exists(Server.DbFile(dbExists.Groups[1].Value)) ? 1L : 0L } });
                 }
-                else if (System.Text.RegularExpressions.Regex.IsMatch(sql, @"^\s*if\s+serverproperty\s*\(\s*'EngineEdition'\s*\)\s*<>\s*5\s+execute\s+sp_executesql\s+N'alter\s+database\s+\[[^\]]*\]\s+set\s+read_committed_snapshot\s+on'\s*$",
-                    System.Text.RegularExpressions.RegexOptions.IgnoreCase))
-                {
-                    w.Done(doneToken, 1, 0, 0);   // EF's create-database script: SQLite reads committed data anyway
-                }
                 else
                 {
                     var stmts = TSql.Split(sql);
@@ -363,25 +357,7 @@ namespace SqlServerStandIn
                 return;
             }
             if (f == "BEGIN") { BeginTran(w); txHere = true; w.Done(doneToken, 1, 0, 0); return; }
-            if (f == "COMMIT" || f == "ROLLBACK") { EndTran(w, f == "COMMIT"); w.Done(doneToken, 1, 0, 0); return; }
-            if (f == "SET") { w.Done(doneToken, 1, 0, 0); return; }
-            if (f == "CREATE" && t.Count > 2 && t[1].Is("DATABASE"))
-            {
-                string file = Server.DbFile(t[2].Name);
-                if (File.Exists(file)) throw new SqlError(1801, "Database '" + t[2].Name + "' already exists.");
-                using (var c = new SqliteConnection("Data Source=" + file)) { c.Open(); }
-                w.Done(doneToken, 1, 0, 0);
-                return;
-            }
-            if (f == "DROP" && t.Count > 2 && t[1].Is("DATABASE"))
-            {
-                string file = Server.DbFile(t[2].Name);
-                if (!File.Exists(file)) throw new SqlError(3701, "Cannot drop the database '" + t[2].Name + "', because it does not exist.");
-                SqliteConnection.ClearAllPools();
-                foreach (var x in new[] { "", "-wal", "-shm" }) File.Delete(file + x);
-                w.Done(doneToken, 1, 0, 0);
-                return;
-            }
+            if (f == "COMMIT") { EndTran(w, true); w.Done(doneToken, 1, 0, 0); return; }
             foreach (var a in st.Attach) Attach(a);
             if (f == "ALTER" && st.Table != null && t.Count > 4 && t[3].Is("ADD") && t[4].Is("CONSTRAINT"))
             {
@@ -400,7 +376,7 @@ namespace SqlServerStandIn
                 {
                     if (r.FieldCount > 0) { ReadResult(r, st, w, doneToken); return; }
                     int n = r.RecordsAffected;
-                    int cmd = f == "INSERT" ? 0xC3 : f == "DELETE" || f == "TRUNCATE" ? 0xC4 : f == "UPDATE" ? 0xC5 : 0;
+                    int cmd = f == "INSERT" ? 0xC3 : f == "DELETE" ? 0xC4 : f == "UPDATE" ? 0xC5 : 0;
                     w.Done(doneToken, cmd != 0 ? 0x11 : 1, cmd, cmd != 0 ? Math.Max(n, 0) : 0);
                 }
             }
@@ -474,12 +450,9 @@ namespace SqlServerStandIn
             {
                 case "int": return "int";
                 case "bigint": return "bigint";
-                case "smallint": return "smallint";
-                case "tinyint": return "tinyint";
                 case "bit": return "bit";
-                case "datetime": case "datetime2": case "smalldatetime": case "date": return "datetime";
-                case "float": case "real": case "decimal": case "numeric": case "money": case "smallmoney": return "float";
-                case "varbinary": case "binary": case "image": case "timestamp": case "rowversion": return "binary";
+                case "datetime": return "datetime";
+                case "varbinary": return "binary";
                 default: return TSql.CharTypes.Contains(decl.ToLowerInvariant().Split('(')[0].Trim()) ? "string" : null;
             }
         }
@@ -508,8 +481,6 @@ namespace SqlServerStandIn
                 {
                     case "int": w.B(0x26); w.B(4); break;
                     case "bigint": w.B(0x26); w.B(8); break;
-                    case "smallint": w.B(0x26); w.B(2); break;
-                    case "tinyint": w.B(0x26); w.B(1); break;
                     case "bit": w.B(0x68); w.B(1); break;
                     case "float": w.B(0x6D); w.B(8); break;
                     case "datetime": w.B(0x6F); w.B(8); break;
@@ -539,8 +510,6 @@ namespace SqlServerStandIn
                 {
                     case "int": w.B(4); w.I32(Convert.ToInt32(v, CultureInfo.InvariantCulture)); return;
                     case "bigint": w.B(8); w.I64(Convert.ToInt64(v, CultureInfo.InvariantCulture)); return;
-                    case "smallint": w.B(2); w.U16(Convert.ToInt16(v, CultureInfo.InvariantCulture)); return;
-                    case "tinyint": w.B(1); w.B(Convert.ToByte(v, CultureInfo.InvariantCulture)); return;
                     case "bit":
                         w.B(1);
                         w.B(v is string s ? (s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1 : 0) : Convert.ToDouble(v, CultureInfo.InvariantCulture) != 0 ? 1 : 0);
@@ -596,28 +565,14 @@ namespace SqlServerStandIn
             }
         }
 
+        // Parameter values as the project sends them: nvarchar (with its collation) and varbinary, (max) ones in PLP chunks.
         static object Param(byte[] m, ref int p)
         {
             int type = m[p++];
-            int maxLen = 0, scale = 0;
-            switch (type)
-            {
-                case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F: case 0x24: maxLen = m[p++]; break;
-                case 0x6A: case 0x6C: maxLen = m[p++]; p++; scale = m[p++]; break;
-                case 0x28: break;
-                case 0x29: case 0x2A: case 0x2B: scale = m[p++]; break;
-                case 0xE7: case 0xEF: case 0xA7: case 0xAF: maxLen = BitConverter.ToUInt16(m, p); p += 2 + 5; break;
-                case 0xA5: case 0xAD: maxLen = BitConverter.ToUInt16(m, p); p += 2; break;
-                case 0x63: case 0x23: maxLen = BitConverter.ToInt32(m, p); p += 4 + 5; break;
-                case 0x22: maxLen = BitConverter.ToInt32(m, p); p += 4; break;
-                case 0x38: return (long)BitConverter.ToInt32(m, (p += 4) - 4);
-                case 0x7F: return BitConverter.ToInt64(m, (p += 8) - 8);
-                case 0x32: return (long)m[p++];
-                case 0x3E: return BitConverter.ToDouble(m, (p += 8) - 8);
-                default: throw new SqlError(8016, "Parameter type 0x" + type.ToString("X2") + " is not supported by the SQL Server stand-in");
-            }
+            if (type != 0xE7 && type != 0xA5) throw new SqlError(8016, "Parameter type 0x" + type.ToString("X2") + " is not supported by the SQL Server stand-in");
+            int maxLen = BitConverter.ToUInt16(m, p); p += type == 0xE7 ? 2 + 5 : 2;
             byte[] data;
-            if ((type == 0xE7 || type == 0xEF || type == 0xA7 || type == 0xAF || type == 0xA5 || type == 0xAD) && maxLen == 0xFFFF)
+            if (maxLen == 0xFFFF)
             {
                 long total = BitConverter.ToInt64(m, p); p += 8;
                 if (total == -1) return null;
@@ -628,46 +583,11 @@ namespace SqlServerStandIn
             }
             else
             {
-                int len;
-                if (type == 0xE7 || type == 0xEF || type == 0xA7 || type == 0xAF || type == 0xA5 || type == 0xAD) { len = BitConverter.ToUInt16(m, p); p += 2; if (len == 0xFFFF) return null; }
-                else if (type == 0x63 || type == 0x23 || type == 0x22) { len = BitConverter.ToInt32(m, p); p += 4; if (len == -1) return null; }
-                else { len = m[p++]; if (len == 0) return null; }
+                int len = BitConverter.ToUInt16(m, p); p += 2;
+                if (len == 0xFFFF) return null;
                 data = new byte[len]; Buffer.BlockCopy(m, p, data, 0, len); p += len;
             }
-            switch (type)
-            {
-                case 0xE7: case 0xEF: case 0x63: return Encoding.Unicode.GetString(data);
-                case 0xA7: case 0xAF: case 0x23: return Encoding.Latin1.GetString(data);
-                case 0xA5: case 0xAD: case 0x22: return data;
-                case 0x26: return data.Length == 1 ? data[0] : data.Length == 2 ? BitConverter.ToInt16(data, 0) : data.Length == 4 ? BitConverter.ToInt32(data, 0) : BitConverter.ToInt64(data, 0);
-                case 0x68: return data[0] != 0 ? 1L : 0L;
-                case 0x6D: return data.Length == 4 ? BitConverter.ToSingle(data, 0) : BitConverter.ToDouble(data, 0);
-                case 0x6E: return (data.Length == 4 ? BitConverter.ToInt32(data, 0) : ((long)BitConverter.ToInt32(data, 0) << 32) | BitConverter.ToUInt32(data, 4)) / 10000.0;
-                case 0x24: return new Guid(data).ToString();
-                case 0x6A: case 0x6C:
-                    {
-                        decimal v = 0;
-                        for (int i = data.Length - 1; i >= 1; i--) v = v * 256 + data[i];
-                        for (int i = 0; i < scale; i++) v /= 10;
-                        return (double)(data[0] == 1 ? v : -v);
-                    }
-                case 0x6F:
-                    {
-                        var d = data.Length == 4
-                            ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(data, 0)).AddMinutes(BitConverter.ToUInt16(data, 2))
-                            : new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(data, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(data, 4) / 0.3));
-                        return d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-                    }
-                case 0x28: case 0x2A: case 0x2B:
-                    {
-                        int tl = type == 0x28 ? 0 : data.Length - 3 - (type == 0x2B ? 2 : 0);
-                        long t = 0; for (int i = tl - 1; i >= 0; i--) t = t * 256 + data[i];
-                        int days = data[tl] | (data[tl + 1] << 8) | (data[tl + 2] << 16);
-                        var d = new DateTime(1, 1, 1).AddDays(days).AddTicks(t * (long)Math.Pow(10, 7 - scale));
-                        return d.ToString(type == 0x28 ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-                    }
-                default: return null;
-            }
+            return type == 0xE7 ? Encoding.Unicode.GetString(data) : (object)data;
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for SQL Server, part 2: turns the T-SQL that the project and EF6's SqlServer provider send into
 // SQLite statements (token level: statement split without semicolons, N'..', 0x.., TOP, OFFSET/FETCH, CONVERT/CAST,
-// GETDATE(), @@ROWCOUNT, scope_identity(), [db].[dbo].[t], INSERT without INTO, DELETE without FROM, IDENTITY,
+// GETDATE(), CURRENT_TIMESTAMP, LEN(), [db].[dbo].[t], INSERT without INTO, DELETE without FROM, IDENTITY,
 // INFORMATION_SCHEMA.TABLES, serverproperty). Procedural T-SQL is refused with an error naming the statement.
 using System;
 using System.Collections.Generic;
@@ -39,19 +39,12 @@ namespace SqlServerStandIn
 
     static class TSql
     {
-        static readonly HashSet<string> Procedural = new HashSet<string> {
-            "DECLARE", "EXEC", "EXECUTE", "IF", "WHILE", "PRINT", "RAISERROR", "THROW", "RETURN", "MERGE", "GOTO",
-            "OPEN", "CLOSE", "DEALLOCATE", "CURSOR", "WAITFOR", "GO" };
+        // the first procedural statement of each batch that src/ sends
+        static readonly HashSet<string> Procedural = new HashSet<string> { "DECLARE", "EXEC", "IF" };
         static readonly HashSet<string> Starters = new HashSet<string> {
-            "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "TRUNCATE", "USE", "BEGIN", "COMMIT",
-            "ROLLBACK", "SET", "WITH", "DECLARE", "EXEC", "EXECUTE", "IF", "WHILE", "PRINT", "RAISERROR", "THROW",
-            "RETURN", "MERGE", "GOTO", "OPEN", "CLOSE", "DEALLOCATE", "WAITFOR", "GO" };
-        public static readonly HashSet<string> CharTypes = new HashSet<string> {
-            "nvarchar", "varchar", "nchar", "char", "ntext", "text", "sysname", "xml", "uniqueidentifier" };
-        static readonly HashSet<string> TypeNames = new HashSet<string> {
-            "nvarchar", "varchar", "nchar", "char", "ntext", "text", "sysname", "xml", "uniqueidentifier", "int",
-            "bigint", "smallint", "tinyint", "bit", "datetime", "datetime2", "smalldatetime", "date", "time", "float",
-            "real", "decimal", "numeric", "money", "smallmoney", "varbinary", "binary", "image", "timestamp", "rowversion" };
+            "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "USE", "BEGIN", "COMMIT", "DECLARE", "EXEC", "IF" };
+        public static readonly HashSet<string> CharTypes = new HashSet<string> { "nvarchar" };
+        static readonly HashSet<string> TypeNames = new HashSet<string> { "nvarchar", "int", "bigint", "bit", "datetime", "varbinary" };
 
         public static List<Tok> Tokenize(string s)
         {
@@ -70,7 +63,6 @@ namespace SqlServerStandIn
                     r.Add(new Tok(s.Substring(st, Math.Min(j + 1, n) - st), 's')); i = j + 1; continue;
                 }
                 if (c == '[') { int j = s.IndexOf(']', i); if (j < 0) j = n - 1; r.Add(new Tok(s.Substring(i, j - i + 1), 'i')); i = j + 1; continue; }
-                if (c == '"') { int j = s.IndexOf('"', i + 1); if (j < 0) j = n - 1; r.Add(new Tok("[" + s.Substring(i + 1, j - i - 1) + "]", 'i')); i = j + 1; continue; }
                 if (c == '0' && i + 1 < n && (s[i + 1] == 'x' || s[i + 1] == 'X'))
                 {
                     int j = i + 2; while (j < n && Uri.IsHexDigit(s[j])) j++;
@@ -81,8 +73,6 @@ namespace SqlServerStandIn
                 if (char.IsDigit(c) || (c == '.' && i + 1 < n && char.IsDigit(s[i + 1])))
                 {
                     int j = i; while (j < n && (char.IsDigit(s[j]) || s[j] == '.')) j++;
-                    if (j < n && (s[j] == 'e' || s[j] == 'E') && j + 1 < n && (char.IsDigit(s[j + 1]) || s[j + 1] == '-' || s[j + 1] == '+'))
-                    { j += 2; while (j < n && char.IsDigit(s[j])) j++; }
                     r.Add(new Tok(s.Substring(i, j - i), 'n')); i = j; continue;
                 }
                 if (char.IsLetter(c) || c == '_' || c == '@' || c == '#' || c == '$')
@@ -133,36 +123,23 @@ namespace SqlServerStandIn
             switch (k)
             {
                 case "SELECT":
-                    if (prev == "UNION" || prev == "ALL" || prev == "EXCEPT" || prev == "INTERSECT" || prev == "AS") return false;
+                    if (prev == "UNION" || prev == "ALL" || prev == "AS") return false;
                     if (first == "INSERT" && !sawValues && !sawSelect) return false;
-                    if ((first == "WITH" || first == "CREATE") && !sawSelect) return false;
-                    return !Procedural.Contains(first) || first == "GO";
+                    if (first == "CREATE" && !sawSelect) return false;
+                    return !Procedural.Contains(first);
                 case "INSERT": case "UPDATE": case "DELETE":
-                    return prev != "ON" && prev != "FOR" && prev != "AFTER" && prev != "OF" && first != "MERGE";
-                case "SET":
-                    return first != "UPDATE" && prev != "DELETE" && prev != "UPDATE";
+                    return prev != "ON";
                 case "IF":
-                    return prev != "TABLE" && prev != "INDEX" && prev != "VIEW" && prev != "TRIGGER";
-                case "DROP": case "ALTER":
-                    return first != "ALTER";
-                case "WITH":
-                    return false;
-                case "CLOSE": case "OPEN":
-                    return false;
+                    return prev != "TABLE";
                 default:
                     return true;
             }
         }
 
-        // A statement this stand-in does not run: procedural T-SQL, a BEGIN block, OUTPUT ... INTO.
+        // A statement this stand-in does not run: procedural T-SQL.
         public static string Refused(Stmt st)
         {
-            string f = st.First;
-            if (Procedural.Contains(f)) return f;
-            if (f == "BEGIN" && !(st.Toks.Count > 1 && (st.Toks[1].Is("TRAN") || st.Toks[1].Is("TRANSACTION")))) return "BEGIN ... END";
-            if (f == "SET" && st.Toks.Count > 1 && st.Toks[1].T.StartsWith("@")) return "SET @variable";
-            if (st.Toks.Any(t => t.Is("OUTPUT"))) return "OUTPUT";
-            return null;
+            return Procedural.Contains(st.First) ? st.First : null;
         }
 
         static int Match(List<Tok> t, int open)
@@ -182,14 +159,13 @@ namespace SqlServerStandIn
         {
             switch (tsql.ToLowerInvariant())
             {
-                case "bit": case "int": case "bigint": case "smallint": case "tinyint": return "INTEGER";
-                case "float": case "real": case "decimal": case "numeric": case "money": case "smallmoney": return "REAL";
-                case "varbinary": case "binary": case "image": return "BLOB";
+                case "bit": case "int": case "bigint": return "INTEGER";
+                case "varbinary": return "BLOB";
                 default: return "TEXT";
             }
         }
 
-        // Result column types the select list names where SQLite keeps none (cast(1 as bit), COUNT(*)).
+        // Result column types the select list names where SQLite keeps none (CAST, COUNT(*)).
         public static string[] SelectHints(List<Tok> t)
         {
             if (t.Count == 0 || !t[0].Is("SELECT")) return null;
@@ -212,9 +188,6 @@ namespace SqlServerStandIn
             {
                 var it = items[k];
                 if (it.Count == 0 || (it[it.Count - 1].T == "*" && (it.Count == 1 || it[it.Count - 2].T == "."))) return null;
-                for (int j = 0; j + 1 < it.Count; j++)
-                    if (it[j].Is("AS") && it[j + 1].Is("BIT")) { hints[k] = "bit"; break; }
-                if (hints[k] != null) continue;
                 if (it[0].Is("CAST") && it.Count > 2)
                 {
                     int close = Match(it, 1), dd = 0;
@@ -224,10 +197,7 @@ namespace SqlServerStandIn
                         else if (dd == 0 && it[j].Is("AS")) hints[k] = it[j + 1].Name.ToLowerInvariant();
                     }
                 }
-                else if (it[0].Is("CONVERT") && it.Count > 2) hints[k] = it[2].Name.ToLowerInvariant();
                 else if (it[0].Is("COUNT")) hints[k] = "int";
-                else if (it[0].Is("GETDATE") || it[0].Is("SYSDATETIME") || it[0].Is("GETUTCDATE") || it[0].Is("CURRENT_TIMESTAMP")) hints[k] = "datetime";
-                else if (it[0].Is("COUNT_BIG")) hints[k] = "bigint";
             }
             return hints;
         }
@@ -237,16 +207,15 @@ namespace SqlServerStandIn
         {
             var t = st.Toks;
             st.Hints = SelectHints(t);
-            // [db].[dbo].[t], [db]..[t] and [dbo].[t]
+            // [db].[dbo].[t] and [dbo].[t]
             for (int i = 0; i < t.Count; i++)
             {
                 if (!t[i].IsName || i + 2 >= t.Count || t[i + 1].T != "." || (i > 0 && t[i - 1].T == ".")) continue;
-                bool threePart = i + 3 < t.Count && ((t[i + 2].Name.Equals("dbo", StringComparison.OrdinalIgnoreCase) && t[i + 3].T == ".") || t[i + 2].T == ".");
+                bool threePart = i + 3 < t.Count && t[i + 2].Name.Equals("dbo", StringComparison.OrdinalIgnoreCase) && t[i + 3].T == ".";
                 if (threePart && !t[i].Name.Equals("dbo", StringComparison.OrdinalIgnoreCase))
                 {
-                    int dots = t[i + 2].T == "." ? 1 : 2;
-                    if (t[i].Name.Equals(currentDb, StringComparison.OrdinalIgnoreCase)) t.RemoveRange(i, 2 + dots);
-                    else { st.Attach.Add(t[i].Name); t.RemoveRange(i + 2, dots); }
+                    if (t[i].Name.Equals(currentDb, StringComparison.OrdinalIgnoreCase)) t.RemoveRange(i, 4);
+                    else { st.Attach.Add(t[i].Name); t.RemoveRange(i + 2, 2); }
                     continue;
                 }
                 if (t[i].Name.Equals("dbo", StringComparison.OrdinalIgnoreCase)) t.RemoveRange(i, 2);
@@ -254,48 +223,24 @@ namespace SqlServerStandIn
             string first = st.First;
             if (first == "INSERT" && t.Count > 1 && !t[1].Is("INTO")) t.Insert(1, new Tok("INTO", 'w'));
             if (first == "DELETE" && t.Count > 1 && !t[1].Is("FROM")) t.Insert(1, new Tok("FROM", 'w'));
-            if (first == "TRUNCATE" && t.Count > 1 && t[1].Is("TABLE")) { t.RemoveRange(0, 2); t.InsertRange(0, W("DELETE", "FROM")); }
             for (int i = 0; i < t.Count; i++)
             {
                 var x = t[i];
                 string u = x.U;
                 bool call = i + 1 < t.Count && t[i + 1].T == "(";
-                if (x.K == 'w' && (u == "GETDATE" || u == "SYSDATETIME" || u == "GETUTCDATE" || u == "SYSUTCDATETIME") && call)
+                if (x.K == 'w' && u == "GETDATE" && call)
                 {
-                    bool utc = u.Contains("UTC");
                     t.RemoveRange(i, Match(t, i + 1) - i + 1);
-                    t.InsertRange(i, new[] { new Tok("strftime", 'w'), new Tok("(", 'p'), new Tok("'%Y-%m-%d %H:%M:%f'", 's'), new Tok(",", 'p'),
-                        new Tok("'now'", 's') }.Concat(utc ? new Tok[0] : new[] { new Tok(",", 'p'), new Tok("'localtime'", 's') }).Concat(new[] { new Tok(")", 'p') }));
+                    t.Insert(i, new Tok("strftime('%Y-%m-%d %H:%M:%f','now','localtime')", 'w'));
                 }
                 else if (u == "CURRENT_TIMESTAMP") t[i] = new Tok("strftime('%Y-%m-%d %H:%M:%f','now','localtime')", 'w');
-                else if (u == "ISNULL" && call) t[i] = new Tok("IFNULL", 'w');
                 else if (u == "LEN" && call) t[i] = new Tok("LENGTH", 'w');
-                else if (u == "NEWID" && call) t[i] = new Tok("lower(hex(randomblob(16)))", 'w');
-                else if (u == "CHARINDEX" && call)
-                {
-                    // CHARINDEX(a, b) -> instr(b, a)
-                    int close = Match(t, i + 1), comma = Comma(t, i + 1, close);
-                    if (comma > 0)
-                    {
-                        var a = t.GetRange(i + 2, comma - i - 2); var b = t.GetRange(comma + 1, close - comma - 1);
-                        t.RemoveRange(i, close - i + 1);
-                        t.InsertRange(i, new[] { new Tok("instr", 'w'), new Tok("(", 'p') }.Concat(b).Concat(new[] { new Tok(",", 'p') }).Concat(a).Concat(new[] { new Tok(")", 'p') }));
-                    }
-                }
-                else if ((u == "SCOPE_IDENTITY" && call) || u == "@@IDENTITY")
-                {
-                    if (call) t.RemoveRange(i + 1, Match(t, i + 1) - i);
-                    t[i] = new Tok("last_insert_rowid()", 'w');
-                }
-                else if (u == "@@ROWCOUNT") t[i] = new Tok("changes()", 'w');
-                else if (u == "DB_NAME" && call) { t.RemoveRange(i, Match(t, i + 1) - i + 1); t.Insert(i, new Tok("'" + currentDb + "'", 's')); }
                 else if (u == "SERVERPROPERTY" && call)
                 {
                     int close = Match(t, i + 1);
                     string prop = close == i + 3 ? t[i + 2].T.Trim('\'') : "";
                     t.RemoveRange(i, close - i + 1);
-                    t.Insert(i, prop.Equals("EngineEdition", StringComparison.OrdinalIgnoreCase) ? new Tok("3", 'n')
-                        : prop.Equals("ProductVersion", StringComparison.OrdinalIgnoreCase) ? new Tok("'" + Server.Version + "'", 's') : new Tok("NULL", 'w'));
+                    t.Insert(i, prop.Equals("EngineEdition", StringComparison.OrdinalIgnoreCase) ? new Tok("3", 'n') : new Tok("NULL", 'w'));
                 }
                 else if (u == "CONVERT" && call)
                 {
@@ -326,7 +271,6 @@ namespace SqlServerStandIn
                 }
                 else if (x.K == 'p' && x.T == "+" && ((i > 0 && t[i - 1].K == 's') || (i + 1 < t.Count && t[i + 1].K == 's')))
                     t[i] = new Tok("||", 'p');
-                else if (u == "CLUSTERED" || u == "NONCLUSTERED") { t.RemoveAt(i); i--; }
                 else if (u == "INFORMATION_SCHEMA" && i + 2 < t.Count && t[i + 1].T == "." && t[i + 2].Is("TABLES"))
                 {
                     t.RemoveRange(i, 3);
@@ -354,7 +298,7 @@ namespace SqlServerStandIn
             {
                 if (!t[i].Is("OFFSET")) continue;
                 int j = i + 1;
-                while (j < t.Count && !t[j].Is("ROWS") && !t[j].Is("ROW")) j++;
+                while (j < t.Count && !t[j].Is("ROWS")) j++;
                 if (j >= t.Count) continue;
                 var x = t.GetRange(i + 1, j - i - 1);
                 int end = j + 1;
@@ -362,7 +306,7 @@ namespace SqlServerStandIn
                 if (end < t.Count && t[end].Is("FETCH"))
                 {
                     int k = end + 2;
-                    while (k < t.Count && !t[k].Is("ROWS") && !t[k].Is("ROW")) k++;
+                    while (k < t.Count && !t[k].Is("ROWS")) k++;
                     y = t.GetRange(end + 2, k - end - 2);
                     end = Math.Min(k + 2, t.Count);
                 }
@@ -389,7 +333,6 @@ namespace SqlServerStandIn
         {
             var t = st.Toks;
             int k = 1;
-            if (k < t.Count && t[k].Is("UNIQUE")) k++;
             if (k < t.Count && t[k].Is("INDEX"))
             {
                 // index names are per table in SQL Server, per database in SQLite
@@ -402,17 +345,10 @@ namespace SqlServerStandIn
             if (p + 2 < t.Count && t[p].Is("IF")) p += t[p + 1].Is("NOT") ? 3 : 2;
             if (p >= t.Count) return;
             st.Table = t[p].Name;
-            if (st.First == "ALTER")
-            {
-                // ALTER TABLE t ADD col type -> ADD COLUMN; ADD CONSTRAINT is handled by a rebuild
-                if (p + 2 < t.Count && t[p + 1].Is("ADD") && !t[p + 2].Is("CONSTRAINT") && !t[p + 2].Is("COLUMN"))
-                { t.Insert(p + 2, new Tok("COLUMN", 'w')); ColumnDef(t, p + 3, t.Count, st); }
-                return;
-            }
+            if (st.First == "ALTER") return;   // ALTER TABLE t ADD CONSTRAINT is handled by a rebuild
             int open = p + 1;
             if (open >= t.Count || t[open].T != "(") return;
             int close = Match(t, open);
-            t.RemoveRange(close + 1, t.Count - close - 1);   // ON [PRIMARY], WITH (...)
             int start = open + 1;
             for (int j = start, d = 0; j <= close; j++)
             {
@@ -452,9 +388,7 @@ namespace SqlServerStandIn
                 if (nn >= 0 && nn + 1 < d.Count && d[nn + 1].Is("NULL")) d.RemoveRange(nn, 2);
                 st.IdentityColumns.Add(t[s].Name);
             }
-            int col = d.FindIndex(x => x.Is("COLLATE"));
-            if (col >= 0 && col + 1 < d.Count) d[col + 1] = new Tok(d[col + 1].T.ToUpperInvariant().Contains("_CS") ? "BINARY" : "NOCASE", 'w');
-            else if (CharTypes.Contains(type)) d.InsertRange(after, W("COLLATE", "NOCASE"));
+            if (CharTypes.Contains(type)) d.InsertRange(after, W("COLLATE", "NOCASE"));
             t.RemoveRange(s, e - s);
             t.InsertRange(s, d);
         }

@@ -156,14 +156,16 @@ namespace AlertViewerApi.Tests
             using (var conn = new SqlConnection(sql))
             {
                 conn.Open();
-                long id = Convert.ToInt64(new SqlCommand("INSERT INTO avapi_inquiry (status) VALUES (N'open'); SELECT scope_identity()", conn).ExecuteScalar());
                 string text = "question " + Guid.NewGuid().ToString("N");
+                var insert = new SqlCommand("INSERT INTO avapi_inquiry (status) VALUES (@text); SELECT id FROM avapi_inquiry WHERE status = @text", conn);
+                insert.Parameters.AddWithValue("@text", text);
+                long id = Convert.ToInt64(insert.ExecuteScalar());
                 var response = Api.Client(Api.SignIn()).PostAsync("api/v1/objects/alert/ONLINE-0001/inquiries",
                     Api.Json(new { id = id, status = "answered", questions = new[] { new { text = text } } })).Result;
                 Assert.Equal(HttpStatusCode.Created, response.StatusCode);
 
                 var status = new SqlCommand("SELECT status FROM avapi_inquiry WHERE id = @id", conn);
-                status.Parameters.AddWithValue("@id", id);
+                status.Parameters.AddWithValue("@id", id.ToString());
                 Assert.Equal("answered", status.ExecuteScalar());
                 var question = new SqlCommand("SELECT inquiry_id FROM avapi_inquiry_questions WHERE text = @text", conn);
                 question.Parameters.AddWithValue("@text", text);

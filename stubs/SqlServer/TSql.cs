@@ -228,12 +228,11 @@ namespace SqlServerStandIn
                 var x = t[i];
                 string u = x.U;
                 bool call = i + 1 < t.Count && t[i + 1].T == "(";
-                if (x.K == 'w' && u == "GETDATE" && call)
+                if ((x.K == 'w' && u == "GETDATE" && call) || u == "CURRENT_TIMESTAMP")
                 {
-                    t.RemoveRange(i, Match(t, i + 1) - i + 1);
-                    t.Insert(i, new Tok("strftime('%Y-%m-%d %H:%M:%f','now','localtime')", 'w'));
+                    if (call) t.RemoveRange(i + 1, Match(t, i + 1) - i);
+                    t[i] = new Tok("strftime('%Y-%m-%d %H:%M:%f','now','localtime')", 'w');
                 }
-                else if (u == "CURRENT_TIMESTAMP") t[i] = new Tok("strftime('%Y-%m-%d %H:%M:%f','now','localtime')", 'w');
                 else if (u == "LEN" && call) t[i] = new Tok("LENGTH", 'w');
                 else if (u == "SERVERPROPERTY" && call)
                 {

@@ -108,6 +108,11 @@ namespace AlertViewerApi.Tests
             Assert.Equal(HttpStatusCode.OK, sup.PutAsync("api/v1/objects/alert", Api.Json(new { filter = new { id = new[] { "BATCH-0005", "ONLINE-0004" } }, changes = new { session = session } })).Result.StatusCode);
             Assert.Equal(session, (string)JObject.Parse(sup.GetAsync("api/v1/objects/alert/BATCH-0005").Result.Body())["session"]);
 
+            // a filter on a field that is changed too: every change reaches the rows that matched
+            string category2 = Guid.NewGuid().ToString("N");
+            Assert.Equal(HttpStatusCode.OK, sup.PutAsync("api/v1/objects/alert", Api.Json(new { filter = new { category = category }, changes = new { category = category2, session = category2 } })).Result.StatusCode);
+            Assert.Equal(category2, (string)JObject.Parse(sup.GetAsync("api/v1/objects/alert/ONLINE-0003").Result.Body())["session"]);
+
             // a plain user's update by filter leaves another bank's alert alone
             string other = Guid.NewGuid().ToString("N");
             Assert.Equal(HttpStatusCode.OK, Plain().PutAsync("api/v1/objects/alert", Api.Json(new { filter = new { id = "ONLINE-0004" }, changes = new { session = other } })).Result.StatusCode);
@@ -128,6 +133,15 @@ namespace AlertViewerApi.Tests
             Assert.Equal("sup", (string)graph["user"]["username"]);
             Assert.Equal(date / 1000, (long)graph["date"] / 1000);
 
+            // another user can neither delete sup's graph nor make a graph of theirs sup's
+            var plain = Plain();
+            Assert.Equal(HttpStatusCode.OK, plain.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "api/v1/objects/graph") { Content = Api.Json(new { ids = new[] { (string)graph["id"] } }) }).Result.StatusCode);
+            Assert.Single(JArray.Parse(sup.GetAsync("api/v1/objects/graph" + filter).Result.Body()));
+            string graphName = "graph " + Guid.NewGuid().ToString("N");
+            string plainGraph = "?filter=" + Uri.EscapeDataString(new JObject(new JProperty("name", graphName)).ToString());
+            plain.PostAsync("api/v1/objects/graph", Api.Json(new { name = graphName, date = date, shared = false, user = new { username = "sup" } })).Result.EnsureSuccessStatusCode();
+            Assert.Equal(plainName.Value, (string)JArray.Parse(sup.GetAsync("api/v1/objects/graph" + plainGraph).Result.Body()).Single()["user"]["username"]);
+
             var delete = new HttpRequestMessage(HttpMethod.Delete, "api/v1/objects/graph") { Content = Api.Json(new { ids = new[] { (string)graph["id"] } }) };
             Assert.Equal(HttpStatusCode.OK, sup.SendAsync(delete).Result.StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, sup.GetAsync("api/v1/objects/graph" + filter).Result.StatusCode);
@@ -138,6 +152,9 @@ namespace AlertViewerApi.Tests
         {
             // AlertCommentWriter and AlertObjectUpdater send EXEC of the customer's procedures, which the stand-in refuses
             var sup = Api.Client(Api.SignIn());
+            // an edit of a profiling alert's comment, which no procedure takes, is not answered as saved
+            var edit = new HttpRequestMessage(new HttpMethod("PATCH"), "api/v1/objects/alert/PROFILING-0001/comments") { Content = Api.Json(new { id = 1, text = "t", date = 0 }) };
+            Assert.False(sup.SendAsync(edit).Result.IsSuccessStatusCode);
             var comment = sup.PostAsync("api/v1/objects/alert/ONLINE-0001/comments", Api.Json(new { text = "t", date = 0 })).Result;
             var inquiry = sup.PostAsync("api/v1/objects/alert/ONLINE-0001/inquiries", Api.Json(new { text = "t", date = 0, deadline = 0, recipients = new object[0] })).Result;
             var block = sup.PutAsync("api/v1/objects/alert/addblock", Api.Json(new { ids = new[] { "ONLINE-0001" } })).Result;

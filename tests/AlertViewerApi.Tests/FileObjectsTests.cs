@@ -212,6 +212,17 @@ namespace AlertViewerApi.Tests
             Assert.Equal(HttpStatusCode.OK, Send(plain[0], HttpMethod.Delete, "api/v1/objects/pivot-report", Api.Json(new { ids = new[] { id } })).StatusCode);
             Assert.False(plain[0].GetAsync("api/v1/objects/pivot-report/" + id).Result.IsSuccessStatusCode);
             Assert.Equal(HttpStatusCode.OK, SignIn(url).GetAsync("api/v1/objects/pivot-report/R2").Result.StatusCode);  // not theirs to see
+
+            if (url != Api.Url)
+            {
+                // FileDataService: a shared graph is seen in its own org client only
+                created = plain[0].PostAsync("api/v1/objects/graph", Api.Json(new { name = "shared", shared = true, orgClient = "BankA", user = new { username = Username(url, 0) } })).Result;
+                id = (string)JObject.Parse(created.Body())["id"];
+                string other = "fileother" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                Api.CreateUser(other, "Plain-pass1", new[] { "user" }, new[] { "BankB" }, url);
+                Assert.Equal(HttpStatusCode.OK, plain[1].GetAsync("api/v1/objects/graph/" + id).Result.StatusCode);
+                Assert.False(SignIn(url, other, "Plain-pass1").GetAsync("api/v1/objects/graph/" + id).Result.IsSuccessStatusCode);
+            }
         }
 
         [Theory]

@@ -255,7 +255,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                     {
                         string query = string.Format(@"INSERT INTO [staging_namecheck].[dbo].[comment_attach_paths]
                                    ([id]
-                                   ,[profiling_commentid]
+                                   ,[transaction_commentid]
                                    ,[name]
                                    ,[path])
                              VALUES
@@ -570,6 +570,11 @@ namespace AlertViewerApi.Utilities.CommentWriters
 		                @date = @curdate2,
 		                @text = N'{3}'", long.Parse(dt), escape(user.username), jsonDateToSql((long)comment.SelectToken("date")), escape((string)comment.SelectToken("text")));
                     executeQuery(query);
+            }
+
+            if (id.IndexOf("PROFILING") != -1 || id.IndexOf("BHV") != -1)
+            {
+                throw new NotSupportedException();
             }
 
             return comment;

@@ -103,6 +103,7 @@ namespace AlertViewerApi.Utilities.CommentWriters {
                     escape(id), escape(user.username), jsonDateToSql((long)inquiry.SelectToken("date")), jsonDateToSql((long)inquiry.SelectToken("deadline")), nullStringEscape(inquiry.SelectToken("text")),
                     nullStringEscape(inquiry.SelectToken("status")));
             long iid = (long)executeQuery(query).Rows[0]["ID"];
+            inquiry["id"] = iid;
             query = "";
             foreach (JToken recipient in (JArray)inquiry.SelectToken("recipients")) {
                 query += string.Format(@"INSERT INTO [common_storage].[dbo].[avapi_inquiry_recipients]

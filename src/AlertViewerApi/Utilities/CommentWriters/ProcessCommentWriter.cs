@@ -206,7 +206,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                     EXEC    [staging_namecheck].[dbo].[CountActionStatistics]
                     @alert_id = {0},
                     @name = {1}
-                    ", nullStringEscape(item.SelectToken("alert_id")), nullStringEscape(item.SelectToken("action_category")));
+                    ", nullStringEscape(inquiry.SelectToken("alert_id")), nullStringEscape(item));
                     executeQuery(q);
 
                 }
@@ -254,6 +254,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
 
             long? iid = (long?)executeQuery(query).Rows[0]["ID"];
             long iidField = iid.Value;
+            inquiry["id"] = iidField;
 
             query = "";
 
@@ -352,7 +353,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                     EXEC    [staging_namecheck].[dbo].[CountActionStatistics]
                     @alert_id = {0},
                     @name = {1}
-                    ", nullStringEscape(item.SelectToken("alert_id")), nullStringEscape(item.SelectToken("action_category")));
+                    ", nullStringEscape(inquiry.SelectToken("alert_id")), nullStringEscape(item));
                     executeQuery(q);
 
                 }

@@ -324,7 +324,7 @@ namespace AlertViewerApi.Utilities.DbAccessGrantors
                 case "pivot-report":
                     return isReportObjVisible(obj, user);
                 case "graph":
-                    return isMine || isShared;
+                    return isMine || (isShared && isSameOrg);
                 default:
                     return true;
             }

@@ -52,7 +52,7 @@ namespace AlertViewerApi.Utilities.ObjectManips
                            , {nullStringEscape( newObject.SelectToken("other_object_category") )}
                            , {nullStringEscape( newObject.SelectToken("other_object_inner_id") )}
                            , CAST({nullStringEscape( newObject.SelectToken("remark") )} as varchar(400))
-                           , {Convert.ToInt32( (newObject.SelectToken("human_interacted").ToString() == "True") ) }
+                           , {Convert.ToInt32( (newObject.SelectToken("human_interacted")?.ToString() == "True") ) }
                            , {nullStringEscape( newObject.SelectToken("remark_2") )}
                            , {nullStringEscape( newObject.SelectToken("orgclient") )})
 

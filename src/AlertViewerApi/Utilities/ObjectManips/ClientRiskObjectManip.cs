@@ -22,7 +22,7 @@ namespace AlertViewerApi.Utilities.ObjectManips
             if (!user.inRole("superuser"))
             {
                 string OrClientClause = string.Join(" OR ", user.orgClients.Select(x => "ClientName = '"+escape(x)+"'").ToArray());
-                OrClientClause = "(" + OrClientClause + $") AND F_BANK_ID = {nullStringEscape(newObject.SelectToken("USERBK_NR"))}";
+                OrClientClause = "(" + (OrClientClause == "" ? "1=0" : OrClientClause) + $") AND F_BANK_ID = {nullStringEscape(newObject.SelectToken("USERBK_NR"))}";
                 string checkForAccessQuery = $"select count(*) cnt from [plib_namecheck].[dbo].[OrgClients] WHERE {OrClientClause}";
 
                 if (executeQuery("BEGIN TRANSACTION\n" + checkForAccessQuery + "\nCOMMIT TRANSACTION").Rows[0]["cnt"].ToString() == "0")

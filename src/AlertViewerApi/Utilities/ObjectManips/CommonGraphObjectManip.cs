@@ -33,7 +33,7 @@ namespace AlertViewerApi.Utilities.ObjectManips
                            , {nullStringEscape( newObject.SelectToken("description") )}
                            , {jsonDateToSql( (Int64) newObject.SelectToken("date") )}
                            , {Convert.ToInt32( (newObject.SelectToken("shared").ToString() == "True") ) }
-                           , {nullStringEscape( newObject.SelectToken("user.username") )})
+                           , {nullStringEscape(user.username)})
                 END ELSE
                 BEGIN
                 UPDATE [common_storage].[dbo].[avapi_graph]
@@ -41,8 +41,8 @@ namespace AlertViewerApi.Utilities.ObjectManips
                 [description] = {nullStringEscape( newObject.SelectToken("description") )},
                 [creation_date] = {jsonDateToSql( (Int64) newObject.SelectToken("date") )},
                 [shared] = {Convert.ToInt32( (newObject.SelectToken("shared").ToString() == "True") ) },
-                [username] = {nullStringEscape( newObject.SelectToken("user.username") )}
-                where id = N'{escape(newObject.SelectToken("id").ToString())}'
+                [username] = {nullStringEscape(user.username)}
+                where id = N'{escape(newObject.SelectToken("id").ToString())}' and [username] = {nullStringEscape(user.username)}
                 END";
 
             executeQuery("BEGIN TRANSACTION\n" + query + "\nCOMMIT TRANSACTION");
@@ -57,7 +57,7 @@ namespace AlertViewerApi.Utilities.ObjectManips
             for (int i = 0; i < ids.Length; i++)
             {
                 queries[i] = $@"DELETE FROM [common_storage].[dbo].[avapi_graph]
-                      where id = '{escape(ids[i])}';";
+                      where id = '{escape(ids[i])}'{(user.inRole("superuser") ? "" : $" and username = {nullStringEscape(user.username)}")};";
             }
 
             executeQuery("BEGIN TRANSACTION\n" + string.Join("\n", queries) + "\nCOMMIT TRANSACTION");

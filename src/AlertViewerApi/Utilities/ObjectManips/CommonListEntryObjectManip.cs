@@ -45,9 +45,9 @@ namespace AlertViewerApi.Utilities.ObjectManips
            , {nullStringEscape( newObject.SelectToken("list") )}
            , {nullStringEscape( newObject.SelectToken("object.id") )})
 
-           select top 1 id 
+           select id
            from [common_storage].[dbo].[avapi_list_entry]
-           order by inner_id desc";
+           where inner_id = SCOPE_IDENTITY()";
 
             result = executeQuery("BEGIN TRANSACTION\n" + query + "\nCOMMIT TRANSACTION");
 

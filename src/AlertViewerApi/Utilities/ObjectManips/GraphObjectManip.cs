@@ -28,7 +28,7 @@ namespace AlertViewerApi.Utilities.ObjectManips
                            , {nullStringEscape( newObject.SelectToken("description") )}
                            , {jsonDateToSql( (Int64) newObject.SelectToken("date") )}
                            , {Convert.ToInt32( (newObject.SelectToken("shared").ToString() == "True") ) }
-                           , {nullStringEscape( newObject.SelectToken("user.username") )}
+                           , {nullStringEscape(user.username)}
                            , {nullStringEscape( newObject.SelectToken("orgClient") )}
                            , {nullStringEscape( newObject.SelectToken("filter") )})";
 
@@ -44,7 +44,7 @@ namespace AlertViewerApi.Utilities.ObjectManips
             for (int i = 0; i < ids.Length; i++)
             {
                 queries[i] = $@"DELETE FROM [staging_namecheck].[dbo].[graph]
-                      where id = '{escape(ids[i])}';";
+                      where id = '{escape(ids[i])}'{(user.inRole("superuser") ? "" : $" and username = {nullStringEscape(user.username)}")};";
             }
 
             executeQuery("BEGIN TRANSACTION\n" + string.Join("\n", queries) + "\nCOMMIT TRANSACTION");

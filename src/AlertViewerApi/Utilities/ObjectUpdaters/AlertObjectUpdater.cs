@@ -110,7 +110,7 @@ namespace AlertViewerApi.Utilities.ObjectUpdaters
                     }
             }
             
-            if (changes.SelectToken("status")!= null)
+            if (changes.SelectToken("link") != null)
             {
                 stmt += String.Format(@"
                 EXEC    [staging_namecheck].[dbo].[ChangeAlertLink]

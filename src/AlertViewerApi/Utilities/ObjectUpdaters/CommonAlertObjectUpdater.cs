@@ -55,18 +55,19 @@ namespace AlertViewerApi.Utilities.ObjectUpdaters
                 { "orgClient", "orgclient" },
                 { "user.username", "username" }
             };
+            // one UPDATE for all fields: the filter may test a field that is changed
+            var query = "";
             foreach (var input_field in fields.Keys)
             {
-                var query = "";
                 if (changes.SelectToken(input_field) != null)
                 {
-                    query += $@"
-                    UPDATE [common_storage].[dbo].[avapi_alerts]
-                        SET [{fields[input_field]}] = {nullStringEscape(changes.SelectToken(input_field))}
-                        {where}";
-
-                    executeQuery("BEGIN TRANSACTION\n" + query + "\nCOMMIT TRANSACTION");
+                    query += (query == "" ? "" : ",") + $@"
+                        [{fields[input_field]}] = {nullStringEscape(changes.SelectToken(input_field))}";
                 }
+            }
+            if (query != "")
+            {
+                executeQuery("BEGIN TRANSACTION\nUPDATE [common_storage].[dbo].[avapi_alerts] SET" + query + "\n" + where + "\nCOMMIT TRANSACTION");
             }
         }
     }

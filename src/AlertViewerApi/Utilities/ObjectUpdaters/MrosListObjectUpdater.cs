@@ -74,7 +74,7 @@ namespace AlertViewerApi.Utilities.ObjectUpdaters
                         SET [{0}] = {1}
                         WHERE id = {2}",
                         datesFieldsTable[field],
-                        jsonDateToSql(changes.SelectToken(field).ToObject<long>()),
+                        changes.SelectToken(field).Type == JTokenType.Null ? "NULL" : jsonDateToSql(changes.SelectToken(field).ToObject<long>()),
                         nullStringEscape(id));
                 }
             }

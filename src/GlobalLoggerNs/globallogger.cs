@@ -47,7 +47,7 @@ namespace GlobalLoggerNs
     class GlobalLogger
     {
         static TextWriter logger;
-        static int verbosity;
+        static int verbosity = int.TryParse(WebConfigurationManager.AppSettings["verbosity"], out int verb_setting) ? verb_setting : 0;
         static string filename;
         static string new_filename;
         static object instanceLock = new object();
@@ -69,11 +69,6 @@ namespace GlobalLoggerNs
 
         private static void initiate(HttpContext context)
         {
-            // Read configuration
-            string verb_string = WebConfigurationManager.AppSettings["verbosity"];
-            if (verb_string == null || (!int.TryParse(verb_string, out verbosity)))
-                verbosity = 0;
-
             filename = getLogFileName(context);
             new_filename = filename;
 
@@ -90,7 +85,7 @@ namespace GlobalLoggerNs
                     {
                         if(new_filename != filename)
                         {
-                            logger.Flush();
+                            logger.Close();
                             filename = new_filename;
                             logger = System.IO.File.AppendText(filename);
                         }
@@ -98,7 +93,7 @@ namespace GlobalLoggerNs
                         logger.Flush();
                     }
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
 
             initiated = true;
         }

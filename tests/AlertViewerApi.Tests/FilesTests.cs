@@ -41,6 +41,14 @@ namespace AlertViewerApi.Tests
         }
 
         [Fact]
+        public void FirstRequestIsLoggedAtTheSetVerbosity()
+        {
+            // scripts/start.sh's first request, GET api/v1/files/ping, logs "Getting file" at level 1 (Web.config's verbosity) before all else
+            string logs = Path.Combine(Environment.GetEnvironmentVariable("RUN_DIR"), "www", "logs");
+            Assert.Contains("Getting file: ", File.ReadLines(Directory.GetFiles(logs).Min()).First());
+        }
+
+        [Fact]
         public void ZipHoldsTheKnownFiles()
         {
             var response = Api.Client().PostAsync("api/v1/zip", Api.Json(new { data = new[] { Shipped, "missing.txt" } })).Result;

@@ -147,7 +147,7 @@ namespace Fetchmaps
             if (firstdude == null)
                 return null;
 
-            return String.Format("{0}~dude", firstdude.Value, seconddude);
+            return String.Format("{0}~{1}", firstdude.Value, seconddude);
         }
 
         public static string tryConvertDob(DateTime input)

@@ -1,17 +1,20 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using AlertViewerApi.Utilities;
 using AlertViewerApi.Utilities.QueryAdapters;
+using Dbfetcher;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace AlertViewerApi.Tests
 {
     // DB types of App_Data/config_dbfetch.json (alert, ro_alert, graph) on the rows of App_Data/sql/common_storage.alerts.sql,
-    // and the rules of FilterAdapter and DbFetchAdapter.
+    // and the rules of FilterAdapter, DbFetchAdapter and the specs' field maps.
     public class DbObjectsTests
     {
         static readonly Lazy<string> plainName = new Lazy<string>(() =>
@@ -202,6 +205,19 @@ namespace AlertViewerApi.Tests
             Assert.Equal("JOIN g ON g.id = a.gid", f.getJoinExpr(JObject.Parse(@"{""group"": [""a"", ""b""]}")));
             Assert.Equal("SELECT N'a', N'b' x", f.getProvisionalExpr(JObject.Parse(@"{""group"": [""a"", ""b""]}")));
             Assert.Equal("", f.getJoinExpr(JObject.Parse(@"{""status"": ""new""}")));
+        }
+
+        [Fact]
+        public void FieldMapTakesEverySource()
+        {
+            var table = new DataTable();
+            table.Columns.Add("a", typeof(long));
+            table.Columns.Add("b", typeof(long));
+            table.Rows.Add(5L, 7L);
+            var answer = new Dictionary<string, object>();
+            new PartSpecFetcher(JObject.Parse(@"{ ""fields"": [ { ""name"": ""linked"", ""sources"": [""a"", ""b""], ""map"": ""pridatroLinkedTo"" } ] }"), null, "alert", null)
+                .uniqueFetch(table, answer, false);
+            Assert.Equal("5~7", answer["linked"]);
         }
 
         static DbFetchAdapter Adapter(bool legacy)

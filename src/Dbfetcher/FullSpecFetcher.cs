@@ -103,7 +103,10 @@ namespace Dbfetcher
 			long total_count = 0;
 			foreach (var part in parts)
 			{
-				total_count += part.Value.rootCountFetch(conn, qp, ecdata);
+				if (!parts_blacklist.Contains(part.Key))
+				{
+					total_count += part.Value.rootCountFetch(conn, qp, ecdata);
+				}
 			}
 			return total_count;
 		}

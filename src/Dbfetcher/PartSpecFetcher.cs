@@ -37,6 +37,10 @@ namespace Dbfetcher
 			var dbdict = new DbQueryDictFetcher(conn, omit_error);
 			DataTable ddc;
 			ddc = dbdict.fetchDataFromQuery(qp.Format(sql_count, ecdata));
+            if (ddc.Rows.Count == 0)
+            {
+                return 0;
+            }
             GlobalLoggerNs.GlobalLogger.log(ddc.Rows[0][0].ToString(), 1, this);
             return long.Parse(ddc.Rows[0][0].ToString());
 		}

@@ -287,6 +287,11 @@ namespace Dbfetcher
                     GlobalLogger.log(e.Message, 0, this);
                     throw;
                 }
+                finally
+                {
+                    reader?.Close();
+                    cmd?.Dispose();
+                }
             }
 
             return null;

@@ -118,13 +118,16 @@ namespace AlertViewerApi.Controllers
                     continue;
                 }
 
-                ZipEntry newEntry = new ZipEntry(ZipEntry.CleanName(pathStr));
-                newEntry.DateTime = DateTime.Now;
+                using (fileStream)
+                {
+                    ZipEntry newEntry = new ZipEntry(ZipEntry.CleanName(pathStr));
+                    newEntry.DateTime = DateTime.Now;
 
-                zipOut.PutNextEntry(newEntry);
-                byte[] buffer = new byte[4096];
-                StreamUtils.Copy(fileStream, zipOut, buffer);
-                zipOut.CloseEntry();
+                    zipOut.PutNextEntry(newEntry);
+                    byte[] buffer = new byte[4096];
+                    StreamUtils.Copy(fileStream, zipOut, buffer);
+                    zipOut.CloseEntry();
+                }
             }
             
             zipOut.IsStreamOwner = false;
@@ -165,32 +168,34 @@ namespace AlertViewerApi.Controllers
         private Stream getDbStream(string path, string connection)
         {
             GlobalLogger.log("Getting file from DB: " + path, LogLevel.Level.Info);
-            DbConnection conn = ConnectionOpener.openConnectionSync(connection);
-            GlobalLogger.log("Connection opened", LogLevel.Level.Debug);
-            DbCommand cmd = null;
-            if (conn.GetType() == new OdbcConnection().GetType())
+            using (DbConnection conn = ConnectionOpener.openConnectionSync(connection))
             {
-                cmd = new OdbcCommand("SELECT data from [dbo].[file_storage] where filename = ?");
-                cmd.Connection = (OdbcConnection)conn;
-                ((OdbcCommand)cmd).Parameters.Add("@filename", OdbcType.VarChar).Value = path;
-            }
-            else
-            {
-                cmd = new SqlCommand("SELECT data from [dbo].[file_storage] where filename = @Name");
-                cmd.Connection = (SqlConnection)conn;
-                ((SqlCommand)cmd).Parameters.AddWithValue("@Name", path);
-            }
+                GlobalLogger.log("Connection opened", LogLevel.Level.Debug);
+                DbCommand cmd = null;
+                if (conn.GetType() == new OdbcConnection().GetType())
+                {
+                    cmd = new OdbcCommand("SELECT data from [dbo].[file_storage] where filename = ?");
+                    cmd.Connection = (OdbcConnection)conn;
+                    ((OdbcCommand)cmd).Parameters.Add("@filename", OdbcType.VarChar).Value = path;
+                }
+                else
+                {
+                    cmd = new SqlCommand("SELECT data from [dbo].[file_storage] where filename = @Name");
+                    cmd.Connection = (SqlConnection)conn;
+                    ((SqlCommand)cmd).Parameters.AddWithValue("@Name", path);
+                }
 
-            GlobalLogger.log("Execute reader...", LogLevel.Level.Debug);
-             DbDataReader reader = cmd.ExecuteReader();
-            GlobalLogger.log("Reader executed", LogLevel.Level.Debug);
-            if (!reader.HasRows)
-            {
-                return null;
+                GlobalLogger.log("Execute reader...", LogLevel.Level.Debug);
+                DbDataReader reader = cmd.ExecuteReader();
+                GlobalLogger.log("Reader executed", LogLevel.Level.Debug);
+                if (!reader.HasRows)
+                {
+                    return null;
+                }
+                reader.Read();
+                GlobalLogger.log("Read() done", LogLevel.Level.Debug);
+                return reader.GetStream(0);
             }
-            reader.Read();
-            GlobalLogger.log("Read() done", LogLevel.Level.Debug);
-            return reader.GetStream(0);
         }
     }
 }

@@ -42,14 +42,22 @@ namespace AlertViewerApi.Controllers
             XmlTextReader xsdFile = new XmlTextReader(rootpath + xsdpath);
             xsdFile.XmlResolver = null;
             bool xsdIsValid = true;
-            XmlSchema reader = XmlSchema.Read(xsdFile, (object sender, ValidationEventArgs args) =>
+            XmlSchema reader;
+            try
             {
-                if (args.Severity == XmlSeverityType.Warning || args.Severity == XmlSeverityType.Error)
+                reader = XmlSchema.Read(xsdFile, (object sender, ValidationEventArgs args) =>
                 {
-                    GlobalLogger.log("Error reading XSD: " + args.Message, LogLevel.Level.Info, this);
-                    xsdIsValid = false;
-                }
-            });
+                    if (args.Severity == XmlSeverityType.Warning || args.Severity == XmlSeverityType.Error)
+                    {
+                        GlobalLogger.log("Error reading XSD: " + args.Message, LogLevel.Level.Info, this);
+                        xsdIsValid = false;
+                    }
+                });
+            }
+            finally
+            {
+                xsdFile.Close();
+            }
             if (!xsdIsValid)
             {
                 throw new Exception("Error in XSD");

@@ -57,43 +57,48 @@ namespace AlertViewerApi.Utilities
                 GlobalLoggerNs.GlobalLogger.log(ex.Message, 0, this);
                 timeout = 600;
             }
-            while (max_retries > 0)
+            try
             {
-                try
+                while (max_retries > 0)
                 {
-                    max_retries--;
-                    DbCommand command;
-                    if (this.is_odbc) { command = new System.Data.Odbc.OdbcCommand(query, (System.Data.Odbc.OdbcConnection)this.conn); }
-                    else { command = new System.Data.SqlClient.SqlCommand(query, (System.Data.SqlClient.SqlConnection)this.conn); }
-                    GlobalLoggerNs.GlobalLogger.log(String.Format("Executing write query: {0}", query), GlobalLoggerNs.GlobalLogger.VERBOSE, this);
-                    command.CommandTimeout = timeout;
-                    rdr = command.ExecuteReader();
-                    DataTable dt = new DataTable();
-                    dt.Load(rdr);
-                    rdr.Close();
-                    if (this.conn != null) { try { this.conn.Close(); } catch (Exception) { } }
-                    return dt;
-                }
-                catch (System.Data.SqlClient.SqlException e)
-                {
-                    if (max_retries == 0)
+                    try
                     {
-                        throw;
+                        max_retries--;
+                        DbCommand command;
+                        if (this.is_odbc) { command = new System.Data.Odbc.OdbcCommand(query, (System.Data.Odbc.OdbcConnection)this.conn); }
+                        else { command = new System.Data.SqlClient.SqlCommand(query, (System.Data.SqlClient.SqlConnection)this.conn); }
+                        GlobalLoggerNs.GlobalLogger.log(String.Format("Executing write query: {0}", query), GlobalLoggerNs.GlobalLogger.VERBOSE, this);
+                        command.CommandTimeout = timeout;
+                        rdr = command.ExecuteReader();
+                        DataTable dt = new DataTable();
+                        dt.Load(rdr);
+                        rdr.Close();
+                        return dt;
                     }
-                    else
+                    catch (System.Data.SqlClient.SqlException e)
                     {
-                        if (e.Number == 1205)
+                        if (max_retries == 0)
                         {
-                            try { rdr.Close(); } catch (Exception ex) { GlobalLoggerNs.GlobalLogger.log(ex.Message, 0, this); }
-                            GlobalLoggerNs.GlobalLogger.log("Caught SQL deadlock!", 0, this);
-                            Thread.Sleep(retry_delay);
-                            continue;
+                            throw;
                         }
-                        throw;
+                        else
+                        {
+                            if (e.Number == 1205)
+                            {
+                                try { rdr.Close(); } catch (Exception ex) { GlobalLoggerNs.GlobalLogger.log(ex.Message, 0, this); }
+                                GlobalLoggerNs.GlobalLogger.log("Caught SQL deadlock!", 0, this);
+                                Thread.Sleep(retry_delay);
+                                continue;
+                            }
+                            throw;
+                        }
                     }
                 }
             }
-            if (this.conn != null) { try { this.conn.Close(); } catch (Exception) { } }
+            finally
+            {
+                if (this.conn != null) { try { this.conn.Close(); } catch (Exception) { } }
+            }
             return null;
         }
 

@@ -87,13 +87,14 @@ namespace AlertViewerApi.Utilities
                 return new string[] { bankId };
             }
 
+            DbConnection conn = null;
             try
             {
                 string m_Select = @"
                         use plib_namecheck
 
                         select ClientName from OrgClients where F_BANK_ID = '" + bankId + "'";
-                DbConnection conn = ConnectionOpener.openConnectionSync("DbFetch");
+                conn = ConnectionOpener.openConnectionSync("DbFetch");
                 bool is_odbc = conn.GetType() == new OdbcConnection().GetType();
                 DbCommand command;
                 DbDataReader rdr = null;
@@ -121,6 +122,10 @@ namespace AlertViewerApi.Utilities
                 GlobalLogger.log("Failed to translate BankIds to orgClients: " + bankId, GlobalLogger.CRITICAL);
                 GlobalLogger.log(e.Message, GlobalLogger.CRITICAL);
                 throw e;
+            }
+            finally
+            {
+                if (conn != null) { conn.Close(); }
             }
         }
 

@@ -332,6 +332,10 @@ namespace AlertViewerApi.Utilities
                     catch (Exception e)
                     {
                         GlobalLoggerNs.GlobalLogger.log(e.ToString(), 1, this);
+                        lock (cacheLocks[fastkey])
+                        {
+                            cache_calculate_now.Remove(key);
+                        }
                     }
                 }).Start();
             }
@@ -464,11 +468,22 @@ namespace AlertViewerApi.Utilities
                         }
                         length_cache_calculate_now.Add(key);
                     }
-                    delayedLengthTemp = getListLengthDb(user, type, filter);
-                    lock (cacheLocks[fastkey])
+                    try
                     {
-                        length_cache[key] = delayedLengthTemp;
-                        length_cache_calculate_now.Remove(key);
+                        delayedLengthTemp = getListLengthDb(user, type, filter);
+                        lock (cacheLocks[fastkey])
+                        {
+                            length_cache[key] = delayedLengthTemp;
+                            length_cache_calculate_now.Remove(key);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        GlobalLoggerNs.GlobalLogger.log(e.ToString(), 1, this);
+                        lock (cacheLocks[fastkey])
+                        {
+                            length_cache_calculate_now.Remove(key);
+                        }
                     }
                 }).Start();
             }

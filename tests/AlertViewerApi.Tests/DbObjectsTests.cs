@@ -112,6 +112,10 @@ namespace AlertViewerApi.Tests
             string other = Guid.NewGuid().ToString("N");
             Assert.Equal(HttpStatusCode.OK, Plain().PutAsync("api/v1/objects/alert", Api.Json(new { filter = new { id = "ONLINE-0004" }, changes = new { session = other } })).Result.StatusCode);
             Assert.Equal(session, (string)JObject.Parse(sup.GetAsync("api/v1/objects/alert/ONLINE-0004").Result.Body())["session"]);
+
+            // and their general update of it is refused, not answered OK
+            var general = Plain().PutAsync("api/v1/objects_general/alert", Api.Json(new { ids = new string[0], update_dates = new string[0], comments = new object[0], changes = new[] { new { id = "ONLINE-0004", changes = new { session = other } } } })).Result;
+            Assert.Equal(HttpStatusCode.BadRequest, general.StatusCode);
         }
 
         [Fact]

@@ -775,6 +775,10 @@ namespace AlertViewerApi.Controllers
                 foreach (var t in list)
                 {
                     var response = GetItem(type, t.ID) as OkNegotiatedContentResult<Newtonsoft.Json.Linq.JToken>;
+                    if (response == null || response.Content == null)
+                    {
+                        return BadRequest();
+                    }
                     var obj = response.Content;
                     if (obj.SelectToken("Update_Date") != null 
                         && obj.SelectToken("Update_Date").ToObject<string>() != t.Date)
@@ -783,7 +787,10 @@ namespace AlertViewerApi.Controllers
                     }
                 }
 
-                AddBlock(type, patch);
+                if (AddBlock(type, patch) is BadRequestResult)
+                {
+                    return BadRequest();
+                }
                 addBlock = true;
 
                 // Second step:
@@ -797,7 +804,10 @@ namespace AlertViewerApi.Controllers
 
                 foreach (var change in patch["changes"])
                 {
-                    UpdateItem(type, change.SelectToken("id").ToObject<string>(), change.SelectToken("changes"));
+                    if (UpdateItem(type, change.SelectToken("id").ToObject<string>(), change.SelectToken("changes")) is BadRequestResult)
+                    {
+                        throw new DbAccessGrantors.DbAccessGrantorException("Update refused: " + change.SelectToken("id"));
+                    }
                 }
 
                 // close the edition flag

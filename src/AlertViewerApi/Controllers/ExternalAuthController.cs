@@ -26,10 +26,11 @@ namespace AlertViewerApi.Controllers
             else
             {
                 string HostName = WebConfigurationManager.AppSettings["public-addr"];
-                if (String.IsNullOrEmpty(HostName))
+                if (!String.IsNullOrEmpty(HostName))
                 {
-                    HostName = httpRequest.ServerVariables["HTTP_HOST"];
+                    return HostName + "/api/v1/auth";
                 }
+                HostName = httpRequest.ServerVariables["HTTP_HOST"];
                 string protocol = "http";
                 if (httpRequest.ServerVariables["HTTPS"].ToUpper() == "ON")
                 {
@@ -58,6 +59,10 @@ namespace AlertViewerApi.Controllers
             if (String.IsNullOrEmpty(hostName))
             {
                 hostName = httpRequest.ServerVariables["HTTP_HOST"];
+            }
+            else
+            {
+                hostName = new Uri(hostName).Authority;
             }
             return !String.IsNullOrEmpty(hostName) &&
                 String.Equals(hostName, target.Authority, StringComparison.OrdinalIgnoreCase);

@@ -595,7 +595,7 @@ namespace AlertViewerApi.Utilities
             {
                 if (user == null)
                 {
-                    if (commentwriter_config.SelectToken(type).SelectToken("anonymous") == null || (!commentwriter_config.SelectToken(type).SelectToken("anonymous").ToObject<bool>()))
+                    if (commentwriter_config.SelectToken(type)?.SelectToken("anonymous") == null || (!commentwriter_config.SelectToken(type).SelectToken("anonymous").ToObject<bool>()))
                     {
                         throw new DbAccessGrantorException("Can't anonymously perform this operation: " + type);
                     }

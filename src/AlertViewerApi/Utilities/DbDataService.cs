@@ -352,7 +352,7 @@ namespace AlertViewerApi.Utilities
             f = accessGrantor.dbMakeFilter(type, f, user);
             sort = (sort == null) ? "" : sort;
             GlobalLoggerNs.GlobalLogger.log($"get list (from-to) {type} {sort} {f.ToString()} {from} {to}", 0, this);
-            DbFetchAdapter fetchAdapter = fetchAdapters[type];
+            DbFetchAdapter fetchAdapter = fetchAdapters.ContainsKey(type) ? fetchAdapters[type] : null;
             if (fetchAdapter == null)
             {
                 throw new Exception($"Configuration troubles: {type}, {"paths"}");
@@ -542,7 +542,7 @@ namespace AlertViewerApi.Utilities
         private JToken getItemDb(UserReturnModel user, string type, string id, string filter = null)
         {
             GlobalLoggerNs.GlobalLogger.log($"get item {type} {id}", 0, this);
-            DbFetchAdapter fetchAdapter = fetchAdapters[type];
+            DbFetchAdapter fetchAdapter = fetchAdapters.ContainsKey(type) ? fetchAdapters[type] : null;
             if (fetchAdapter == null)
             {
                 throw new Exception($"Configuration troubles: {type}, {"paths"}");

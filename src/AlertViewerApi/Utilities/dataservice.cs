@@ -147,12 +147,20 @@ namespace AlertViewerApi.Utilities
                 ((SqlCommand)command).Parameters.AddWithValue("@Name", file.FileName);
                 ((SqlCommand)command).Parameters.AddWithValue("@Data", data);
             }
-            DbDataReader rdr = command.ExecuteReader();
-            DataTable dt = new DataTable();
-            dt.Load(rdr);
-            string path = (string)dt.Rows[0]["filename"];
-            long fileId = (long)dt.Rows[0]["id"];
-            conn.Close();
+            string path;
+            long fileId;
+            try
+            {
+                DbDataReader rdr = command.ExecuteReader();
+                DataTable dt = new DataTable();
+                dt.Load(rdr);
+                path = (string)dt.Rows[0]["filename"];
+                fileId = (long)dt.Rows[0]["id"];
+            }
+            finally
+            {
+                conn.Close();
+            }
             GlobalLogger.log("Writing file: done", GlobalLogger.VERBOSE, this);
             return new Dictionary<string, string>() { { "id", fileId.ToString() }, { "name", file.FileName }, { "path", path } };
         }

@@ -168,7 +168,7 @@ namespace AlertViewerApi.Controllers
                                                       && !sortAndFilter.ContainsKey("sorting");
 
                 string filter = sortAndFilter.ContainsKey("filter") ? sortAndFilter["filter"] : null;
-                bool donotcount = sortAndFilter.ContainsKey("donotcount");
+                bool donotcount = sortAndFilter.ContainsKey("donotcount") && !string.Equals(sortAndFilter["donotcount"], "false", StringComparison.OrdinalIgnoreCase);
 
                 UserReturnModel user = getUserReturnModel();
 

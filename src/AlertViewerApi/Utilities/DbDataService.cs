@@ -332,6 +332,10 @@ namespace AlertViewerApi.Utilities
                     catch (Exception e)
                     {
                         GlobalLoggerNs.GlobalLogger.log(e.ToString(), 1, this);
+                        lock (cacheLocks[fastkey])
+                        {
+                            cache_calculate_now.Remove(key);
+                        }
                     }
                 }).Start();
             }
@@ -348,7 +352,7 @@ namespace AlertViewerApi.Utilities
             f = accessGrantor.dbMakeFilter(type, f, user);
             sort = (sort == null) ? "" : sort;
             GlobalLoggerNs.GlobalLogger.log($"get list (from-to) {type} {sort} {f.ToString()} {from} {to}", 0, this);
-            DbFetchAdapter fetchAdapter = fetchAdapters[type];
+            DbFetchAdapter fetchAdapter = fetchAdapters.ContainsKey(type) ? fetchAdapters[type] : null;
             if (fetchAdapter == null)
             {
                 throw new Exception($"Configuration troubles: {type}, {"paths"}");
@@ -464,11 +468,22 @@ namespace AlertViewerApi.Utilities
                         }
                         length_cache_calculate_now.Add(key);
                     }
-                    delayedLengthTemp = getListLengthDb(user, type, filter);
-                    lock (cacheLocks[fastkey])
+                    try
                     {
-                        length_cache[key] = delayedLengthTemp;
-                        length_cache_calculate_now.Remove(key);
+                        delayedLengthTemp = getListLengthDb(user, type, filter);
+                        lock (cacheLocks[fastkey])
+                        {
+                            length_cache[key] = delayedLengthTemp;
+                            length_cache_calculate_now.Remove(key);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        GlobalLoggerNs.GlobalLogger.log(e.ToString(), 1, this);
+                        lock (cacheLocks[fastkey])
+                        {
+                            length_cache_calculate_now.Remove(key);
+                        }
                     }
                 }).Start();
             }
@@ -527,7 +542,7 @@ namespace AlertViewerApi.Utilities
         private JToken getItemDb(UserReturnModel user, string type, string id, string filter = null)
         {
             GlobalLoggerNs.GlobalLogger.log($"get item {type} {id}", 0, this);
-            DbFetchAdapter fetchAdapter = fetchAdapters[type];
+            DbFetchAdapter fetchAdapter = fetchAdapters.ContainsKey(type) ? fetchAdapters[type] : null;
             if (fetchAdapter == null)
             {
                 throw new Exception($"Configuration troubles: {type}, {"paths"}");
@@ -580,7 +595,7 @@ namespace AlertViewerApi.Utilities
             {
                 if (user == null)
                 {
-                    if (commentwriter_config.SelectToken(type).SelectToken("anonymous") == null || (!commentwriter_config.SelectToken(type).SelectToken("anonymous").ToObject<bool>()))
+                    if (commentwriter_config.SelectToken(type)?.SelectToken("anonymous") == null || (!commentwriter_config.SelectToken(type).SelectToken("anonymous").ToObject<bool>()))
                     {
                         throw new DbAccessGrantorException("Can't anonymously perform this operation: " + type);
                     }

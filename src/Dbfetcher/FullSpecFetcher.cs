@@ -60,7 +60,7 @@ namespace Dbfetcher
 				}
 				else
 				{
-					GlobalLoggerNs.GlobalLogger.log("Ignoring blacklisted part: " + part.Key, 1, this);
+					GlobalLoggerNs.GlobalLogger.log("Ignoring blacklisted part: " + part.Key, GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
 				}
 			}
 			

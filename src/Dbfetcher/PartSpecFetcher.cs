@@ -31,7 +31,7 @@ namespace Dbfetcher
 		{
             if (sql_count == null)
             {
-                GlobalLoggerNs.GlobalLogger.log("Omitting count due to null configuration", 1, this);
+                GlobalLoggerNs.GlobalLogger.log("Omitting count due to null configuration", GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
                 return 0;
             }
 			var dbdict = new DbQueryDictFetcher(conn, omit_error);
@@ -41,7 +41,7 @@ namespace Dbfetcher
             {
                 return 0;
             }
-            GlobalLoggerNs.GlobalLogger.log(ddc.Rows[0][0].ToString(), 1, this);
+            GlobalLoggerNs.GlobalLogger.log(ddc.Rows[0][0].ToString(), GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
             return long.Parse(ddc.Rows[0][0].ToString());
 		}
     }

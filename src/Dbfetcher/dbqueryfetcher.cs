@@ -172,8 +172,8 @@ namespace Dbfetcher
             }
             catch (Exception ex)
             {
-                GlobalLogger.log("Check 'deadlock_retries' setting", 0, this);
-                GlobalLogger.log(ex.Message, 0, this);
+                GlobalLogger.log("Check 'deadlock_retries' setting", GlobalLogger.CRITICAL, this);
+                GlobalLogger.log(ex.Message, GlobalLogger.CRITICAL, this);
                 deadlock_retries = 30;
             }
             try
@@ -182,8 +182,8 @@ namespace Dbfetcher
             }
             catch (Exception ex)
             {
-                GlobalLogger.log("Check 'deadlock-delay' setting", 0, this);
-                GlobalLogger.log(ex.Message, 0, this);
+                GlobalLogger.log("Check 'deadlock-delay' setting", GlobalLogger.CRITICAL, this);
+                GlobalLogger.log(ex.Message, GlobalLogger.CRITICAL, this);
                 deadlock_delay = 2000;
             }
             try
@@ -192,13 +192,13 @@ namespace Dbfetcher
             }
             catch (Exception ex)
             {
-                GlobalLogger.log("Check 'query-timeout' setting", 0, this);
-                GlobalLogger.log(ex.Message, 0, this);
+                GlobalLogger.log("Check 'query-timeout' setting", GlobalLogger.CRITICAL, this);
+                GlobalLogger.log(ex.Message, GlobalLogger.CRITICAL, this);
                 cmd_timeout = 600;
             }
 
             // Fetch run methodology
-            GlobalLogger.log(string.Format("Executing query: {0}", query), 2, this);
+            GlobalLogger.log(string.Format("Executing query: {0}", query), GlobalLogger.VERBOSE, this);
             DbCommand cmd = null;
             DbDataReader reader = null;
             while (deadlock_retries > 0)
@@ -225,7 +225,7 @@ namespace Dbfetcher
                     dt.Load(reader);
 
                     // Logging
-                    GlobalLogger.log(string.Format("Query finished, {0} rows received", dt.Rows.Count), 1, this);
+                    GlobalLogger.log(string.Format("Query finished, {0} rows received", dt.Rows.Count), GlobalLogger.LOG_INFO, this);
                     reader.Close();
                     return dt;
                 }
@@ -233,8 +233,8 @@ namespace Dbfetcher
                 {
                     if (deadlock_retries == 0)
                     {
-                        GlobalLogger.log("No more deadlock retries", 0, this);
-                        GlobalLogger.log(e.Message, 0, this);
+                        GlobalLogger.log("No more deadlock retries", GlobalLogger.CRITICAL, this);
+                        GlobalLogger.log(e.Message, GlobalLogger.CRITICAL, this);
                         throw;
                     }
                     if (e.Number == 1205)
@@ -245,21 +245,21 @@ namespace Dbfetcher
                         }
                         catch (Exception ex)
                         {
-                            GlobalLogger.log(ex.Message, 0, this);
+                            GlobalLogger.log(ex.Message, GlobalLogger.CRITICAL, this);
                         }
-                        GlobalLogger.log("Caught SQL deadlock!", 0, this);
+                        GlobalLogger.log("Caught SQL deadlock!", GlobalLogger.CRITICAL, this);
                         Thread.Sleep(deadlock_delay);
                     }
                     else
                     {
                         if (this.omit_error)
                         {
-                            GlobalLogger.log("Caught SQL error, but it was omitted due to given configuration", 0, this);
-                            GlobalLogger.log(e.Message, 0, this);
+                            GlobalLogger.log("Caught SQL error, but it was omitted due to given configuration", GlobalLogger.CRITICAL, this);
+                            GlobalLogger.log(e.Message, GlobalLogger.CRITICAL, this);
                             return new DataTable();
                         }
-                        GlobalLogger.log("Caught SQL error, but rethrow it", 0, this);
-                        GlobalLogger.log(e.Message, 0, this);
+                        GlobalLogger.log("Caught SQL error, but rethrow it", GlobalLogger.CRITICAL, this);
+                        GlobalLogger.log(e.Message, GlobalLogger.CRITICAL, this);
                         throw;
                     }
                 }
@@ -267,24 +267,24 @@ namespace Dbfetcher
                 {
                     if (this.omit_error)
                     {
-                        GlobalLogger.log("Caught SQL error, but it was omitted due to given configuration", 0, this);
-                        GlobalLogger.log(e.Message, 0, this);
+                        GlobalLogger.log("Caught SQL error, but it was omitted due to given configuration", GlobalLogger.CRITICAL, this);
+                        GlobalLogger.log(e.Message, GlobalLogger.CRITICAL, this);
                         return new DataTable();
                     }
-                    GlobalLogger.log("Caught SQL error, but rethrow it", 0, this);
-                    GlobalLogger.log(e.Message, 0, this);
+                    GlobalLogger.log("Caught SQL error, but rethrow it", GlobalLogger.CRITICAL, this);
+                    GlobalLogger.log(e.Message, GlobalLogger.CRITICAL, this);
                     throw;
                 }
                 catch (OracleException e)
                 {
                     if (this.omit_error)
                     {
-                        GlobalLogger.log("Caught SQL error, but it was omitted due to given configuration", 0, this);
-                        GlobalLogger.log(e.Message, 0, this);
+                        GlobalLogger.log("Caught SQL error, but it was omitted due to given configuration", GlobalLogger.CRITICAL, this);
+                        GlobalLogger.log(e.Message, GlobalLogger.CRITICAL, this);
                         return new DataTable();
                     }
-                    GlobalLogger.log("Caught SQL error, but rethrow it", 0, this);
-                    GlobalLogger.log(e.Message, 0, this);
+                    GlobalLogger.log("Caught SQL error, but rethrow it", GlobalLogger.CRITICAL, this);
+                    GlobalLogger.log(e.Message, GlobalLogger.CRITICAL, this);
                     throw;
                 }
                 finally

@@ -59,7 +59,7 @@ namespace AlertViewerApi.Utilities.QueryAdapters
         {
           if (this.inner_spec[p.Name] == null)
           {
-            GlobalLoggerNs.GlobalLogger.log(string.Format("Filter key '{0}' is not configured for {1}: nothing matches", p.Name, this.type), 1, this);
+            GlobalLoggerNs.GlobalLogger.log(string.Format("Filter key '{0}' is not configured for {1}: nothing matches", p.Name, this.type), GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
             conditions.Add("1=0");
           }
         }

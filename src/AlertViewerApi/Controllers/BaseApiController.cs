@@ -94,7 +94,7 @@ namespace AlertViewerApi.Controllers
 
         protected UserReturnModel FindUser(string id)
         {
-            GlobalLogger.log("Finding user: " + id, 1, this);
+            GlobalLogger.log("Finding user: " + id, GlobalLogger.LOG_INFO, this);
             var user = AppUserManager.FindById(id);
             if (user == null)
             {
@@ -116,7 +116,7 @@ namespace AlertViewerApi.Controllers
 
         protected List<UserReturnModel> FindAllUsers()
         {
-            GlobalLogger.log("Finding all users", 1, this);
+            GlobalLogger.log("Finding all users", GlobalLogger.LOG_INFO, this);
             // Roles are loaded eagerly so the loop below reads them without further queries.
             var userIds = AppUserManager.Users.Include(x=>x.Roles).AsNoTracking().ToList();
             // Only Id and Name are selected in the query. AsEnumerable moves the Tuple

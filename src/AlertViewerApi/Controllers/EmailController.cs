@@ -77,21 +77,21 @@ namespace AlertViewerApi.Controllers
                 }
 
                 msg.IsBodyHtml = true;
-                GlobalLogger.log($"Sending email: from = {from}, to = {String.Join("; ", tos)}, subject = {subj}", 0, this);
+                GlobalLogger.log($"Sending email: from = {from}, to = {String.Join("; ", tos)}, subject = {subj}", GlobalLogger.CRITICAL, this);
                 client.Send(msg);
 
                 return Ok();
             }
             catch (SmtpException e)
             {
-                GlobalLogger.log("Sending email failed: " + e.Message, 0, this);
-                GlobalLogger.log("Inner exception in sending email: " + (e.InnerException == null || e.InnerException.Message == null ? e.Message : e.InnerException.Message), 0, this);
+                GlobalLogger.log("Sending email failed: " + e.Message, GlobalLogger.CRITICAL, this);
+                GlobalLogger.log("Inner exception in sending email: " + (e.InnerException == null || e.InnerException.Message == null ? e.Message : e.InnerException.Message), GlobalLogger.CRITICAL, this);
                 throw;
             }
             catch (Exception e)
             {
-                GlobalLogger.log("Sending email failed: " + e.Message, 0, this);
-                GlobalLogger.log("Inner exception in sending email: " + (e.InnerException == null || e.InnerException.Message == null ? e.Message : e.InnerException.Message), 0, this);
+                GlobalLogger.log("Sending email failed: " + e.Message, GlobalLogger.CRITICAL, this);
+                GlobalLogger.log("Inner exception in sending email: " + (e.InnerException == null || e.InnerException.Message == null ? e.Message : e.InnerException.Message), GlobalLogger.CRITICAL, this);
                 throw;
             }
         }

@@ -96,23 +96,23 @@ namespace AlertViewerApi.Controllers
                     new KeyValuePair<string, string>("grant_type", "password"),
                     new KeyValuePair<string, string>("saml", saml)
                 });
-                GlobalLogger.log("Login to " + getAuthEndpointUrl(HttpContext.Current.Request), 0, this);
+                GlobalLogger.log("Login to " + getAuthEndpointUrl(HttpContext.Current.Request), GlobalLogger.CRITICAL, this);
                 HttpResponseMessage response = await httpClient.PostAsync(new Uri(getAuthEndpointUrl(HttpContext.Current.Request)), bodyParams);
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
-                    GlobalLogger.log("Failed login response " + response.Content, 0, this);
-                    GlobalLogger.log("Status code " + response.StatusCode, 0, this);
+                    GlobalLogger.log("Failed login response " + response.Content, GlobalLogger.CRITICAL, this);
+                    GlobalLogger.log("Status code " + response.StatusCode, GlobalLogger.CRITICAL, this);
                     return Content(HttpStatusCode.ServiceUnavailable,"Sorry but ExternalAuth failed");
                 }
                 String content = await response.Content.ReadAsStringAsync();
                 JToken contents = JToken.Parse(content);
                 string jwt = contents.SelectToken("access_token").ToString();
-                GlobalLogger.log("SAML making redirect to: " + RelayState, 0, this);
+                GlobalLogger.log("SAML making redirect to: " + RelayState, GlobalLogger.CRITICAL, this);
                 return Redirect(RelayState + "#/?token=" + Uri.EscapeUriString(jwt));
             }
             catch (HttpRequestException e)
             {
-                GlobalLogger.log("SAML Fail " + e.InnerException.Message, 0, this);
+                GlobalLogger.log("SAML Fail " + e.InnerException.Message, GlobalLogger.CRITICAL, this);
                 throw;
             }
         }

@@ -24,7 +24,7 @@ namespace AlertViewerApi.Controllers
         private UserReturnModel getUserReturnModel()
         {
             // Runs before the lock, so user lookup does not hold other requests back.
-            GlobalLogger.log("User: " + HttpContext.Current.GetOwinContext().Request.User.Identity.Name, 1, this);
+            GlobalLogger.log("User: " + HttpContext.Current.GetOwinContext().Request.User.Identity.Name, GlobalLogger.LOG_INFO, this);
             return FindUser(HttpContext.Current.GetOwinContext().Request.User.Identity.GetUserId());
         }
 

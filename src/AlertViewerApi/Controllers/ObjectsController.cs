@@ -30,7 +30,7 @@ namespace AlertViewerApi.Controllers
         DataService dataService;
         private UserReturnModel getUserReturnModel()
         {
-            GlobalLogger.log("User: " + HttpContext.Current.GetOwinContext().Request.User.Identity.Name, 1, this);
+            GlobalLogger.log("User: " + HttpContext.Current.GetOwinContext().Request.User.Identity.Name, GlobalLogger.LOG_INFO, this);
 
             string user = HttpContext.Current.GetOwinContext().Request.User.Identity.GetUserId();
 

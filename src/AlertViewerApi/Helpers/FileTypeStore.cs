@@ -30,7 +30,7 @@ namespace AlertViewerApi.Helpers
 
         public JToken[] getListFile(UserReturnModel user, string type, string sort, string filter, int from, int to)
         {
-            GlobalLoggerNs.GlobalLogger.log($"get list (file) (from-to) {type} {sort} {filter} {from} {to}", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"get list (file) (from-to) {type} {sort} {filter} {from} {to}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             JToken[] v = getListFile(user, type, filter).ToArray();
             if (!String.IsNullOrEmpty(sort))
             {
@@ -43,7 +43,7 @@ namespace AlertViewerApi.Helpers
 
         public int getListLengthFile(UserReturnModel user, string type, string filter)
         {
-            GlobalLoggerNs.GlobalLogger.log($"get list length (file) {type} {filter}", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"get list length (file) {type} {filter}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             return getListFile(user, type, filter).Count;
         }
 
@@ -61,7 +61,7 @@ namespace AlertViewerApi.Helpers
 
         public JToken getItemFile(UserReturnModel user, string type, string id)
         {
-            GlobalLoggerNs.GlobalLogger.log($"get item (file) {type} {id}", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"get item (file) {type} {id}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
 
             string idField = getIdField(type);
             JToken result = getListFile(user, type, null).Find(i => i.SelectToken(idField).ToString() == id);
@@ -124,7 +124,7 @@ namespace AlertViewerApi.Helpers
 
         public JToken addInquiry_File(UserReturnModel user, string type, string id, JToken inquiry)
         {
-            GlobalLoggerNs.GlobalLogger.log(inquiry.ToString(), 1, this);
+            GlobalLoggerNs.GlobalLogger.log(inquiry.ToString(), GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
             JToken result = getItemFile(user, type, id);
             if (result["inquires"] == null)
             {

@@ -33,8 +33,8 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception ex)
             {
-                GlobalLoggerNs.GlobalLogger.log("Check 'deadlock_retries' setting", 0, this);
-                GlobalLoggerNs.GlobalLogger.log(ex.Message, 0, this);
+                GlobalLoggerNs.GlobalLogger.log("Check 'deadlock_retries' setting", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
+                GlobalLoggerNs.GlobalLogger.log(ex.Message, GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 max_retries = 30;
             }
             try
@@ -43,8 +43,8 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception ex)
             {
-                GlobalLoggerNs.GlobalLogger.log("Check 'deadlock-delay' setting", 0, this);
-                GlobalLoggerNs.GlobalLogger.log(ex.Message, 0, this);
+                GlobalLoggerNs.GlobalLogger.log("Check 'deadlock-delay' setting", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
+                GlobalLoggerNs.GlobalLogger.log(ex.Message, GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 retry_delay = 2000;
             }
             try
@@ -53,8 +53,8 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception ex)
             {
-                GlobalLoggerNs.GlobalLogger.log("Check 'query-timeout' setting", 0, this);
-                GlobalLoggerNs.GlobalLogger.log(ex.Message, 0, this);
+                GlobalLoggerNs.GlobalLogger.log("Check 'query-timeout' setting", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
+                GlobalLoggerNs.GlobalLogger.log(ex.Message, GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 timeout = 600;
             }
             try
@@ -85,8 +85,8 @@ namespace AlertViewerApi.Utilities
                         {
                             if (e.Number == 1205)
                             {
-                                try { rdr.Close(); } catch (Exception ex) { GlobalLoggerNs.GlobalLogger.log(ex.Message, 0, this); }
-                                GlobalLoggerNs.GlobalLogger.log("Caught SQL deadlock!", 0, this);
+                                try { rdr.Close(); } catch (Exception ex) { GlobalLoggerNs.GlobalLogger.log(ex.Message, GlobalLoggerNs.GlobalLogger.CRITICAL, this); }
+                                GlobalLoggerNs.GlobalLogger.log("Caught SQL deadlock!", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                                 Thread.Sleep(retry_delay);
                                 continue;
                             }

@@ -205,14 +205,14 @@ namespace AlertViewerApi.Utilities
                     else
                     {
                         object[] rlist = getListDb(user, type, sort, filter, from, to, csv);
-                        GlobalLoggerNs.GlobalLogger.log($"SIZE = {rlist.Length} get list (file) (from-to) {type} {sort} {filter} {from} {to}", 0, this);
+                        GlobalLoggerNs.GlobalLogger.log($"SIZE = {rlist.Length} get list (file) (from-to) {type} {sort} {filter} {from} {to}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                         return rlist;
                     }
                 }
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
@@ -249,7 +249,7 @@ namespace AlertViewerApi.Utilities
                 }
                 else
                 {
-                    GlobalLoggerNs.GlobalLogger.log("CACHE HIT: " + key, 1, this);
+                    GlobalLoggerNs.GlobalLogger.log("CACHE HIT: " + key, GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
                 }
                 if (cacheKeepAliveTimes.ContainsKey(type))
                 {
@@ -305,14 +305,14 @@ namespace AlertViewerApi.Utilities
                             ulong current_time = UnixTimeNow();
                             if (cache_calculate_now.Contains(key) || (keepAliveDataLogic && current_time < update_time))
                             {
-                                GlobalLoggerNs.GlobalLogger.log("Drop request: " + key, 1, this);
+                                GlobalLoggerNs.GlobalLogger.log("Drop request: " + key, GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
                                 if (keepAliveDataLogic && current_time < update_time)
                                 {
-                                    GlobalLoggerNs.GlobalLogger.log("Request is too frequent: " + key, 1, this);
+                                    GlobalLoggerNs.GlobalLogger.log("Request is too frequent: " + key, GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
                                 }
                                 else
                                 {
-                                    GlobalLoggerNs.GlobalLogger.log("Request is already in calculation: " + key, 1, this);
+                                    GlobalLoggerNs.GlobalLogger.log("Request is already in calculation: " + key, GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
                                 }
                                 return;
                             }
@@ -331,7 +331,7 @@ namespace AlertViewerApi.Utilities
                     }
                     catch (Exception e)
                     {
-                        GlobalLoggerNs.GlobalLogger.log(e.ToString(), 1, this);
+                        GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
                         lock (cacheLocks[fastkey])
                         {
                             cache_calculate_now.Remove(key);
@@ -351,7 +351,7 @@ namespace AlertViewerApi.Utilities
             JToken f = getBasicJFilter(filter);
             f = accessGrantor.dbMakeFilter(type, f, user);
             sort = (sort == null) ? "" : sort;
-            GlobalLoggerNs.GlobalLogger.log($"get list (from-to) {type} {sort} {f.ToString()} {from} {to}", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"get list (from-to) {type} {sort} {f.ToString()} {from} {to}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             DbFetchAdapter fetchAdapter = fetchAdapters.ContainsKey(type) ? fetchAdapters[type] : null;
             if (fetchAdapter == null)
             {
@@ -400,7 +400,7 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
@@ -423,7 +423,7 @@ namespace AlertViewerApi.Utilities
                 }
                 else
                 {
-                    GlobalLoggerNs.GlobalLogger.log("CACHE HIT: " + key, 1, this);
+                    GlobalLoggerNs.GlobalLogger.log("CACHE HIT: " + key, GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
                 }
             }
 
@@ -463,7 +463,7 @@ namespace AlertViewerApi.Utilities
                     {
                         if (length_cache_calculate_now.Contains(key))
                         {
-                            GlobalLoggerNs.GlobalLogger.log("drop length request: " + key, 1, this);
+                            GlobalLoggerNs.GlobalLogger.log("drop length request: " + key, GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
                             return;
                         }
                         length_cache_calculate_now.Add(key);
@@ -479,7 +479,7 @@ namespace AlertViewerApi.Utilities
                     }
                     catch (Exception e)
                     {
-                        GlobalLoggerNs.GlobalLogger.log(e.ToString(), 1, this);
+                        GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
                         lock (cacheLocks[fastkey])
                         {
                             length_cache_calculate_now.Remove(key);
@@ -498,7 +498,7 @@ namespace AlertViewerApi.Utilities
         {
             JToken f = getBasicJFilter(filter);
             f = accessGrantor.dbMakeFilter(type, f, user);
-            GlobalLoggerNs.GlobalLogger.log($"get list length {type} {filter} ", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"get list length {type} {filter} ", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             if (!fetchAdapters.ContainsKey(type))
             {
                 throw new Exception($"Configuration troubles: {type}, {"paths"}");
@@ -534,14 +534,14 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
 
         private JToken getItemDb(UserReturnModel user, string type, string id, string filter = null)
         {
-            GlobalLoggerNs.GlobalLogger.log($"get item {type} {id}", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"get item {type} {id}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             DbFetchAdapter fetchAdapter = fetchAdapters.ContainsKey(type) ? fetchAdapters[type] : null;
             if (fetchAdapter == null)
             {
@@ -583,14 +583,14 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
 
         private JToken updateItemDb(UserReturnModel user, string type, string id, JToken changes)
         {
-            GlobalLoggerNs.GlobalLogger.log($"Update item {type} {id} {changes.ToString()}", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"Update item {type} {id} {changes.ToString()}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             if (objectupdater_config.SelectToken(type) != null)
             {
                 if (user == null)
@@ -633,7 +633,7 @@ namespace AlertViewerApi.Utilities
         {
             try
             {
-                GlobalLoggerNs.GlobalLogger.log($"Update items {type} {filter} {changes.ToString()}", 0, this);
+                GlobalLoggerNs.GlobalLogger.log($"Update items {type} {filter} {changes.ToString()}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 if (fileTypes.Contains(type))
                 {
                     lock (instanceLock)
@@ -646,14 +646,14 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
 
         private JToken updateItemsDb(UserReturnModel user, string type, string filter, JToken changes)
         {
-            GlobalLoggerNs.GlobalLogger.log($"Update items {type} {filter} {changes.ToString()}", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"Update items {type} {filter} {changes.ToString()}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             JToken filterPars = getBasicJFilter(filter);
             filterPars = accessGrantor.dbMakeFilter(type, filterPars, user);
 
@@ -674,7 +674,7 @@ namespace AlertViewerApi.Utilities
         {
             try
             {
-                GlobalLoggerNs.GlobalLogger.log($"Add block {type} {ids.ToString()}", 0, this);
+                GlobalLoggerNs.GlobalLogger.log($"Add block {type} {ids.ToString()}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
 
                 if ((type == "alert") && (objectupdater_config.SelectToken(type) != null))
                 {
@@ -688,7 +688,7 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
@@ -697,7 +697,7 @@ namespace AlertViewerApi.Utilities
         {
             try
             {
-                GlobalLoggerNs.GlobalLogger.log($"Delete block {type} {ids.ToString()}", 0, this);
+                GlobalLoggerNs.GlobalLogger.log($"Delete block {type} {ids.ToString()}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
 
                 if ((type == "alert") && (objectupdater_config.SelectToken(type) != null))
                 {
@@ -711,7 +711,7 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
@@ -733,7 +733,7 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
@@ -768,7 +768,7 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
@@ -788,14 +788,14 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
 
         private JToken addComment_Db(UserReturnModel user, string type, string id, JToken comment, List<HttpPostedFile> files, string downloadEndpointUrl)
         {
-            GlobalLoggerNs.GlobalLogger.log($"Add comment {type} {id} {comment.ToString()}", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"Add comment {type} {id} {comment.ToString()}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             if (commentwriter_config.SelectToken(type) != null)
             {
                 if (user == null)
@@ -819,7 +819,7 @@ namespace AlertViewerApi.Utilities
 
         private JToken updateComment_Db(UserReturnModel user, string type, string id, JToken comment)
         {
-            GlobalLoggerNs.GlobalLogger.log($"Add comment {type} {id} {comment.ToString()}", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"Add comment {type} {id} {comment.ToString()}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             if (commentwriter_config.SelectToken(type) != null)
             {
                 string d = commentwriter_config.SelectToken(type).SelectToken("class").ToString();
@@ -849,14 +849,14 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
 
         private JToken addInquiry_Db(UserReturnModel user, string type, string id, JToken inquiry)
         {
-            GlobalLoggerNs.GlobalLogger.log($"Add inquiry {type} {id} {inquiry}", 1, this);
+            GlobalLoggerNs.GlobalLogger.log($"Add inquiry {type} {id} {inquiry}", GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
             if (commentwriter_config.SelectToken(type) != null)
             {
                 string d = commentwriter_config.SelectToken(type).SelectToken("class").ToString();
@@ -927,14 +927,14 @@ namespace AlertViewerApi.Utilities
             }
             catch (Exception e)
             {
-                GlobalLoggerNs.GlobalLogger.log(e.ToString(), 0, this);
+                GlobalLoggerNs.GlobalLogger.log(e.ToString(), GlobalLoggerNs.GlobalLogger.CRITICAL, this);
                 throw;
             }
         }
 
         private void create_Db(UserReturnModel user, string type, JToken newObject)
         {
-            GlobalLoggerNs.GlobalLogger.log($"Create object {type} {newObject.ToString()}", 0, this);
+            GlobalLoggerNs.GlobalLogger.log($"Create object {type} {newObject.ToString()}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             if (objectmanip_config.SelectToken(type) != null)
             {
                 string d = objectmanip_config.SelectToken(type).SelectToken("class").ToString();

@@ -110,7 +110,7 @@ namespace AlertViewerApi.Utilities
         
         private Dictionary<string, string> saveOneFile_db(HttpPostedFile file, string downloadEndpointUrl, string connection)
         {
-            GlobalLogger.log("Writing file to DB: " + file.FileName, 0, this);
+            GlobalLogger.log("Writing file to DB: " + file.FileName, GlobalLogger.CRITICAL, this);
             DbConnection conn = ConnectionOpener.openConnectionSync(connection);
             GlobalLogger.log("Connection opened", GlobalLogger.VERBOSE, this);
             DbCommand command = null;

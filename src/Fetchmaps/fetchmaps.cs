@@ -142,12 +142,12 @@ namespace Fetchmaps
             return this.formatStatusCode(code, null);
         }
 
-        public static string pridatroLinkedTo(long? firstdude, long? seconddude = null)
+        public static string pridatroLinkedTo(long? firstId, long? secondId = null)
         {
-            if (firstdude == null)
+            if (firstId == null)
                 return null;
 
-            return String.Format("{0}~{1}", firstdude.Value, seconddude);
+            return String.Format("{0}~{1}", firstId.Value, secondId);
         }
 
         public static string tryConvertDob(DateTime input)

@@ -118,7 +118,7 @@ namespace AlertViewerApi.Controllers
         {
             GlobalLogger.log("Finding all users", GlobalLogger.LOG_INFO, this);
             // Roles are loaded eagerly so the loop below reads them without further queries.
-            var userIds = AppUserManager.Users.Include(x=>x.Roles).AsNoTracking().ToList();
+            var users = AppUserManager.Users.Include(x=>x.Roles).AsNoTracking().ToList();
             // Only Id and Name are selected in the query. AsEnumerable moves the Tuple
             // construction into memory, since LINQ to Entities cannot translate a constructor with
             // arguments.
@@ -140,16 +140,16 @@ namespace AlertViewerApi.Controllers
             var subtypesLists = subtypesAdapter.getSubtypes();
 
             var retList = new List<UserReturnModel>();
-            for (int i = 0; i < userIds.Count; i++)
+            for (int i = 0; i < users.Count; i++)
             {
-                String curUid = userIds[i].Id;
+                String curUid = users[i].Id;
 
                 // Role ids missing from the role table map to "" and are filtered out. Users
                 // without org clients or subtypes get empty lists, never null.
-                retList.Add(TheModelFactory.Create(userIds[i],
-                    userIds[i].Roles.Select(x => rolesDict.ContainsKey(x.RoleId) ? rolesDict[x.RoleId]:"").Where(x => x.Length > 0).ToList(),
+                retList.Add(TheModelFactory.Create(users[i],
+                    users[i].Roles.Select(x => rolesDict.ContainsKey(x.RoleId) ? rolesDict[x.RoleId]:"").Where(x => x.Length > 0).ToList(),
                     orgClientLists.ContainsKey(curUid)?orgClientLists[curUid]:new List<string>(),
-                    subtypesLists.ContainsKey(curUid)?subtypesLists[curUid]:new List<string>())); ;
+                    subtypesLists.ContainsKey(curUid)?subtypesLists[curUid]:new List<string>()));
             }
 
             return retList;

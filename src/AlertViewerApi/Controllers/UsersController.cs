@@ -25,33 +25,33 @@ namespace AlertViewerApi.Controllers
 
         private bool canMutate(string id)
         {
-            User user_1 = AppUserManager.FindById(id);
+            User mutated_user = AppUserManager.FindById(id);
 
-            if (user_1 == null)
+            if (mutated_user == null)
             {
                 ModelState.AddModelError("", "Did not find user");
                 return false;
             }
 
-            UserReturnModel user_2 = FindUser(HttpContext.Current.GetOwinContext().Request.User.Identity.GetUserId());
+            UserReturnModel current_user = FindUser(HttpContext.Current.GetOwinContext().Request.User.Identity.GetUserId());
 
             // Superusers can mutate anything
-            if (user_2.roles.Contains("superuser"))
+            if (current_user.roles.Contains("superuser"))
             {
                 return true;
             }
 
-            IList<string> user_1_roles = AppUserManager.GetRoles(user_1.Id);
+            IList<string> mutated_user_roles = AppUserManager.GetRoles(mutated_user.Id);
 
             // Superusers cannot be mutated
-            if (user_1_roles.Contains("superuser"))
+            if (mutated_user_roles.Contains("superuser"))
             {
                 ModelState.AddModelError("", "No access to these roles");
                 return false;
             }
 
             // Only superusers can mutate orgadmins
-            if (!user_2.roles.Contains("orgadmin") && user_1_roles.Contains("orgadmin"))
+            if (!current_user.roles.Contains("orgadmin") && mutated_user_roles.Contains("orgadmin"))
             {
                 ModelState.AddModelError("", "No access to these roles");
                 return false;
@@ -59,11 +59,11 @@ namespace AlertViewerApi.Controllers
 
             // Check that orgadmins does not mutate users they dont have access to
             OrgClientAdapter orgClientAdapter = new OrgClientAdapter();
-            string[] user_1_org_clients = orgClientAdapter.getOrgClientsById(id);
-            string[] user_2_org_clients = user_2.orgClients.ToArray();
+            string[] mutated_user_org_clients = orgClientAdapter.getOrgClientsById(id);
+            string[] current_user_org_clients = current_user.orgClients.ToArray();
 
             // Check if this user can see the user being mutated
-            if (user_1_org_clients.Count() != 0 && user_1_org_clients.Intersect(user_2_org_clients).Count() == 0)
+            if (mutated_user_org_clients.Count() != 0 && mutated_user_org_clients.Intersect(current_user_org_clients).Count() == 0)
             {
                 ModelState.AddModelError("", "No access to this user");
                 return false;

@@ -42,10 +42,10 @@ namespace AlertViewerApi.Controllers
             XmlTextReader xsdFile = new XmlTextReader(rootpath + xsdpath);
             xsdFile.XmlResolver = null;
             bool xsdIsValid = true;
-            XmlSchema reader;
+            XmlSchema schema;
             try
             {
-                reader = XmlSchema.Read(xsdFile, (object sender, ValidationEventArgs args) =>
+                schema = XmlSchema.Read(xsdFile, (object sender, ValidationEventArgs args) =>
                 {
                     if (args.Severity == XmlSeverityType.Warning || args.Severity == XmlSeverityType.Error)
                     {
@@ -73,7 +73,7 @@ namespace AlertViewerApi.Controllers
                     XmlDocument doc = new XmlDocument();
                     doc.XmlResolver = null;
                     doc.Load(hpf.InputStream);
-                    doc.Schemas.Add(reader);
+                    doc.Schemas.Add(schema);
 
                     doc.Validate((object sender, ValidationEventArgs args) =>
                     {

@@ -104,8 +104,8 @@ namespace AlertViewerApi.Utilities
 
         protected string jsonDateToSql(long input)
         {
-            DateTime eepoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return this.dateTimeToSql(eepoch.AddMilliseconds(input));
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            return this.dateTimeToSql(epoch.AddMilliseconds(input));
         }
 
         protected string joinedDateToSql(string input)

@@ -38,7 +38,7 @@ namespace AlertViewerApi.Utilities
 
         public void setRolesAndOrgClient(User user, string[] newroles, string[] neworgclients, string[] newsubtypes = null, bool saml = false)
         {
-            OrgClientAdapter saa = new OrgClientAdapter();
+            OrgClientAdapter orgClientAdapter = new OrgClientAdapter();
             ApplicationUserManager userManager = new ApplicationUserManager(new UserStore<User>(new AuthContext()));
 
             if (newroles != null)
@@ -102,20 +102,20 @@ namespace AlertViewerApi.Utilities
             if (neworgclients != null)
             {
                 List<string> newOrgClients = new List<string>(neworgclients);
-                List<string> dbOrgClients = new List<string>(saa.getOrgClientsById(user.Id));
+                List<string> dbOrgClients = new List<string>(orgClientAdapter.getOrgClientsById(user.Id));
                 newOrgClients.Sort();
                 dbOrgClients.Sort();
                 // only write if data has changed
                 if (!dbOrgClients.SequenceEqual(newOrgClients))
                 {
-                    saa.setOrgClientsById(user.Id, newOrgClients.ToArray());
+                    orgClientAdapter.setOrgClientsById(user.Id, newOrgClients.ToArray());
                 }
             }
 
             if (WebConfigurationManager.AppSettings["subtypes-logic"] == "true" && newsubtypes != null)
             {
-                SubtypesAdapter ssa = new SubtypesAdapter();
-                ssa.setSubtypesById(user.Id, newsubtypes);
+                SubtypesAdapter subtypesAdapter = new SubtypesAdapter();
+                subtypesAdapter.setSubtypesById(user.Id, newsubtypes);
             }
         }
     }

@@ -88,11 +88,11 @@ namespace AlertViewerApi.Utilities.DbAccessGrantors
                 case "datamart_config_object":
                     bool superuser = false;
                     bool orgadmin = false;
-                    bool userrrrr = false;
+                    bool regularUser = false;
                     bool subtypeCheckNeeded = false;
 
                     if (user.inRole("user") || user.inRole("technician") || user.inRole("publisher") || 
-                        user.inRole("backoffice") || user.inRole("client_representative")) userrrrr = true;
+                        user.inRole("backoffice") || user.inRole("client_representative")) regularUser = true;
 
                     if (user.inRole("reviser") || user.inRole("orgadmin") || user.inRole("middle_office") || user.inRole("compliance") 
                         || user.inRole("regional_manager") || user.inRole("team_leader") || user.inRole("management")) orgadmin = true;
@@ -118,7 +118,7 @@ namespace AlertViewerApi.Utilities.DbAccessGrantors
                                 filter["special_username"] = user.username;
                             }
                         }
-                        else if (userrrrr)
+                        else if (regularUser)
                         {
                             if (!usernameFilterOnlyTypes.Contains(type))
                             {

@@ -16,7 +16,7 @@ namespace AlertViewerApi.Utilities.DbAccessGrantors
         public override JToken dbMakeFilter(string type, JToken filter, UserReturnModel user)
         {
             var rule = type; // Rule to apply
-            var noOriginRole = new List<string>();
+            var usernameFilterOnlyTypes = new List<string>();
             if (config != null && config.SelectToken("anonymous_pass") != null && config.SelectToken("anonymous_pass").ToObject<string[]>().Contains(type))
             {
                 return filter;
@@ -27,9 +27,9 @@ namespace AlertViewerApi.Utilities.DbAccessGrantors
             }
             if (config != null && config.SelectToken("username_filter_only") != null)
             {
-                noOriginRole = config.SelectToken("username_filter_only").ToObject<List<string>>();
+                usernameFilterOnlyTypes = config.SelectToken("username_filter_only").ToObject<List<string>>();
             }
-            var subTypeFeature = WebConfigurationManager.AppSettings["subtypes-logic"] == "true"; ;
+            var subTypeFeature = WebConfigurationManager.AppSettings["subtypes-logic"] == "true";
             // Anonymous access to ro_alert and anon_alert resources
             if (user == null && (type == "ro_alert" || type == "anon_alert"))
             {
@@ -114,11 +114,11 @@ namespace AlertViewerApi.Utilities.DbAccessGrantors
                         }
                         else if (noneOriginClientDefiner)
                         {
-                            if (!noOriginRole.Contains(type))
+                            if (!usernameFilterOnlyTypes.Contains(type))
                             {
                                 filter["orgClient"] = JArray.FromObject(intersect_string_array_and_jobject(user.orgClients.ToArray(), filter["orgClient"]));
                             }
-                            if (subTypeFeature && !noOriginRole.Contains(type))
+                            if (subTypeFeature && !usernameFilterOnlyTypes.Contains(type))
                             {
                                 filter["subtype"] = JArray.FromObject(intersect_string_array_and_jobject(user.subtypes.ToArray(), filter["subtype"]));
                             }
@@ -282,7 +282,7 @@ namespace AlertViewerApi.Utilities.DbAccessGrantors
                         }
                         else if (reportermros)
                         {
-                            if (!noOriginRole.Contains(type))
+                            if (!usernameFilterOnlyTypes.Contains(type))
                             {
                                 filter["orgClient"] = JArray.FromObject(intersect_string_array_and_jobject(user.orgClients.ToArray(), filter["orgClient"]));
                             }

@@ -184,7 +184,7 @@ namespace AlertViewerApi.Utilities.ObjectUpdaters
             {
                 for (var i = 0; i < ((JArray)prevObject.SelectToken("alerts")).Count; i++)
                 {
-                    JToken alert = prevObject.SelectToken("alerts[" + i + "].id");
+                    JToken alertId = prevObject.SelectToken("alerts[" + i + "].id");
 
                     stmt += String.Format(@"
                         EXEC	[staging_namecheck].[dbo].[ChangePaymentStatus]
@@ -192,7 +192,7 @@ namespace AlertViewerApi.Utilities.ObjectUpdaters
 		                    @paymentstatus = {1},
 		                    @username = {2}
                         ", 
-                    nullStringEscape(alert),
+                    nullStringEscape(alertId),
                     nullStringEscape(changes.SelectToken("payment_status")),
                     nullStringEscape(username));
                     }

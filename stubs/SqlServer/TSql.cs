@@ -1,4 +1,4 @@
-// Stand-in for SQL Server, part 2: turns the T-SQL that the project and EF6's SqlServer provider send into
+// Stand-in for SQL Server, its T-SQL translation: turns the T-SQL that the project and EF6's SqlServer provider send into
 // SQLite statements (token level: statement split without semicolons, N'..', 0x.., TOP, OFFSET/FETCH, CONVERT/CAST,
 // GETDATE(), CURRENT_TIMESTAMP, LEN(), [db].[dbo].[t], INSERT without INTO, DELETE without FROM, IDENTITY,
 // INFORMATION_SCHEMA.TABLES, serverproperty). Procedural T-SQL is refused with an error naming the statement.

@@ -130,7 +130,7 @@ namespace Dbfetcher
             el = token.SelectToken("full_copy");
             if (el != null)
             {
-                fullcopyignore = el.ToObject<List<string>>(); ;
+                fullcopyignore = el.ToObject<List<string>>();
             }
 
             fetch_maps = new FetchMaps();
@@ -268,8 +268,7 @@ namespace Dbfetcher
 								try
 								{
 									MethodInfo mi = typeof(FetchMaps).GetMethod(fld.map);
-									var mitresult = mi.Invoke(fetch_maps, new[] { data.Rows[0][fld.source] });
-									answer[fld.name] = mitresult;
+									answer[fld.name] = mi.Invoke(fetch_maps, new[] { data.Rows[0][fld.source] });
 								}
 								catch (Exception e)
 								{
@@ -307,8 +306,7 @@ namespace Dbfetcher
 							{
 								args[i] = data.Rows[0][fld.sources[i]];
 							}
-							var mitresult = mi.Invoke(fetch_maps, args);
-							answer[fld.name] = mitresult;
+							answer[fld.name] = mi.Invoke(fetch_maps, args);
 						}
 						catch (Exception e)
 						{
@@ -335,8 +333,7 @@ namespace Dbfetcher
 								try
 								{
 									MethodInfo mi = typeof(FetchMaps).GetMethod(pfld.map);
-									var mitresult = mi.Invoke(fetch_maps, new[] { rd[pfld.source] });
-									answer[rd[pfld.name].ToString()] = mitresult;
+									answer[rd[pfld.name].ToString()] = mi.Invoke(fetch_maps, new[] { rd[pfld.source] });
 								}
 								catch (Exception e)
 								{
@@ -372,8 +369,7 @@ namespace Dbfetcher
 								{
 									args[i] = rd[pfld.sources[i]];
 								}
-								var mitresult = mi.Invoke(fetch_maps, args);
-								answer[rd[pfld.name].ToString()] = mitresult;
+								answer[rd[pfld.name].ToString()] = mi.Invoke(fetch_maps, args);
 							}
 							catch (Exception e)
 							{

@@ -41,7 +41,6 @@ namespace Dbfetcher
 
 		public int GetHashCode(DataRow x)
 		{
-			var fxarr = new object[parameters.Length];
 			var code = 0;
 			for (int i = 0; i < parameters.Length; i++)
 			{
@@ -103,9 +102,7 @@ namespace Dbfetcher
 							var sel_all_data = dbdict.fetchDataFromQuery(offline.sql);
 							offline_data = new Dictionary<object[], DataTable>(new ExternalDictSearchComparer());
 
-							IEqualityComparer<DataRow> ovr;
-							string[] offline_split = offline.split;
-							ovr = new ExternalEqualityComparer(offline_split);
+							IEqualityComparer<DataRow> ovr = new ExternalEqualityComparer(offline.split);
 
 							var grouped_rows = sel_all_data.AsEnumerable().GroupBy(x => x, ovr);
 							foreach (var grdt in grouped_rows)

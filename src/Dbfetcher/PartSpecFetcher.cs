@@ -18,9 +18,7 @@ namespace Dbfetcher
         public void rootFetch(DbConnection conn, QueryParams qp, List<object> answer, bool csv, externalConfigData ecdata = null)
         {
             var dbdict = new DbQueryDictFetcher(conn, omit_error);
-            DataTable data;
-            var transformed_sql = qp.Format(sql, ecdata); 
-            data = dbdict.fetchDataFromQuery(transformed_sql);
+            DataTable data = dbdict.fetchDataFromQuery(qp.Format(sql, ecdata));
             foreach (var mfield in multiple_fields)
 			{
 				mfield.Value.multipleFetch(data, answer, csv);
@@ -35,8 +33,7 @@ namespace Dbfetcher
                 return 0;
             }
 			var dbdict = new DbQueryDictFetcher(conn, omit_error);
-			DataTable ddc;
-			ddc = dbdict.fetchDataFromQuery(qp.Format(sql_count, ecdata));
+			DataTable ddc = dbdict.fetchDataFromQuery(qp.Format(sql_count, ecdata));
             if (ddc.Rows.Count == 0)
             {
                 return 0;

@@ -88,12 +88,12 @@ namespace AlertViewerApi.Utilities
 
         public override void addBlock(UserReturnModel user, string type, string[] ids, bool fakeBlock)
         {
-            throw new Exception($"unsupported operation: {type}, {"addBlock"}");
+            throw new Exception($"unsupported operation: {type}, addBlock");
         }
 
         public override void deleteBlock(UserReturnModel user, string type, string[] ids)
         {
-            throw new Exception($"unsupported operation: {type}, {"deleteBlock"}");
+            throw new Exception($"unsupported operation: {type}, deleteBlock");
         }
 
         public override JToken addComment(UserReturnModel user, string type, string id, JToken comment, List<HttpPostedFile> files, string downloadEndpointUrl)
@@ -104,7 +104,7 @@ namespace AlertViewerApi.Utilities
 
         public override JToken updateComment(UserReturnModel user, string type, string id, JToken comment)
         {
-            throw new Exception($"unsupported operation: {type}, {"updateComment"}");
+            throw new Exception($"unsupported operation: {type}, updateComment");
         }
 
         public override JToken addInquiry(UserReturnModel user, string type, string id, JToken inquiry)

@@ -93,8 +93,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                 nullStringEscape(comment.SelectToken("category"))
                 );
 
-            long? cid = (long?)executeQuery(query).Rows[0]["ID"];
-            long cidField = cid.Value;
+            long cid = (long)executeQuery(query).Rows[0]["ID"];
 
             if (savedFiles != null && savedFiles.Count > 0)
             {
@@ -112,7 +111,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                                 ,{2}
                                 ,{3})",
                           savedFiles[i]["id"],
-                          cidField,
+                          cid,
                           nullStringEscape(savedFiles[i]["name"]),
                           nullStringEscape(savedFiles[i]["path"]));
 
@@ -122,7 +121,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                 }
             }
 
-            comment["id"] = cidField;
+            comment["id"] = cid;
 
             if (savedFiles != null && savedFiles.Count > 0)
             {
@@ -252,9 +251,8 @@ namespace AlertViewerApi.Utilities.CommentWriters
                 nullStringEscape(inquiry.SelectToken("action_category"))
                 );
 
-            long? iid = (long?)executeQuery(query).Rows[0]["ID"];
-            long iidField = iid.Value;
-            inquiry["id"] = iidField;
+            long iid = (long)executeQuery(query).Rows[0]["ID"];
+            inquiry["id"] = iid;
 
             query = "";
 
@@ -271,7 +269,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                            ,{1}
                            ,{2}
                            ,{3})
-                    ", iidField,
+                    ", iid,
                        nullStringEscape(recip.SelectToken("username")),
                        nullStringEscape(recip.SelectToken("email")),
                        nullStringEscape(recip.SelectToken("showname"))
@@ -285,7 +283,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                     var qtext = nullStringEscape(question.SelectToken("text"));
                     if(qtext.IndexOf("{INQUIRYID}") != -1)
                     {
-                        qtext = qtext.Replace("{INQUIRYID}", iidField.ToString());
+                        qtext = qtext.Replace("{INQUIRYID}", iid.ToString());
                     }
 
                     query += string.Format(
@@ -301,7 +299,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                            ,{2}
                            ,{3}
                            ,{4})
-                    ", iidField, qtext, nullStringEscape(question.SelectToken("doc.id")), nullStringEscape(question.SelectToken("doc.name")),
+                    ", iid, qtext, nullStringEscape(question.SelectToken("doc.id")), nullStringEscape(question.SelectToken("doc.name")),
                      nullStringEscape(question.SelectToken("doc.shortpath")));
                 }
             }
@@ -328,7 +326,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                          SET [status] = {3}
                          WHERE id = {4}
                        END
-                    ", iidField, nullStringEscape(comment.SelectToken("text")), nullStringEscape(comment.SelectToken("user.username")),
+                    ", iid, nullStringEscape(comment.SelectToken("text")), nullStringEscape(comment.SelectToken("user.username")),
                      nullStringEscape(comment.SelectToken("forcestatus")), nullStringEscape(inquiry.SelectToken("linked_process_task")),
                      nullStringEscape(comment.SelectToken("user.showname"))
                     );

@@ -29,8 +29,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                 escape((string)comment.SelectToken("text"))
                 );
 
-            long? cid = (long?)executeQuery(query).Rows[0]["ID"];
-            long cidField = cid.Value;
+            long cid = (long)executeQuery(query).Rows[0]["ID"];
 
             if (savedFiles != null && savedFiles.Count > 0)
             {
@@ -48,7 +47,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
                                 ,'{2}'
                                 ,'{3}')",
                           savedFiles[i]["id"],
-                          cidField,
+                          cid,
                           escape(savedFiles[i]["name"]),
                           escape(savedFiles[i]["path"]));
 
@@ -59,7 +58,7 @@ namespace AlertViewerApi.Utilities.CommentWriters
 
            
 
-            comment["id"] = cidField;
+            comment["id"] = cid;
 
             if (savedFiles != null && savedFiles.Count > 0)
             {

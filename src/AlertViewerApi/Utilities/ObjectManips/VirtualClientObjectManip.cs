@@ -24,8 +24,7 @@ namespace AlertViewerApi.Utilities.ObjectManips
         }
 
         public override void create(UserReturnModel user, JToken newObject) {
-            string forceUsername = null;
-            forceUsername = user.username;
+            string forceUsername = user.username;
 
             var query = @"
                 EXEC sp_getapplock @Resource = 'CreateVirtualClient', @LockMode = 'Exclusive'

@@ -180,7 +180,7 @@ namespace AlertViewerApi.Utilities.ObjectUpdaters
                     @assignee = {1},
                     @issuer_username = N'{2}'",
                 sqlEscape(id),
-                nullStringEscape(((JToken)changes.SelectToken("assignee.username")).ToString() != "" ? changes.SelectToken("assignee.username") : null),
+                nullStringEscape(changes.SelectToken("assignee.username").ToString() != "" ? changes.SelectToken("assignee.username") : null),
                 sqlEscape(user.username));
             }
 
@@ -259,11 +259,11 @@ COMMIT TRANSACTION");
             string status = "";
             if (changes is JObject && changes.SelectToken("status") != null)
             {
-                status = ((JToken)changes.SelectToken("status")).ToString();
+                status = changes.SelectToken("status").ToString();
             }
             if (changes is JArray && changes.SelectToken("[0].status") != null)
             {
-                status = ((JToken)changes.SelectToken("[0].status")).ToString();
+                status = changes.SelectToken("[0].status").ToString();
             }
             if (status == "") {
                 status = null;
@@ -272,19 +272,19 @@ COMMIT TRANSACTION");
             string comment = null;
             if (changes is JObject && changes.SelectToken("comment") != null)
             {
-                comment = ((JToken)changes.SelectToken("comment")).ToString();
+                comment = changes.SelectToken("comment").ToString();
             }
             
             List<string> assignee = new List<string>();
             if (changes is JObject && changes.SelectToken("user.username") != null)
             {
-                assignee.Add(((JToken)changes.SelectToken("user.username")).ToString());
+                assignee.Add(changes.SelectToken("user.username").ToString());
             }
             if (changes is JArray && changes.SelectToken("[0].user.username") != null)
             {
                 foreach (JToken change in changes)
                 {
-                    assignee.Add(((JToken)change.SelectToken("user.username")).ToString());
+                    assignee.Add(change.SelectToken("user.username").ToString());
                 }
             }
             string selExpr = "null";

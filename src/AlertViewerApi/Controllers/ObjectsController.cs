@@ -32,9 +32,7 @@ namespace AlertViewerApi.Controllers
         {
             GlobalLogger.log("User: " + HttpContext.Current.GetOwinContext().Request.User.Identity.Name, GlobalLogger.LOG_INFO, this);
 
-            string user = HttpContext.Current.GetOwinContext().Request.User.Identity.GetUserId();
-
-            return FindUser(user);
+            return FindUser(HttpContext.Current.GetOwinContext().Request.User.Identity.GetUserId());
         }
 
         public ObjectsController()
@@ -253,9 +251,9 @@ namespace AlertViewerApi.Controllers
                 }
             } else if (obj.Type == JTokenType.Array)
             {
-                foreach (var O in (Newtonsoft.Json.Linq.JArray)obj)
+                foreach (var item in (Newtonsoft.Json.Linq.JArray)obj)
                 {
-                    populateStorage(storage, O);
+                    populateStorage(storage, item);
                 }
             } else
             {
@@ -298,7 +296,7 @@ namespace AlertViewerApi.Controllers
                     var stringInput = input as string;
                     return (stringInput != null && stringInput.Length > max_cell_length)
                                   ? stringInput.Substring(0, max_cell_length)
-                                  : (input as string);
+                                  : stringInput;
                 }
 
                 try
@@ -1026,11 +1024,11 @@ namespace AlertViewerApi.Controllers
                     return BadRequest();
                 }
 
-                Newtonsoft.Json.Linq.JToken i = Newtonsoft.Json.Linq.JObject.Parse(jsonInquiry);
+                Newtonsoft.Json.Linq.JToken inquiry = Newtonsoft.Json.Linq.JObject.Parse(jsonInquiry);
 
-                i = dataService.addInquiry(getUserReturnModel(), type, id, i);
+                inquiry = dataService.addInquiry(getUserReturnModel(), type, id, inquiry);
 
-                return Created("", i);
+                return Created("", inquiry);
             }
             catch (DbAccessGrantors.DbAccessGrantorException dbAccessGrantorException)
             {
@@ -1060,11 +1058,11 @@ namespace AlertViewerApi.Controllers
                     return BadRequest();
                 }
 
-                Newtonsoft.Json.Linq.JToken i = Newtonsoft.Json.Linq.JObject.Parse(jsonInquiry);
+                Newtonsoft.Json.Linq.JToken inquiry = Newtonsoft.Json.Linq.JObject.Parse(jsonInquiry);
 
-                i = dataService.addInquiry(null, type, id, i);
+                inquiry = dataService.addInquiry(null, type, id, inquiry);
 
-                return Created("", i);
+                return Created("", inquiry);
             }
             catch (DbAccessGrantors.DbAccessGrantorException dbAccessGrantorException)
             {

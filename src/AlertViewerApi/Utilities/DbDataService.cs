@@ -355,20 +355,20 @@ namespace AlertViewerApi.Utilities
             DbFetchAdapter fetchAdapter = fetchAdapters.ContainsKey(type) ? fetchAdapters[type] : null;
             if (fetchAdapter == null)
             {
-                throw new Exception($"Configuration troubles: {type}, {"paths"}");
+                throw new Exception($"Configuration troubles: {type}, paths");
             }
-            externalConfigData d2 = null;
+            externalConfigData extConf = null;
             if (fetchAdapter.externalConfigObject() != null)
             {
-                object[] d = getList(user, fetchAdapter.externalConfigObject(), "", filter, 0, 10, false);
-                if (d.Length == 0)
+                object[] extConfigObjs = getList(user, fetchAdapter.externalConfigObject(), "", filter, 0, 10, false);
+                if (extConfigObjs.Length == 0)
                 {
                     throw new Exception($"External configuration fail: {type}, {fetchAdapter.externalConfigObject()}");
                 }
-                d2 = ((JToken)JObject.FromObject(d[0])).ToObject<externalConfigData>();
+                extConf = JObject.FromObject(extConfigObjs[0]).ToObject<externalConfigData>();
             }
 
-            return fetchAdapter.getList(f, sort + ";" + from + ":" + to, csv, hasSuperuserOrOrgadminAccess(user), d2).ToArray();
+            return fetchAdapter.getList(f, sort + ";" + from + ":" + to, csv, hasSuperuserOrOrgadminAccess(user), extConf).ToArray();
         }
 
         public override int getListLength(UserReturnModel user, string type, string filter)
@@ -501,21 +501,21 @@ namespace AlertViewerApi.Utilities
             GlobalLoggerNs.GlobalLogger.log($"get list length {type} {filter} ", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             if (!fetchAdapters.ContainsKey(type))
             {
-                throw new Exception($"Configuration troubles: {type}, {"paths"}");
+                throw new Exception($"Configuration troubles: {type}, paths");
             }
             DbFetchAdapter fetchAdapter = fetchAdapters[type];
-            externalConfigData d2 = null;
+            externalConfigData extConf = null;
             if (fetchAdapter.externalConfigObject() != null)
             {
-                object[] d = getList(user, fetchAdapter.externalConfigObject(), "", filter, 0, 10, false);
-                if (d.Length == 0)
+                object[] extConfigObjs = getList(user, fetchAdapter.externalConfigObject(), "", filter, 0, 10, false);
+                if (extConfigObjs.Length == 0)
                 {
                     throw new Exception($"External configuration fail: {type}, {fetchAdapter.externalConfigObject()}");
                 }
-                d2 = ((JToken)JObject.FromObject(d[0])).ToObject<externalConfigData>();
+                extConf = JObject.FromObject(extConfigObjs[0]).ToObject<externalConfigData>();
             }
 
-            return (int)fetchAdapter.getListLength(f, hasSuperuserOrOrgadminAccess(user), d2);
+            return (int)fetchAdapter.getListLength(f, hasSuperuserOrOrgadminAccess(user), extConf);
         }
 
         public override JToken getItem(UserReturnModel user, string type, string id, string filter = null)
@@ -545,21 +545,21 @@ namespace AlertViewerApi.Utilities
             DbFetchAdapter fetchAdapter = fetchAdapters.ContainsKey(type) ? fetchAdapters[type] : null;
             if (fetchAdapter == null)
             {
-                throw new Exception($"Configuration troubles: {type}, {"paths"}");
+                throw new Exception($"Configuration troubles: {type}, paths");
             }
-            externalConfigData d2 = null;
+            externalConfigData extConf = null;
             if (fetchAdapter.externalConfigObject() != null)
             {
-                object[] d = getList(user, fetchAdapter.externalConfigObject(), "", filter, 0, 10, false);
-                if (d.Length == 0)
+                object[] extConfigObjs = getList(user, fetchAdapter.externalConfigObject(), "", filter, 0, 10, false);
+                if (extConfigObjs.Length == 0)
                 {
                     throw new Exception($"External configuration fail: {type}, {fetchAdapter.externalConfigObject()}");
                 }
-                d2 = ((JToken)JObject.FromObject(d[0])).ToObject<externalConfigData>();
+                extConf = JObject.FromObject(extConfigObjs[0]).ToObject<externalConfigData>();
             }
             JToken f = getBasicJFilter(filter);
             f = accessGrantor.dbMakeFilter(type, f, user);
-            JObject result = fetchAdapter.getItem(id, f, hasSuperuserOrOrgadminAccess(user), d2);
+            JObject result = fetchAdapter.getItem(id, f, hasSuperuserOrOrgadminAccess(user), extConf);
             if (result == null)
             {
                 throw new DbAccessGrantorException("Object requested but access is not granted or object does not exist");
@@ -601,11 +601,11 @@ namespace AlertViewerApi.Utilities
                     }
                 }
 
-                string d = objectupdater_config.SelectToken(type).SelectToken("class").ToString();
+                string className = objectupdater_config.SelectToken(type).SelectToken("class").ToString();
                 object[] args = { objectupdater_config.SelectToken(type).SelectToken("config") };
-                var objectUpdater = (AbstractObjectUpdater)Activator.CreateInstance(Type.GetType(d), args);
+                var objectUpdater = (AbstractObjectUpdater)Activator.CreateInstance(Type.GetType(className), args);
 
-                JToken d2 = null;
+                JToken prevObject = null;
                 string filter = null;
                 if (objectUpdater.needPrevObject)
                 {
@@ -613,10 +613,10 @@ namespace AlertViewerApi.Utilities
                     {
                         filter = new JObject(new JProperty("anonymous_key", changes.SelectToken("anonymous_key")?.ToString() ?? "")).ToString();
                     }
-                    d2 = getItem(user, type, id, filter);
+                    prevObject = getItem(user, type, id, filter);
                 }
 
-                JToken result = objectUpdater.updateItem(user, id, changes, d2);
+                JToken result = objectUpdater.updateItem(user, id, changes, prevObject);
                 if (objectUpdater.needReload)
                 {
                     result = getItem(user, type, id, filter);
@@ -625,7 +625,7 @@ namespace AlertViewerApi.Utilities
             }
             else
             {
-                throw new Exception($"unsupported operation: {type}, {"updateItem"}");
+                throw new Exception($"unsupported operation: {type}, updateItem");
             }
         }
 
@@ -659,14 +659,14 @@ namespace AlertViewerApi.Utilities
 
             if (objectupdater_config.SelectToken(type) != null)
             {
-                string d = objectupdater_config.SelectToken(type).SelectToken("class").ToString();
+                string className = objectupdater_config.SelectToken(type).SelectToken("class").ToString();
                 object[] args = { objectupdater_config.SelectToken(type).SelectToken("config") };
-                ((AbstractObjectUpdater)Activator.CreateInstance(Type.GetType(d), args)).updateItems(user, filterPars, changes);
+                ((AbstractObjectUpdater)Activator.CreateInstance(Type.GetType(className), args)).updateItems(user, filterPars, changes);
                 return changes;
             }
             else
             {
-                throw new Exception($"unsupported operation: {type}, {"updateItems"}");
+                throw new Exception($"unsupported operation: {type}, updateItems");
             }
         }
 
@@ -683,7 +683,7 @@ namespace AlertViewerApi.Utilities
                 }
                 else
                 {
-                    throw new Exception($"unsupported operation: {type}, {"addBlock"}");
+                    throw new Exception($"unsupported operation: {type}, addBlock");
                 }
             }
             catch (Exception e)
@@ -706,7 +706,7 @@ namespace AlertViewerApi.Utilities
                 }
                 else
                 {
-                    throw new Exception($"unsupported operation: {type}, {"deleteBlock"}");
+                    throw new Exception($"unsupported operation: {type}, deleteBlock");
                 }
             }
             catch (Exception e)
@@ -742,13 +742,13 @@ namespace AlertViewerApi.Utilities
         {
             if (objectmanip_config.SelectToken(type) != null)
             {
-                string d = objectmanip_config.SelectToken(type).SelectToken("class").ToString();
+                string className = objectmanip_config.SelectToken(type).SelectToken("class").ToString();
                 object[] args = { objectmanip_config.SelectToken(type).SelectToken("config") };
-                ((AbstractObjectManip)Activator.CreateInstance(Type.GetType(d), args)).deleteItems(user, ids);
+                ((AbstractObjectManip)Activator.CreateInstance(Type.GetType(className), args)).deleteItems(user, ids);
             }
             else
             {
-                throw new Exception($"unsupported operation: {type}, {"deleteItems"}");
+                throw new Exception($"unsupported operation: {type}, deleteItems");
             }
         }
 
@@ -779,7 +779,7 @@ namespace AlertViewerApi.Utilities
             {
                 if (fileTypes.Contains(type))
                 {
-                    throw new Exception($"unsupported operation: {type}, {"updateComment"}");
+                    throw new Exception($"unsupported operation: {type}, updateComment");
                 }
                 else
                 {
@@ -806,14 +806,14 @@ namespace AlertViewerApi.Utilities
                     }
                 }
 
-                string d = commentwriter_config.SelectToken(type).SelectToken("class").ToString();
+                string className = commentwriter_config.SelectToken(type).SelectToken("class").ToString();
                 object[] args = { commentwriter_config.SelectToken(type).SelectToken("config") };
-                comment = ((AbstractCommentWriter)Activator.CreateInstance(Type.GetType(d), args)).writeComment(user, id, comment, saveFiles(files, null));
+                comment = ((AbstractCommentWriter)Activator.CreateInstance(Type.GetType(className), args)).writeComment(user, id, comment, saveFiles(files, null));
                 return comment;
             }
             else
             {
-                throw new Exception($"unsupported operation: {type}, {"addComment"}");
+                throw new Exception($"unsupported operation: {type}, addComment");
             }
         }
 
@@ -822,14 +822,14 @@ namespace AlertViewerApi.Utilities
             GlobalLoggerNs.GlobalLogger.log($"Add comment {type} {id} {comment.ToString()}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             if (commentwriter_config.SelectToken(type) != null)
             {
-                string d = commentwriter_config.SelectToken(type).SelectToken("class").ToString();
+                string className = commentwriter_config.SelectToken(type).SelectToken("class").ToString();
                 object[] args = { commentwriter_config.SelectToken(type).SelectToken("config") };
-                comment = ((AbstractCommentWriter)Activator.CreateInstance(Type.GetType(d), args)).updateComment(user, id, comment);
+                comment = ((AbstractCommentWriter)Activator.CreateInstance(Type.GetType(className), args)).updateComment(user, id, comment);
                 return comment;
             }
             else
             {
-                throw new Exception($"unsupported operation: {type}, {"addComment"}");
+                throw new Exception($"unsupported operation: {type}, addComment");
             }
         }
 
@@ -859,9 +859,9 @@ namespace AlertViewerApi.Utilities
             GlobalLoggerNs.GlobalLogger.log($"Add inquiry {type} {id} {inquiry}", GlobalLoggerNs.GlobalLogger.LOG_INFO, this);
             if (commentwriter_config.SelectToken(type) != null)
             {
-                string d = commentwriter_config.SelectToken(type).SelectToken("class").ToString();
+                string className = commentwriter_config.SelectToken(type).SelectToken("class").ToString();
                 object[] args = { commentwriter_config.SelectToken(type).SelectToken("config") };
-                var commentWriter = (AbstractCommentWriter)Activator.CreateInstance(Type.GetType(d), args);
+                var commentWriter = (AbstractCommentWriter)Activator.CreateInstance(Type.GetType(className), args);
                 inquiry = commentWriter.changeInquiry(user, id, inquiry);
                 String filter = null;
                 if (user == null)
@@ -877,7 +877,7 @@ namespace AlertViewerApi.Utilities
             }
             else
             {
-                throw new Exception($"unsupported operation: {type}, {"addInquiry"}");
+                throw new Exception($"unsupported operation: {type}, addInquiry");
             }
         }
 
@@ -889,25 +889,24 @@ namespace AlertViewerApi.Utilities
                 filter = new JObject(new JProperty("anonymous_key", key ?? "")).ToString();
             }
             JToken obj = getItem(user, type, id, filter);
-            JToken d = fileStore.getComment(obj, cid);
+            JToken comment = fileStore.getComment(obj, cid);
 
             if (!fileTypes.Contains(type))
             {
                 if (commentwriter_config.SelectToken(type) != null)
                 {
-                    string d2 = commentwriter_config.SelectToken(type).SelectToken("class").ToString();
+                    string className = commentwriter_config.SelectToken(type).SelectToken("class").ToString();
                     object[] args = { commentwriter_config.SelectToken(type).SelectToken("config") };
-                    var res = ((AbstractCommentWriter)Activator.CreateInstance(Type.GetType(d2), args)).addFiles(user, id, d, cid, saveFiles(files, null));
-                    return res;
+                    return ((AbstractCommentWriter)Activator.CreateInstance(Type.GetType(className), args)).addFiles(user, id, comment, cid, saveFiles(files, null));
                 }
                 else
                 {
-                    throw new Exception($"unsupported operation: {type}, {"addComment"}");
+                    throw new Exception($"unsupported operation: {type}, addComment");
                 }
             }
             else
             {
-                return fileStore.addCommentFiles_File(d, files, downloadEndpointUrl, saveFiles);
+                return fileStore.addCommentFiles_File(comment, files, downloadEndpointUrl, saveFiles);
             }
         }
 
@@ -937,13 +936,13 @@ namespace AlertViewerApi.Utilities
             GlobalLoggerNs.GlobalLogger.log($"Create object {type} {newObject.ToString()}", GlobalLoggerNs.GlobalLogger.CRITICAL, this);
             if (objectmanip_config.SelectToken(type) != null)
             {
-                string d = objectmanip_config.SelectToken(type).SelectToken("class").ToString();
+                string className = objectmanip_config.SelectToken(type).SelectToken("class").ToString();
                 object[] args = { objectmanip_config.SelectToken(type).SelectToken("config") };
-                ((AbstractObjectManip)Activator.CreateInstance(Type.GetType(d), args)).create(user, newObject);
+                ((AbstractObjectManip)Activator.CreateInstance(Type.GetType(className), args)).create(user, newObject);
             }
             else
             {
-                throw new Exception($"unsupported operation: {type}, {"create"}");
+                throw new Exception($"unsupported operation: {type}, create");
             }
         }
 

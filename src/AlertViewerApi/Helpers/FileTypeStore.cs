@@ -16,13 +16,13 @@ namespace AlertViewerApi.Helpers
     public class FileTypeStore
     {
         private Dictionary<string, List<JToken>> data;
-        private string dt;
+        private string basePath;
         private JToken config;
         private AbstractDbAccessGrantor accessGrantor;
 
-        public FileTypeStore(string dt, JToken config, AbstractDbAccessGrantor accessGrantor)
+        public FileTypeStore(string basePath, JToken config, AbstractDbAccessGrantor accessGrantor)
         {
-            this.dt = dt;
+            this.basePath = basePath;
             this.config = config;
             this.accessGrantor = accessGrantor;
             data = new Dictionary<string, List<JToken>>();
@@ -297,10 +297,10 @@ namespace AlertViewerApi.Helpers
         {
             if (type.EndsWith("_"))
             {
-                return HttpContext.Current.Server.MapPath("~/" + dt + "/" + type.Substring(0, type.Length - 1) + ".json");
+                return HttpContext.Current.Server.MapPath("~/" + basePath + "/" + type.Substring(0, type.Length - 1) + ".json");
             }
 
-            return HttpContext.Current.Server.MapPath("~/" + dt + "/objects/" + type + ".json");
+            return HttpContext.Current.Server.MapPath("~/" + basePath + "/objects/" + type + ".json");
         }
     }
 }

@@ -74,17 +74,17 @@ namespace AlertViewerApi.Utilities
 
         public override void Reset()
         {
-            dt = WebConfigurationManager.AppSettings["base-path"];
+            basePath = WebConfigurationManager.AppSettings["base-path"];
 
-            string configPath = HttpContext.Current.Server.MapPath("~/" + dt + "/config.json");
+            string configPath = HttpContext.Current.Server.MapPath("~/" + basePath + "/config.json");
             config = JObject.Parse(System.IO.File.ReadAllText(configPath));
-            string dbfetch_configPath = HttpContext.Current.Server.MapPath("~/" + dt + "/config_dbfetch.json");
+            string dbfetch_configPath = HttpContext.Current.Server.MapPath("~/" + basePath + "/config_dbfetch.json");
             dbfetch_config = JObject.Parse(System.IO.File.ReadAllText(dbfetch_configPath));
-            string objectupdater_configPath = HttpContext.Current.Server.MapPath("~/" + dt + "/config_objectupdater.json");
+            string objectupdater_configPath = HttpContext.Current.Server.MapPath("~/" + basePath + "/config_objectupdater.json");
             objectupdater_config = JObject.Parse(System.IO.File.ReadAllText(objectupdater_configPath));
-            string objectmanip_configPath = HttpContext.Current.Server.MapPath("~/" + dt + "/config_objectmanip.json");
+            string objectmanip_configPath = HttpContext.Current.Server.MapPath("~/" + basePath + "/config_objectmanip.json");
             objectmanip_config = JObject.Parse(System.IO.File.ReadAllText(objectmanip_configPath));
-            string commentwriter_configPath = HttpContext.Current.Server.MapPath("~/" + dt + "/config_commentwriter.json");
+            string commentwriter_configPath = HttpContext.Current.Server.MapPath("~/" + basePath + "/config_commentwriter.json");
             commentwriter_config = JObject.Parse(System.IO.File.ReadAllText(commentwriter_configPath));
 
             if (dbfetch_config["file_types"] != null)
@@ -131,7 +131,7 @@ namespace AlertViewerApi.Utilities
                 Dictionary<string, string> paths = dbfetch_config["paths"].ToObject<Dictionary<string, string>>();
                 foreach (string type in paths.Keys)
                 {
-                    string jsonPath = HttpContext.Current.Server.MapPath("~/" + dt + paths[type]);
+                    string jsonPath = HttpContext.Current.Server.MapPath("~/" + basePath + paths[type]);
                     fetchAdapters[type] = new DbFetchAdapter(type, jsonPath, isSqlServer2008);
                 }
             }
@@ -144,7 +144,7 @@ namespace AlertViewerApi.Utilities
             {
                 accessGrantor = new DbDefaultAccessGrantor(dbfetch_config.SelectToken("access_config"));
             }
-            fileStore = new FileTypeStore(dt, config, accessGrantor);
+            fileStore = new FileTypeStore(basePath, config, accessGrantor);
 
         }
 

@@ -43,10 +43,10 @@ namespace AlertViewerApi.Utilities
         {
             lock (instanceLock)
             {
-                dt = WebConfigurationManager.AppSettings["base-path"];
-                string configPath = HttpContext.Current.Server.MapPath("~/" + dt + "/config.json");
+                basePath = WebConfigurationManager.AppSettings["base-path"];
+                string configPath = HttpContext.Current.Server.MapPath("~/" + basePath + "/config.json");
                 JToken config = JObject.Parse(System.IO.File.ReadAllText(configPath));
-                fileStore = new FileTypeStore(dt, config, new DbDefaultAccessGrantor(null));
+                fileStore = new FileTypeStore(basePath, config, new DbDefaultAccessGrantor(null));
             }
         }
 

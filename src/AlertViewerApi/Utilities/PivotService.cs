@@ -37,8 +37,8 @@ namespace AlertViewerApi.Utilities
 
         private PivotService()
         {
-            string dt = WebConfigurationManager.AppSettings["base-path"];
-            string path = HttpContext.Current.Server.MapPath("~/" + dt + "/pivots.json");
+            string basePath = WebConfigurationManager.AppSettings["base-path"];
+            string path = HttpContext.Current.Server.MapPath("~/" + basePath + "/pivots.json");
             datasources = JArray.Parse(File.ReadAllText(path));
         }
 

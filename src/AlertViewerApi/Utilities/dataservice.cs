@@ -34,7 +34,7 @@ namespace AlertViewerApi.Utilities
 
     public abstract class DataService
     {
-        protected string dt;
+        protected string basePath;
         // structure specific methods
         public abstract void Reset();
         public abstract object[] getList(UserReturnModel user, string type, string sort, string filter, int from, int to, bool csv = false);
@@ -83,7 +83,7 @@ namespace AlertViewerApi.Utilities
         {
             string file_id = file.GetHashCode().ToString();
             string path = file_id + "_" + Path.GetFileName(file.FileName);
-            string baseDir = Path.GetFullPath(HttpContext.Current.Server.MapPath("~/" + dt + "/files/"));
+            string baseDir = Path.GetFullPath(HttpContext.Current.Server.MapPath("~/" + basePath + "/files/"));
             if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 baseDir += Path.DirectorySeparatorChar;
